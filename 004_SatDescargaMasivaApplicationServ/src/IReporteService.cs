@@ -1,0 +1,21 @@
+using SatDescargaMasiva.Domain.Interfaces;
+
+namespace SatDescargaMasiva.Application.Services
+{
+    public interface IReporteService
+    {
+        /// <summary>
+        /// A null contribuyenteId or bandeja means no filter on that field; cancelled CFDIs are
+        /// excluded unless asked for.
+        /// </summary>
+        Task<ReportePeriodo> GetTotalesMensualesAsync(int anio, int? contribuyenteId = null, string bandeja = null, bool incluirCancelados = false);
+        Task<ReportePeriodo> GetTotalesTrimestralesAsync(int anio, int? contribuyenteId = null, string bandeja = null, bool incluirCancelados = false);
+        Task<ReportePeriodo> GetTotalesAnualesAsync(DateTime inicio, DateTime fin, int? contribuyenteId = null, string bandeja = null, bool incluirCancelados = false);
+        Task<List<ReporteItem>> GetReporteDetalladoAsync(int año, string bandeja = null, bool incluirCancelados = false);
+        /// <summary>
+        /// Returns two totals for the same year, one including cancelled CFDIs and one excluding
+        /// them.
+        /// </summary>
+        Task<(ReportePeriodo CanceladosIncluidos, ReportePeriodo CanceladosExcluidos)> GetTotalesDualesAsync(int anio, int? contribuyenteId = null, bool incluirCancelados = false);
+    }
+}
