@@ -1,6 +1,5 @@
 using Microsoft.Extensions.DependencyInjection;
 using System.IO.Compression;
-using SatDescargaMasiva.Application.Interfaces;
 using SatDescargaMasiva.Domain.Entities;
 using SatDescargaMasiva.Domain.Exceptions;
 using SatDescargaMasiva.Domain.Interfaces;

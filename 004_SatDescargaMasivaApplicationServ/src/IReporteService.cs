@@ -13,9 +13,8 @@ namespace SatDescargaMasiva.Application.Services
         Task<ReportePeriodo> GetTotalesAnualesAsync(DateTime inicio, DateTime fin, int? contribuyenteId = null, string bandeja = null, bool incluirCancelados = false);
         Task<List<ReporteItem>> GetReporteDetalladoAsync(int año, string bandeja = null, bool incluirCancelados = false);
         /// <summary>
-        /// Returns two totals for the same year, one including cancelled CFDIs and one excluding
-        /// them.
+        /// Returns the monthly totals of the issued and of the received tray for the same year.
         /// </summary>
-        Task<(ReportePeriodo CanceladosIncluidos, ReportePeriodo CanceladosExcluidos)> GetTotalesDualesAsync(int anio, int? contribuyenteId = null, bool incluirCancelados = false);
+        Task<(ReportePeriodo Emitidos, ReportePeriodo Recibidos)> GetTotalesDualesAsync(int anio, int? contribuyenteId = null, bool incluirCancelados = false);
     }
 }

@@ -91,9 +91,9 @@ public sealed class SatAvailabilityClassifier : ISatAvailabilityClassifier
             {
                 SatAuthenticationFailureReason.InvalidCaptcha =>
                     new SatAvailabilityResult(SatAvailabilityClassification.Captcha, exception.Message),
-                SatAuthenticationFailureReason.Rejected =>
+                SatAuthenticationFailureReason.AuthenticationRejected =>
                     new SatAvailabilityResult(SatAvailabilityClassification.AuthenticationRejected, exception.Message),
-                SatAuthenticationFailureReason.SessionLost =>
+                SatAuthenticationFailureReason.SessionExpired =>
                     new SatAvailabilityResult(SatAvailabilityClassification.SessionExpired, exception.Message),
                 _ =>
                     new SatAvailabilityResult(SatAvailabilityClassification.Credentials, exception.Message)
