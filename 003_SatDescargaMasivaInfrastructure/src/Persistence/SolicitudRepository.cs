@@ -35,10 +35,10 @@ public class SolicitudRepository : ISolicitudRepository
     {
         switch (_connectionFactory.GetProvider())
         {
-            case SatDescargaMasiva.Domain.Models.DbProviderType.SQLite:
+            case SatDescargaMasiva.Domain.Models.DbProviderType.Sqlite:
                 builder.UseSqlite(connString);
                 break;
-            case SatDescargaMasiva.Domain.Models.DbProviderType.PostgreSQL:
+            case SatDescargaMasiva.Domain.Models.DbProviderType.PostgreSql:
                 builder.UseNpgsql(connString);
                 break;
             // Any provider other than SQLite or PostgreSQL falls through to SQL Server.

@@ -47,7 +47,7 @@ public class SqliteConnectionFactory : IDbConnectionFactory
         return SqliteInitializer.GetRfcConnectionString(rfc, dataFolder);
     }
 
-    public SatDescargaMasiva.Domain.Models.DbProviderType GetProvider() => SatDescargaMasiva.Domain.Models.DbProviderType.SQLite;
+    public SatDescargaMasiva.Domain.Models.DbProviderType GetProvider() => SatDescargaMasiva.Domain.Models.DbProviderType.Sqlite;
 
     /// <summary>
     /// The master database has to be resolvable before the RFC database is created, so a missing

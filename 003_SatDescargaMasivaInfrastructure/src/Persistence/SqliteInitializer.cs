@@ -1,6 +1,5 @@
 using Microsoft.Data.Sqlite;
 using Microsoft.EntityFrameworkCore;
-using SatDescargaMasiva.Domain.Entities.Master;
 using SatDescargaMasiva.Infrastructure.Persistence;
 using System.Data.Common;
 

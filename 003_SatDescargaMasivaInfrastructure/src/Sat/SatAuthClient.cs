@@ -174,12 +174,11 @@ public class SatAuthClient : ISatAuthService, IDisposable
 
     private async Task<string> SendAuthRequestAsync(string soapEnvelope)
     {
-        // Goes through the availability policy under the key "sat-auth-soap". A failure marks that
-        // operation degraded, and any retry behaviour is up to the policy.
+        // Goes through the availability policy under the key "sat-auth-soap"; any retry behaviour
+        // is up to the policy.
         return await _availabilityPolicy.ExecuteAsync(
             "sat-auth-soap",
-            _ => SendAuthRequestCoreAsync(soapEnvelope),
-            markDegradedOnFailure: true)
+            _ => SendAuthRequestCoreAsync(soapEnvelope))
             .ConfigureAwait(false);
     }
 

@@ -24,7 +24,7 @@ public class ContribuyenteConfiguration : IEntityTypeConfiguration<Contribuyente
         builder.Property(e => e.KeyPath).HasMaxLength(500);
         // The enum is stored as its name, so renaming a member breaks existing rows; 20 characters
         // bounds the names.
-        builder.Property(e => e.MetodoAutenticacion).HasDefaultValue(MetodoAutenticacion.EFirma).HasMaxLength(20)
+        builder.Property(e => e.MetodoAutenticacion).HasDefaultValue(MetodoAutenticacion.Fiel).HasMaxLength(20)
             .HasConversion<string>();
         builder.Property(e => e.KeyPasswordEncrypted);
         builder.Property(e => e.RutaXml).HasMaxLength(500);
