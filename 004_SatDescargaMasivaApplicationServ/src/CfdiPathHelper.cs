@@ -21,6 +21,6 @@ public static class CfdiPathHelper
         // A missing date files the invoice under the current UTC year and month, e.g. 2024\03.
         var date = fecha ?? DateTime.UtcNow;
         var folder = GetDataFolder(configService);
-        return $@"{folder}\{rfc}\{date:yyyy}\{date:MM}\{uuid}.xml";
+        return Path.Combine(folder, rfc, $"{date:yyyy}", $"{date:MM}", $"{uuid}.xml");
     }
 }
