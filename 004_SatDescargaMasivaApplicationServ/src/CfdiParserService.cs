@@ -19,9 +19,9 @@ public class CfdiParserService : ICfdiParserService
     private static readonly XNamespace CfdiNs4 = "http://www.sat.gob.mx/cfd/4";
     private static readonly XNamespace CfdiNs3 = "http://www.sat.gob.mx/cfd/3";
     private static readonly XNamespace TimbreNs = "http://www.sat.gob.mx/TimbreFiscalDigital";
-    private static readonly XNamespace PagosNs20 = "http://www.sat.gob.mx/Pagos";
+    private static readonly XNamespace PagosNs20 = "http://www.sat.gob.mx/Pagos20";
     private static readonly XNamespace PagosNs10 = "http://www.sat.gob.mx/Pagos";
-    private static readonly XNamespace NominaNs12 = "http://www.sat.gob.mx/Nomina";
+    private static readonly XNamespace NominaNs12 = "http://www.sat.gob.mx/nomina12";
 
     // Mapeo de TipoDeComprobante a Efecto legible
     private static readonly Dictionary<string, string> TipoEfecto = new()
@@ -712,7 +712,7 @@ public class CfdiParserService : ICfdiParserService
             nomina.SalarioBaseCotApor = ParseDecimal(receptor.Attribute("SalarioBaseCotApor")?.Value);
             nomina.SalarioDiarioIntegrado = ParseDecimal(receptor.Attribute("SalarioDiarioIntegrado")?.Value);
             nomina.ClaveEntFed = receptor.Attribute("ClaveEntFed")?.Value;
-            nomina.Antiguedad = receptor.Attribute("Antiguedad")?.Value;
+            nomina.Antiguedad = receptor.Attribute("Antigüedad")?.Value;
             nomina.FechaInicioRelLaboral = receptor.Attribute("FechaInicioRelLaboral")?.Value;
         }
 
@@ -750,7 +750,7 @@ public class CfdiParserService : ICfdiParserService
                     Tipo = d.Attribute("TipoDeduccion")?.Value ?? string.Empty,
                     Clave = d.Attribute("Clave")?.Value ?? string.Empty,
                     Concepto = d.Attribute("Concepto")?.Value ?? string.Empty,
-                    ImporteGravado = ParseDecimal(d.Attribute("ImporteGravado")?.Value) ?? 0,
+                    ImporteGravado = ParseDecimal(d.Attribute("Importe")?.Value) ?? 0,
                     ImporteExento = ParseDecimal(d.Attribute("ImporteExento")?.Value) ?? 0,
                 });
             }
