@@ -210,8 +210,9 @@ namespace SatDescargaMasiva.WPF
         private void MainTabControl_SelectionChanged(object sender, System.Windows.Controls.SelectionChangedEventArgs e)
         {
             // Solo auto-buscar CFDI si la selección viene del usuario (AddedItems tiene elementos)
-            // y no es la inicialización de la ventana
-            if (MainTabControl.SelectedIndex == 1 && e.AddedItems.Count > 0 && e.RemovedItems.Count > 0)
+            // y no es la inicialización de la ventana; SelectionChanged also bubbles up from the
+            // grids and lists inside the tabs, which must not start a search.
+            if (e.Source == MainTabControl && MainTabControl.SelectedIndex == 1 && e.AddedItems.Count > 0 && e.RemovedItems.Count > 0)
             {
                 _cfdiListVm.BuscarCommand.ExecuteAsync(null);
             }

@@ -208,7 +208,7 @@ public partial class CfdiListViewModel : ObservableObject
             // "All" re-queries the active filters across up to 10,000 rows and keeps only CFDIs
             // that have no SAT state yet. "Selected" re-verifies the chosen rows even if they
             // already have a state. Both paths skip rows that lack either RFC.
-            if (dialog.Result == Views.PdfSelectionResult.All)
+            if (dialog.Result == Views.PdfSelectionDialog.PdfSelection.Todos)
             {
                 VerificarStatus = $"Buscando CFDIs sin estado ({FiltroUuid ?? "filtro activo"})...";
                 var filtro = new CfdiSearchFilter
@@ -590,7 +590,7 @@ public partial class CfdiListViewModel : ObservableObject
         }
 
         List<CfdiDescargado> conXml;
-        if (dialog.Result == Views.PdfSelectionResult.All)
+        if (dialog.Result == Views.PdfSelectionDialog.PdfSelection.Todos)
         {
             // "All" here means the rows on the current page (at most PageSize = 100), not every
             // CFDI matching the filter.

@@ -37,7 +37,7 @@ public partial class ConfiguracionViewModel : ObservableObject
     [ObservableProperty] private string? _certificadoPath;
     [ObservableProperty] private string? _keyPath;
     [ObservableProperty] private bool _activo = true;
-    [ObservableProperty] private MetodoAutenticacion _metodoAutenticacion = MetodoAutenticacion.FIEL;
+    [ObservableProperty] private MetodoAutenticacion _metodoAutenticacion = MetodoAutenticacion.Fiel;
     [ObservableProperty] private bool _almacenarCentral;
     private string? _keyPassword;
     [ObservableProperty] private string _mensaje = string.Empty;
@@ -168,7 +168,7 @@ public partial class ConfiguracionViewModel : ObservableObject
         SelectedContribuyente = null;
         Rfc = string.Empty;
         Nombre = string.Empty;
-        MetodoAutenticacion = MetodoAutenticacion.FIEL;
+        MetodoAutenticacion = MetodoAutenticacion.Fiel;
         CertificadoPath = null;
         KeyPath = null;
         _keyPassword = null;
@@ -359,7 +359,7 @@ public partial class ConfiguracionViewModel : ObservableObject
             return;
         }
 
-        if (contribuyente.MetodoAutenticacion == MetodoAutenticacion.CIEC)
+        if (contribuyente.MetodoAutenticacion == MetodoAutenticacion.Ciec)
         {
             Mensaje = "Este contribuyente usa CIEC. Use el botón \"Login CIEC\" para probar la autenticación.";
             MensajeColor = "Red";

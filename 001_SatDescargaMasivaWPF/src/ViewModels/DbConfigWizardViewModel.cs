@@ -108,8 +108,8 @@ public partial class DbConfigWizardViewModel : ObservableObject
         else
         {
             // This flag, not SelectedProvider, chooses the connection-string format and the
-            // initializer in the test and save paths.
-            _isPostgreSql = value == DbProviderType.SqlServer;
+            // initializer in the test and save paths, so any other provider clears it.
+            _isPostgreSql = false;
             User = "sa";
         }
     }

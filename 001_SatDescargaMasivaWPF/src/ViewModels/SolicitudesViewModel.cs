@@ -178,7 +178,7 @@ public partial class SolicitudesViewModel : ObservableObject
                     }
                     else
                     {
-                        var filter = new DateFilter
+                        var filterDiferido = new DateFilter
                         {
                             FechaInicio = fechaInicio,
                             FechaFin = fechaFin,
@@ -186,7 +186,7 @@ public partial class SolicitudesViewModel : ObservableObject
                             TipoSolicitudSat = esMetadata ? "Metadata" : "CFDI",
                             TipoCfdi = tipoCfdi,
                         };
-                        await _descargaMasivaService.SolicitarDiferidoAsync(contribuyente.Id, filter);
+                        await _descargaMasivaService.SolicitarDiferidoAsync(contribuyente.Id, filterDiferido);
                         EstadoMensaje = "Solicitud diferida creada. Use 'Verificar SAT' para consultar estado.";
                     }
                     await CargarSolicitudesAsync();
@@ -314,7 +314,7 @@ public partial class SolicitudesViewModel : ObservableObject
             }
 
             if (ShowSolicitarDescargaDialog == null) return;
-            var result = ShowSolicitarDescargaDialog(MetodoAutenticacion.CiecPassword);
+            var result = ShowSolicitarDescargaDialog(MetodoAutenticacion.Ciec);
             if (result == null) return;
 
             var (fechaInicio, fechaFin, tipo, tipoCfdi, diferido) = result.Value;
@@ -707,7 +707,7 @@ public partial class SolicitudesViewModel : ObservableObject
     {
         // An authentication failure drops the portal session, so the next password download asks
         // for credentials again.
-        if (result.Classification == SatAvailabilityClassification.AuthenticationFailed)
+        if (result.Classification == SatAvailabilityClassification.AuthenticationRejected)
             _satSessionManager.InvalidateSession();
 
         AvailabilityBannerText = SatAvailabilityBanner.GetText(result);

@@ -1,5 +1,6 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
+using System.IO;
 using System.Security.Cryptography;
 using System.Xml.Linq;
 using SatDescargaMasiva.Domain.Interfaces;

@@ -16,8 +16,8 @@ public partial class SolicitarDescargaDialog : Window
     public SolicitarDescargaDialog(MetodoAutenticacion metodo)
     {
         InitializeComponent();
-        // The deferred-mode option is offered only for the ECFD authentication method.
-        ModoDiferidoCheckBox.Visibility = metodo == MetodoAutenticacion.ECFD
+        // The deferred-mode option is offered only for the e.firma (Fiel) authentication method.
+        ModoDiferidoCheckBox.Visibility = metodo == MetodoAutenticacion.Fiel
             ? Visibility.Visible
             : Visibility.Collapsed;
         Owner = System.Windows.Application.Current.MainWindow;
