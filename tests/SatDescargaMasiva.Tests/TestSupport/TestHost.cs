@@ -1,4 +1,5 @@
 using Microsoft.Extensions.DependencyInjection;
+using SatDescargaMasiva.Application.Services;
 using SatDescargaMasiva.Domain.Entities;
 using SatDescargaMasiva.Domain.Interfaces;
 using SatDescargaMasiva.Domain.Models;
@@ -86,6 +87,42 @@ public sealed class TestHost : IDisposable
         session.SetContribuyente(contribuyente);
         await session.EnsureRfcDatabaseAsync();
         return contribuyente;
+    }
+
+    /// <summary>
+    /// What CfdiListViewModel.ImportarXmlsAsync does with a folder of XML files for the selected
+    /// company: parse, skip other RFCs and duplicates, copy where CfdiPathHelper says, add.
+    /// </summary>
+    public async Task<int> ImportXmlsAsync(string folder)
+    {
+        var contribuyente = Get<IRfcSessionService>().Contribuyente!;
+        var parser = Get<ICfdiParserService>();
+        var configService = Get<IDbConfigService>();
+        using var scope = Services.CreateScope();
+        var cfdiRepo = scope.ServiceProvider.GetRequiredService<ICfdiRepository>();
+        var imported = 0;
+        foreach (var filePath in Directory.GetFiles(folder, "*.xml", SearchOption.AllDirectories))
+        {
+            CfdiDescargado parsed;
+            try { parsed = parser.Parsear(await File.ReadAllTextAsync(filePath)); }
+            catch (Exception) { continue; }
+
+            var emisorMatch = string.Equals(parsed.RfcEmisor, contribuyente.Rfc, StringComparison.OrdinalIgnoreCase);
+            var receptorMatch = string.Equals(parsed.RfcReceptor, contribuyente.Rfc, StringComparison.OrdinalIgnoreCase);
+            if ((!emisorMatch && !receptorMatch) || await cfdiRepo.ExistsByUuidAsync(parsed.Uuid, contribuyente.Id))
+                continue;
+
+            parsed.ContribuyenteId = contribuyente.Id;
+            parsed.Bandeja = emisorMatch ? "E" : "R";
+            parsed.FechaDescarga = DateTime.UtcNow;
+            var fullPath = CfdiPathHelper.BuildXmlPath(configService, contribuyente.Rfc, parsed.Fecha, parsed.Uuid);
+            Directory.CreateDirectory(Path.GetDirectoryName(fullPath)!);
+            File.Copy(filePath, fullPath, overwrite: true);
+            parsed.RutaXml = fullPath;
+            await cfdiRepo.AddAsync(parsed);
+            imported++;
+        }
+        return imported;
     }
 
     public void Dispose()
