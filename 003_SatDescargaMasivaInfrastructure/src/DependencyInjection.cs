@@ -8,6 +8,7 @@ using SatDescargaMasiva.Infrastructure.Exports;
 using SatDescargaMasiva.Infrastructure.Persistence;
 using SatDescargaMasiva.Infrastructure.Sat;
 using SatDescargaMasiva.Infrastructure.Security;
+using SatDescargaMasiva.Infrastructure.Services;
 
 namespace SatDescargaMasiva.Infrastructure;
 
@@ -72,6 +73,7 @@ public static class DependencyInjection
         services.AddSingleton<FielStore>();
         services.AddSingleton<FielEncryptionService>(_ => new FielEncryptionService());
         services.AddScoped<IFielLoader, FielLoader>();
+        services.AddSingleton<LicenseStore>();
 
         services.AddSingleton<HttpClient>();
         services.AddSingleton<ISatAvailabilityPolicy>(_ => new SatAvailabilityPolicy());
@@ -90,6 +92,7 @@ public static class DependencyInjection
             SatUrl("/VerificaSolicitudDescargaService.svc"),
             SatUrl("/DescargaMasivaService.svc"),
             sp.GetRequiredService<ISatAvailabilityPolicy>()));
+        services.AddSingleton<ILicenseService, LicenseService>();
 
         services.AddSingleton<ICfdiParserService, CfdiParserService>();
         services.AddSingleton<IMetadataParserService, MetadataParserService>();

@@ -11,12 +11,13 @@ namespace SatDescargaMasiva.Infrastructure.Services;
 /// </summary>
 public class LicenseService : ILicenseService
 {
-    private readonly HttpClient _httpClient = new();
+    private readonly HttpClient _httpClient;
     private readonly LicenseStore _licenseStore;
     private readonly string? _baseUrl = Environment.GetEnvironmentVariable("SATDM_LICENSE_URL");
 
-    public LicenseService(LicenseStore licenseStore)
+    public LicenseService(HttpClient httpClient, LicenseStore licenseStore)
     {
+        _httpClient = httpClient;
         _licenseStore = licenseStore;
     }
 

@@ -34,7 +34,7 @@ public class LicenceTests : IDisposable
     private static (ILicenseService Service, LicenseStore Store) Resolve(string? licenseUrl)
     {
         Environment.SetEnvironmentVariable("SATDM_LICENSE_URL", licenseUrl);
-        var provider = new ServiceCollection().AddInfrastructure().BuildServiceProvider();
+        var provider = new ServiceCollection().AddSatDescargaMasiva().BuildServiceProvider();
         return (provider.GetRequiredService<ILicenseService>(), provider.GetRequiredService<LicenseStore>());
     }
 
