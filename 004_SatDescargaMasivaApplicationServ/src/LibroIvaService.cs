@@ -9,10 +9,12 @@ namespace SatDescargaMasiva.Application.Services;
 public class LibroIvaService : ILibroIvaService
 {
     private readonly ICfdiRepository _cfdiRepo;
+    private readonly IXmlFileStore _xmlFileStore;
 
-    public LibroIvaService(ICfdiRepository cfdiRepo)
+    public LibroIvaService(ICfdiRepository cfdiRepo, IXmlFileStore xmlFileStore)
     {
         _cfdiRepo = cfdiRepo;
+        _xmlFileStore = xmlFileStore;
     }
 
     public async Task<LibroIvaReport> GenerarAsync(int anio, int mes, string tipoCfdi, int contribuyenteId, bool incluirCancelados = false)
@@ -51,7 +53,7 @@ public class LibroIvaService : ILibroIvaService
             if (!File.Exists(cfdi.RutaXml)) continue;
             try
             {
-                var xmlContent = File.ReadAllText(cfdi.RutaXml);
+                var xmlContent = _xmlFileStore.LoadDecrypted(cfdi.RutaXml);
                 var doc = XDocument.Parse(xmlContent);
                 var pagosNs = (XNamespace)"http://www.sat.gob.mx/Pagos20";
                 decimal ivaTotal = 0m;
@@ -366,7 +368,7 @@ public class LibroIvaService : ILibroIvaService
             try
             {
                 if (!File.Exists(cfdi.RutaXml)) continue;
-                var xmlContent = File.ReadAllText(cfdi.RutaXml);
+                var xmlContent = _xmlFileStore.LoadDecrypted(cfdi.RutaXml);
                 var parsed = parser.Parsear(xmlContent);
                 // Nothing is persisted when the parse yields no taxes, so a CFDI is never given an
                 // empty replacement.
@@ -392,7 +394,7 @@ public class LibroIvaService : ILibroIvaService
             AppLogger.Info($"BackfillImpuestos: {backfilled} CFDI(s) con impuestos detallados persistidos.");
     }
 
-    private static List<ComplementoPagoDetalleRow> BuildComplementosPagoRows(IEnumerable<CfdiDescargado> cfdIs)
+    private List<ComplementoPagoDetalleRow> BuildComplementosPagoRows(IEnumerable<CfdiDescargado> cfdIs)
     {
         var rows = new List<ComplementoPagoDetalleRow>();
         foreach (var cfdi in cfdIs)
@@ -405,7 +407,7 @@ public class LibroIvaService : ILibroIvaService
                 // One row is produced per related document, not per payment. MontoPago repeats on
                 // each row of the same payment, so summing it over rows counts the payment more
                 // than once.
-                var meta = new CfdiParserService().ParsearMetadata(File.ReadAllText(cfdi.RutaXml));
+                var meta = new CfdiParserService().ParsearMetadata(_xmlFileStore.LoadDecrypted(cfdi.RutaXml));
                 var pagos = meta.PagoInfo?.Pagos ?? Enumerable.Empty<CfdiPago>();
                 foreach (var pago in pagos)
                 {
