@@ -1,7 +1,7 @@
 using System.Xml.Linq;
 using SatDescargaMasiva.Application.Services;
 using SatDescargaMasiva.Domain.Exceptions;
-using Xunit;
+using SatDescargaMasiva.Tests.TestSupport;
 
 namespace SatDescargaMasiva.Tests.Application;
 
@@ -11,12 +11,14 @@ public class CfdiParserServiceTests
     private readonly CfdiParserService _parser = new();
 
     internal static string Sample(string name) =>
-        File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "Data", "Cfdi", name));
+        File.ReadAllText(TestHost.DataPath("Cfdi", name));
 
     [Fact]
-    public void Parsear_ingreso_maps_fields_and_comprobante_level_taxes()
+    public async Task Parsear_ingreso_maps_fields_and_comprobante_level_taxes()
     {
-        var cfdi = _parser.Parsear(Sample("ingreso.xml"));
+        using var host = await TestHost.CreateSqliteAsync();
+
+        var cfdi = host.Get<ICfdiParserService>().Parsear(Sample("ingreso.xml"));
 
         Assert.Equal("A1B2C3D4-0001-4A5B-8C9D-0E1F2A3B4C5D", cfdi.Uuid);
         Assert.Equal(("GOMJ750315AB2", "EPR800101AB1"), (cfdi.RfcEmisor, cfdi.RfcReceptor));

@@ -1,6 +1,5 @@
 using SatDescargaMasiva.Application.Services;
 using SatDescargaMasiva.Domain.Models;
-using Xunit;
 
 namespace SatDescargaMasiva.Tests.Application;
 

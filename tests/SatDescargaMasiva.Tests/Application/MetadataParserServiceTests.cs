@@ -1,16 +1,17 @@
 using SatDescargaMasiva.Application.Services;
-using Xunit;
+using SatDescargaMasiva.Tests.TestSupport;
 
 namespace SatDescargaMasiva.Tests.Application;
 
 public class MetadataParserServiceTests
 {
     [Fact]
-    public void ParsearMetadata_reads_vigente_and_cancelado_rows_and_skips_short_lines()
+    public async Task ParsearMetadata_reads_vigente_and_cancelado_rows_and_skips_short_lines()
     {
+        using var host = await TestHost.CreateSqliteAsync();
         var solicitudId = Guid.NewGuid();
 
-        var rows = new MetadataParserService().ParsearMetadata(
+        var rows = host.Get<IMetadataParserService>().ParsearMetadata(
             CfdiParserServiceTests.Sample("metadata.txt"), 7, solicitudId);
 
         Assert.Equal(2, rows.Count);

@@ -2,7 +2,6 @@ using System.Net;
 using System.Net.Sockets;
 using SatDescargaMasiva.Application.Services;
 using SatDescargaMasiva.Domain.Exceptions;
-using Xunit;
 using C = SatDescargaMasiva.Application.Services.SatAvailabilityClassification;
 
 namespace SatDescargaMasiva.Tests.Application;

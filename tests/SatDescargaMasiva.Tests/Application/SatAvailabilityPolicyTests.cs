@@ -1,7 +1,6 @@
 using System.Net;
 using SatDescargaMasiva.Application.Services;
 using SatDescargaMasiva.Domain.Exceptions;
-using Xunit;
 
 namespace SatDescargaMasiva.Tests.Application;
 
