@@ -90,6 +90,9 @@ public static class DependencyInjection
             SatUrl("/VerificaSolicitudDescargaService.svc"),
             SatUrl("/DescargaMasivaService.svc"),
             sp.GetRequiredService<ISatAvailabilityPolicy>()));
+        services.AddSingleton<ISatPortalScraper>(sp => new SatPortalScraper(
+            sp.GetRequiredService<IServiceScopeFactory>(), sp.GetRequiredService<FielStore>(), SatUrl("/portal")));
+        services.AddSingleton<ISatPortalSessionManager, SatPortalSessionManager>();
 
         services.AddSingleton<ICfdiParserService, CfdiParserService>();
         services.AddSingleton<IMetadataParserService, MetadataParserService>();
