@@ -283,7 +283,8 @@ public partial class CfdiListViewModel : ObservableObject
                         });
                     }
 
-                    await _cfdiRepo.UpdateEstadoSatAsync(cfdi.Uuid, nuevoEstado);
+                    // The status query gives no cancellation date, so the row keeps the one it has.
+                    await _cfdiRepo.UpdateEstadoSatAsync(cfdi.Uuid, nuevoEstado, cfdi.FechaCancelacion);
                     ok++;
                 }
                 catch (Exception ex)
