@@ -109,7 +109,7 @@ public partial class DbConfigWizardViewModel : ObservableObject
         {
             // This flag, not SelectedProvider, chooses the connection-string format and the
             // initializer in the test and save paths.
-            _isPostgreSql = value == DbProviderType.SqlServer;
+            _isPostgreSql = false;
             User = "sa";
         }
     }

@@ -14,6 +14,9 @@ namespace SatDescargaMasiva.Infrastructure.Persistence
         private readonly DbConfigStore _configStore;
         private string? _masterConnectionString;
 
+        // As PostgreSqlInitializer: the DbContexts on these connection strings may be Npgsql's first use.
+        static PostgreSqlConnectionFactory() => AppContext.SetSwitch(PostgreSqlInitializer.LegacyTimestampSwitch, true);
+
         public PostgreSqlConnectionFactory(DbConfigStore configStore)
         {
             _configStore = configStore;

@@ -10,6 +10,15 @@ namespace SatDescargaMasiva.Infrastructure.Persistence
     public class PostgreSqlInitializer : IDbInitializer
     {
         /// <summary>
+        /// The schema keeps DateTime values as "timestamp" (see EnsureRfcSchemaUpToDate): CFDI dates
+        /// in local time beside UTC stamps. Npgsql writes DateTime of any kind there only with its
+        /// legacy timestamp switch, which must be set before Npgsql is first used.
+        /// </summary>
+        internal const string LegacyTimestampSwitch = "Npgsql.EnableLegacyTimestampBehavior";
+
+        static PostgreSqlInitializer() => AppContext.SetSwitch(LegacyTimestampSwitch, true);
+
+        /// <summary>
         /// Connects to the "postgres" maintenance database, because the target may not exist yet
         /// and CREATE DATABASE cannot name itself as the connection target.
         /// </summary>

@@ -1,0 +1,181 @@
+using System.Globalization;
+using System.Text.Json;
+using System.Text.Json.Nodes;
+using System.Text.Json.Serialization;
+using Microsoft.Extensions.DependencyInjection;
+using SatDescargaMasiva.Application.Services;
+using SatDescargaMasiva.Domain.Entities;
+using SatDescargaMasiva.Domain.Interfaces;
+using SatDescargaMasiva.Domain.Models;
+using SatDescargaMasiva.Infrastructure.Persistence;
+using SatDescargaMasiva.Infrastructure.Security;
+using SatDescargaMasiva.Tests.TestSupport;
+
+namespace SatDescargaMasiva.Tests.PostgreSql;
+
+/// <summary>
+/// The data jobs through the one registration method with the PostgreSQL provider, compared with
+/// the same jobs on SQLite: add a company, import the sample CFDIs, search and update them, keep
+/// download requests, and the reports and libro de IVA over them.
+/// </summary>
+public class PostgreSqlDataJobsTests
+{
+    [Fact]
+    public async Task DataJobs_OnPostgreSql_GiveTheSameResultsAsOnSqlite()
+    {
+        var master = PgServer.UniqueName("satdm_data");
+        const string companyDatabase = "SatCFDI_" + TestHost.Rfc; // as PostgreSqlConnectionFactory names it
+        var folder = Directory.CreateTempSubdirectory("satdm-pg-").FullName;
+        var store = new DbConfigStore(Path.Combine(folder, "dbconfig.json"));
+        var initializer = new PostgreSqlInitializer();
+        await PgServer.DropDatabasesAsync(companyDatabase); // left by an interrupted run
+        try
+        {
+            var connectionString = PgServer.ConnectionString(store, master);
+            await initializer.EnsureMasterDatabaseAsync(connectionString);
+            await initializer.EnsureMasterSchemaAsync(connectionString);
+            store.SaveConfig(connectionString, DbProviderType.PostgreSql, Path.Combine(folder, "data"));
+
+            string onPostgreSql;
+            using (var pg = TestHost.FromConfig(store))
+                onPostgreSql = await RunJobsAsync(pg);
+            Assert.Equal((true, null), await initializer.CheckDatabaseExistsAsync(PgServer.ConnectionString(store, companyDatabase)));
+
+            using var sqlite = await TestHost.CreateSqliteAsync();
+            Assert.Equal(await RunJobsAsync(sqlite), onPostgreSql);
+
+            var results = JsonNode.Parse(onPostgreSql)!;
+            Assert.Equal("""{"imported":3,"duplicates":0,"errors":1}""", results["import"]!.ToJsonString());
+            Assert.Equal(3, (int)results["reimport"]!["duplicates"]!);
+            Assert.Equal(2880m, (decimal)results["trimestral"]!["Periodos"]![0]!["Iva"]!);
+            Assert.Equal(2, results["sinCancelados"]!.AsArray().Count);
+        }
+        finally
+        {
+            await PgServer.DropDatabasesAsync(master, companyDatabase);
+            Directory.Delete(folder, true);
+        }
+    }
+
+    private static async Task<string> RunJobsAsync(TestHost host)
+    {
+        var company = await host.AddCompanyAsync();
+        using var scope = host.Services.CreateScope();
+        var cfdis = scope.ServiceProvider.GetRequiredService<ICfdiRepository>();
+        var reportes = scope.ServiceProvider.GetRequiredService<IReporteService>();
+        var libroIva = scope.ServiceProvider.GetRequiredService<ILibroIvaService>();
+        var r = new Dictionary<string, object?>
+        {
+            ["import"] = await ImportAsync(host, company, cfdis),
+            ["reimport"] = await ImportAsync(host, company, cfdis)
+        };
+
+        async Task<object> Search(CfdiSearchFilter filter)
+        {
+            filter.ContribuyenteId = company.Id;
+            var page = await cfdis.SearchAsync(filter);
+            return new { page.TotalCount, page.TotalPages, Items = page.Items.Select(c => new
+            {
+                c.Uuid, c.Bandeja, c.TipoCfdi, c.Fecha, c.RfcEmisor, c.NombreReceptor, c.Subtotal, c.Iva, c.Total,
+                c.IvaRetenido, c.MetodoPago, c.EstadoSat, c.FechaCancelacion, Verificado = c.UltimaVerificacion.HasValue
+            }) };
+        }
+        r["todos"] = await Search(new());
+        r["pagina2"] = await Search(new() { Page = 2, PageSize = 2 });
+        r["emisor"] = await Search(new() { RfcEmisor = "GOMJ750315AB2" });
+        r["nombre"] = await Search(new() { NombreReceptor = "PEREZ", TipoCfdi = "N" });
+        r["enero"] = await Search(new() { FechaDesde = new DateTime(2026, 1, 15), FechaHasta = new DateTime(2026, 1, 31) });
+        r["impuestos"] = (await cfdis.GetByUuidAsync("A1B2C3D4-0001-4A5B-8C9D-0E1F2A3B4C5D", company.Id))!.Impuestos
+            .OrderBy(i => i.Tipo).ThenBy(i => i.Impuesto).Select(i => new { i.Tipo, i.Impuesto, i.TasaOCuota, i.Base, i.Importe });
+
+        r["mensual"] = await reportes.GetTotalesMensualesAsync(2026, company.Id);
+        r["trimestral"] = await reportes.GetTotalesTrimestralesAsync(2026, company.Id, "R");
+        r["anual"] = await reportes.GetTotalesAnualesAsync(new DateTime(2025, 6, 1), new DateTime(2026, 12, 31), company.Id);
+        var (emitidos, recibidos) = await reportes.GetTotalesDualesAsync(2026, company.Id);
+        r["duales"] = new { emitidos, recibidos };
+        r["libroIva01"] = await libroIva.GenerarAsync(2026, 1, "Todos", company.Id);
+        r["libroIva02"] = await libroIva.GenerarAsync(2026, 2, "Todos", company.Id);
+
+        // The raw UPDATEs: a SAT status (cancelled ones leave the reports) and a recalculated row
+        // as the list saves it (the row from the search, without its taxes).
+        await cfdis.UpdateEstadoSatAsync("A1B2C3D4-0003-4A5B-8C9D-0E1F2A3B4C5D", "Cancelado", new DateTime(2026, 2, 3, 9, 15, 0));
+        var recalculado = (await cfdis.SearchAsync(new() { ContribuyenteId = company.Id, Uuid = "A1B2C3D4-0001-4A5B-8C9D-0E1F2A3B4C5D" })).Items.Single();
+        recalculado.Total = 9999.99m;
+        await cfdis.UpdateAsync(recalculado);
+        r["actualizados"] = await Search(new());
+        r["sinCancelados"] = await reportes.GetReporteDetalladoAsync(2026);
+        r["conCancelados"] = await reportes.GetReporteDetalladoAsync(2026, incluirCancelados: true);
+
+        r["solicitudes"] = await SolicitudesAsync(scope.ServiceProvider.GetRequiredService<ISolicitudRepository>(), company.Id);
+        return JsonSerializer.Serialize(r, new JsonSerializerOptions { WriteIndented = true, Converters = { new DecimalValue() } });
+    }
+
+    /// <summary>
+    /// CfdiListViewModel.ImportarXmlsAsync over the sample folder: parse, match the company's RFC,
+    /// skip duplicates, copy the XML to the data folder and add the row.
+    /// </summary>
+    private static async Task<object> ImportAsync(TestHost host, Contribuyente company, ICfdiRepository cfdis)
+    {
+        var parser = host.Get<ICfdiParserService>();
+        int imported = 0, duplicates = 0, errors = 0;
+        foreach (var filePath in Directory.GetFiles(TestHost.DataPath("Cfdi"), "*.xml", SearchOption.AllDirectories).Order())
+        {
+            CfdiDescargado parsed;
+            try { parsed = parser.Parsear(await File.ReadAllTextAsync(filePath)); }
+            catch (Exception) { errors++; continue; }
+            var emisorMatch = string.Equals(parsed.RfcEmisor, company.Rfc, StringComparison.OrdinalIgnoreCase);
+            if (!emisorMatch && !string.Equals(parsed.RfcReceptor, company.Rfc, StringComparison.OrdinalIgnoreCase)) continue;
+            if (await cfdis.ExistsByUuidAsync(parsed.Uuid, company.Id)) { duplicates++; continue; }
+
+            parsed.ContribuyenteId = company.Id;
+            parsed.Bandeja = emisorMatch ? "E" : "R";
+            parsed.FechaDescarga = DateTime.UtcNow;
+            parsed.RutaXml = CfdiPathHelper.BuildXmlPath(host.Get<IDbConfigService>(), company.Rfc, parsed.Fecha, parsed.Uuid);
+            Directory.CreateDirectory(Path.GetDirectoryName(parsed.RutaXml)!);
+            File.Copy(filePath, parsed.RutaXml, overwrite: true);
+            await cfdis.AddAsync(parsed);
+            imported++;
+        }
+        return new { imported, duplicates, errors };
+    }
+
+    /// <summary>A download request as DescargaMasivaService keeps it, and the queries over it.</summary>
+    private static async Task<object> SolicitudesAsync(ISolicitudRepository repo, int contribuyenteId)
+    {
+        SolicitudDescarga Enero(string estado) => new()
+        {
+            ContribuyenteId = contribuyenteId, Tipo = "recibidas", TipoSolicitudSat = "CFDI", Estado = estado,
+            FechaInicio = new DateTime(2026, 1, 1), FechaFin = new DateTime(2026, 1, 31, 23, 59, 59)
+        };
+        var enero = Enero("solicitando");
+        await repo.AddAsync(enero);
+        var duplicada = await Record.ExceptionAsync(() => repo.AddAsync(Enero("pendiente")));
+        enero.IdSolicitudSat = "4e1b2c3d-0001";
+        enero.Estado = "en_progreso";
+        await repo.UpdateAsync(enero);
+        var pendientes = (await repo.GetPendientesVerificacionAsync(contribuyenteId)).Count;
+        var exactas = await repo.CountByCriterioExactoAsync(contribuyenteId, enero.FechaInicio, enero.FechaFin, "recibidas");
+
+        enero.Estado = "completada";
+        enero.UltimaVerificacion = DateTime.UtcNow;
+        await repo.UpdateAsync(enero);
+        await repo.AddAsync(Enero("completada"));
+        var todas = await repo.GetByContribuyenteIdAsync(contribuyenteId);
+        return new
+        {
+            duplicada = duplicada?.Message, pendientes, exactas, todas = todas.Count,
+            periodos = (await repo.GetCompletedPeriodsAsync(contribuyenteId)).Select(p => new { p.FechaInicio, p.FechaFin }),
+            porIdSat = (await repo.GetBySatIdAsync("4e1b2c3d-0001"))?.Estado,
+            completadas = (await repo.GetByEstadoAsync("completada")).Count,
+            borrada = await repo.DeleteAsync(todas[^1].Id)
+        };
+    }
+
+    /// <summary>Amounts by value: PostgreSQL's numeric(18,2) keeps two decimals, SQLite none.</summary>
+    private sealed class DecimalValue : JsonConverter<decimal>
+    {
+        public override decimal Read(ref Utf8JsonReader reader, Type type, JsonSerializerOptions options) => reader.GetDecimal();
+        public override void Write(Utf8JsonWriter writer, decimal value, JsonSerializerOptions options) =>
+            writer.WriteRawValue(value.ToString("G29", CultureInfo.InvariantCulture));
+    }
+}
