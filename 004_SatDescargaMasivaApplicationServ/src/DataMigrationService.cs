@@ -16,9 +16,9 @@ public class DataMigrationService
     /// <summary>
     /// Fixed location scanned by DetectAsync and the prefix that both path rewrites replace.
     /// MigrateAsync can take any source, but stored paths are rewritten only when they start with
-    /// this prefix.
+    /// this prefix. The program never sets it; the tests point it at a temporary folder.
     /// </summary>
-    private static readonly string OldPath = @"C:\SatCFDI";
+    internal string OldPath { get; init; } = @"C:\SatCFDI";
     /// <summary>
     /// A folder counts as an RFC only if its whole name has 3–4 letters (Ñ and &amp; allowed), then
     /// 6 digits, then 2–3 letters or digits, ignoring case. For example, four letters, six digits
@@ -215,7 +215,7 @@ public class DataMigrationService
                 // separator. For example, with target D:\Datos\, C:\SatCFDI\XYZ becomes
                 // D:\Datos\XYZ.
                 var normalizedTarget = targetPath.TrimEnd('\\', '/');
-                var oldPrefix = @"C:\SatCFDI";
+                var oldPrefix = OldPath;
 
                 // Update RutaXml in Contribuyentes
                 await using var cmd = masterConn.CreateCommand();
@@ -578,7 +578,7 @@ public class DataMigrationService
     /// Both path columns use the same prefix replace. Returns the number of changed rows and
     /// rethrows any error after logging it.
     /// </summary>
-    private static async Task<int> UpdateDatabasePathsAsync(string dbPath, string newDataFolder)
+    private async Task<int> UpdateDatabasePathsAsync(string dbPath, string newDataFolder)
     {
         int totalUpdated = 0;
 
@@ -593,7 +593,7 @@ public class DataMigrationService
 
             // Construir el nuevo prefix para RutaXml
             var normalizedTarget = newDataFolder.TrimEnd('\\', '/');
-            var oldPrefix = @"C:\SatCFDI";
+            var oldPrefix = OldPath;
 
             // Actualizar RutaXml para todos los CFDIs que apuntan a la ruta vieja
             await using var cmdXml = connection.CreateCommand();
@@ -772,8 +772,9 @@ public class DataMigrationService
                     """;
 
                 // Each row gets a fresh GUID as its primary key, so the OR IGNORE clause is never
-                // triggered by the Id column.
-                cmd.Parameters.AddWithValue("@Id", Guid.NewGuid().ToString());
+                // triggered by the Id column. It is bound as a Guid so it is stored in the same
+                // (upper-case) text form the repository uses to find the row by Id.
+                cmd.Parameters.AddWithValue("@Id", Guid.NewGuid());
                 // Uuid is declared NOT NULL, so a missing value is stored as an empty string.
                 cmd.Parameters.AddWithValue("@Uuid", cfdi.Uuid ?? "");
                 cmd.Parameters.AddWithValue("@ContribuyenteId", cfdi.ContribuyenteId);
@@ -853,6 +854,7 @@ public class DataMigrationService
                 RutaXml TEXT,
                 RutaAcuse TEXT,
                 RutaPdf TEXT,
+                FechaDescarga TEXT,
                 EstadoSat TEXT,
                 FechaCancelacion TEXT,
                 UltimaVerificacion TEXT,
