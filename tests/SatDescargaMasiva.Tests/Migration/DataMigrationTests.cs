@@ -27,6 +27,7 @@ public class DataMigrationTests
         using var host = await TestHost.CreateSqliteAsync();
         var other = await host.AddCompanyAsync(OtherRfc, "JAVIER GOMEZ MARTINEZ");
         var company = await host.AddCompanyAsync();
+
         // Old layout: <root>/<RFC>/yyyy/MM/*.xml, <RFC>/Acuses/*.pdf, and data.db for one RFC only.
         var oldRoot = Path.Combine(host.Folder, "SatCFDI");
         string Old(params string[] parts) => Path.Combine([oldRoot, .. parts]);
