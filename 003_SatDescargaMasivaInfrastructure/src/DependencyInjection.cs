@@ -8,6 +8,7 @@ using SatDescargaMasiva.Infrastructure.Exports;
 using SatDescargaMasiva.Infrastructure.Persistence;
 using SatDescargaMasiva.Infrastructure.Sat;
 using SatDescargaMasiva.Infrastructure.Security;
+using SatDescargaMasiva.Infrastructure.Services;
 
 namespace SatDescargaMasiva.Infrastructure;
 
@@ -97,6 +98,7 @@ public static class DependencyInjection
         services.AddScoped<ILibroIvaService, LibroIvaService>();
         services.AddSingleton<IExcelExportService, ExcelExportService>();
         services.AddSingleton<ICsvExportService, CsvExportService>();
+        services.AddSingleton<IPdfRepresentacionService, PdfRepresentacionService>();
         services.AddSingleton<IDescargaMasivaService, DescargaMasivaService>();
 
         return services;

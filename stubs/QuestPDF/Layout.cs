@@ -203,8 +203,11 @@ internal sealed class TableElement : Element
     public List<float> Columns { get; } = new();
     public List<TableCell> Cells { get; } = new();
 
-    /// <summary>Cells in rows, left to right, a new row where the next cell's span does not fit.</summary>
-    private List<List<(TableCell Cell, int Column)>> Rows()
+    /// <summary>
+    /// Each row as an element of its own, so that a page can break between rows. The cells go left to
+    /// right, and a new row starts where the next cell's span does not fit.
+    /// </summary>
+    public List<TableRowElement> RowElements()
     {
         var rows = new List<List<(TableCell, int)>>();
         var column = Columns.Count;
@@ -218,30 +221,40 @@ internal sealed class TableElement : Element
             rows[^1].Add((cell, column));
             column += cell.Span;
         }
-        return rows;
+        return rows.Select(r => new TableRowElement(this, r)).ToList();
     }
 
-    private double CellWidth(double width, int column, int span) =>
+    public double CellWidth(double width, int column, int span) =>
         width * Columns.Skip(column).Take(span).Sum() / Columns.Sum();
 
     public override double Width(RenderContext context) =>
-        Rows().Select(r => r.Sum(c => c.Cell.Width(context))).DefaultIfEmpty(0).Max();
+        RowElements().Select(r => r.Width(context)).DefaultIfEmpty(0).Max();
 
     public override double Height(RenderContext context, double width) =>
-        Rows().Sum(r => RowHeight(context, r, width));
-
-    private double RowHeight(RenderContext context, List<(TableCell Cell, int Column)> row, double width) =>
-        row.Max(c => c.Cell.Height(context, CellWidth(width, c.Column, c.Cell.Span)));
+        RowElements().Sum(r => r.Height(context, width));
 
     public override void Draw(RenderContext context, double x, double y, double width, double height)
     {
-        foreach (var row in Rows())
+        foreach (var row in RowElements())
         {
-            var rowHeight = RowHeight(context, row, width);
-            foreach (var (cell, column) in row)
-                cell.Draw(context, x + CellWidth(width, 0, column), y, CellWidth(width, column, cell.Span), rowHeight);
+            var rowHeight = row.Height(context, width);
+            row.Draw(context, x, y, width, rowHeight);
             y += rowHeight;
         }
+    }
+}
+
+internal sealed class TableRowElement(TableElement table, List<(TableCell Cell, int Column)> cells) : Element
+{
+    public override double Width(RenderContext context) => cells.Sum(c => c.Cell.Width(context));
+
+    public override double Height(RenderContext context, double width) =>
+        cells.Max(c => c.Cell.Height(context, table.CellWidth(width, c.Column, c.Cell.Span)));
+
+    public override void Draw(RenderContext context, double x, double y, double width, double height)
+    {
+        foreach (var (cell, column) in cells)
+            cell.Draw(context, x + table.CellWidth(width, 0, column), y, table.CellWidth(width, column, cell.Span), height);
     }
 }
 
@@ -354,32 +367,43 @@ internal static class Renderer
         public byte[] GetFont(string faceName) => _system.GetFont(faceName);
     }
 
+    /// <summary>Replaces PdfSharpCore's default resolver (left alone when the program set its own) before the first font.</summary>
     public static void EnsureFontResolver()
     {
         lock (FontLock)
-            GlobalFontSettings.FontResolver ??= new FallbackFontResolver();
+            if (GlobalFontSettings.FontResolver?.GetType() == typeof(PdfSharpCore.Utils.FontResolver))
+                GlobalFontSettings.FontResolver = new FallbackFontResolver();
     }
 
-    /// <summary>Draws a page; the items of a top-level column go on to a new page where they no longer fit.</summary>
+    /// <summary>
+    /// Draws a page; the items of a top-level column, and the rows of a table that is such an item,
+    /// go on to a new page where they no longer fit.
+    /// </summary>
     public static void RenderPage(PdfDocument pdf, PageDescriptor page)
     {
         var context = new RenderContext { Graphics = NewPage(pdf, page), TextStyle = page.TextStyle };
         var width = page.PageSize.Width - page.Left - page.Right;
         var bottom = page.PageSize.Height - page.Bottom;
         var column = page.Body.Child as ColumnElement;
-        var items = column?.Items ?? new List<Slot> { page.Body };
-        double y = page.Top;
-        foreach (var item in items)
+        var blocks = new List<(Element Block, double SpaceAfter)>();
+        foreach (var item in column?.Items ?? new List<Slot> { page.Body })
         {
-            var height = item.Height(context, width);
+            var parts = item.Child is TableElement table ? table.RowElements().ToList<Element>() : new List<Element> { item };
+            for (var n = 0; n < parts.Count; n++)
+                blocks.Add((parts[n], n == parts.Count - 1 ? column?.Spacing ?? 0 : 0));
+        }
+        double y = page.Top;
+        foreach (var (block, spaceAfter) in blocks)
+        {
+            var height = block.Height(context, width);
             if (y > page.Top && y + height > bottom)
             {
                 context.Graphics.Dispose();
                 context.Graphics = NewPage(pdf, page);
                 y = page.Top;
             }
-            item.Draw(context, page.Left, y, width, height);
-            y += height + (column?.Spacing ?? 0);
+            block.Draw(context, page.Left, y, width, height);
+            y += height + spaceAfter;
         }
         context.Graphics.Dispose();
     }
