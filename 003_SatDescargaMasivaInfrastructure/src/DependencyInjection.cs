@@ -73,6 +73,7 @@ public static class DependencyInjection
         services.AddSingleton<FielStore>();
         services.AddSingleton<FielEncryptionService>(_ => new FielEncryptionService());
         services.AddScoped<IFielLoader, FielLoader>();
+        services.AddSingleton<LicenseStore>();
 
         services.AddSingleton<HttpClient>();
         services.AddSingleton<ISatAvailabilityPolicy>(_ => new SatAvailabilityPolicy());
@@ -91,6 +92,10 @@ public static class DependencyInjection
             SatUrl("/VerificaSolicitudDescargaService.svc"),
             SatUrl("/DescargaMasivaService.svc"),
             sp.GetRequiredService<ISatAvailabilityPolicy>()));
+        services.AddSingleton<ISatPortalScraper>(sp => new SatPortalScraper(
+            sp.GetRequiredService<IServiceScopeFactory>(), sp.GetRequiredService<FielStore>(), SatUrl("/portal")));
+        services.AddSingleton<ISatPortalSessionManager, SatPortalSessionManager>();
+        services.AddSingleton<ILicenseService, LicenseService>();
 
         services.AddSingleton<ICfdiParserService, CfdiParserService>();
         services.AddSingleton<IMetadataParserService, MetadataParserService>();
