@@ -45,8 +45,8 @@ public class PostgreSqlDataJobsTests
             Assert.Equal(await RunJobsAsync(sqlite), onPostgreSql);
 
             var results = JsonNode.Parse(onPostgreSql)!;
-            Assert.Equal("""{"imported":3,"duplicates":0,"errors":1}""", results["import"]!.ToJsonString());
-            Assert.Equal(3, (int)results["reimport"]!["duplicates"]!);
+            Assert.Equal(3, (int)results["importados"]!);
+            Assert.Equal(0, (int)results["reimportados"]!);
             Assert.Equal(2880m, (decimal)results["trimestral"]!["Periodos"]![0]!["Iva"]!);
             Assert.Equal(2, results["sinCancelados"]!.AsArray().Count);
         }
@@ -66,8 +66,8 @@ public class PostgreSqlDataJobsTests
         var libroIva = scope.ServiceProvider.GetRequiredService<ILibroIvaService>();
         var r = new Dictionary<string, object?>
         {
-            ["import"] = await ImportAsync(host, company, cfdis),
-            ["reimport"] = await ImportAsync(host, company, cfdis)
+            ["importados"] = await host.ImportXmlsAsync(TestHost.DataPath("Cfdi")),
+            ["reimportados"] = await host.ImportXmlsAsync(TestHost.DataPath("Cfdi"))
         };
 
         async Task<object> Search(CfdiSearchFilter filter)
@@ -108,35 +108,6 @@ public class PostgreSqlDataJobsTests
 
         r["solicitudes"] = await SolicitudesAsync(scope.ServiceProvider.GetRequiredService<ISolicitudRepository>(), company.Id);
         return JsonSerializer.Serialize(r, new JsonSerializerOptions { WriteIndented = true, Converters = { new DecimalValue() } });
-    }
-
-    /// <summary>
-    /// CfdiListViewModel.ImportarXmlsAsync over the sample folder: parse, match the company's RFC,
-    /// skip duplicates, copy the XML to the data folder and add the row.
-    /// </summary>
-    private static async Task<object> ImportAsync(TestHost host, Contribuyente company, ICfdiRepository cfdis)
-    {
-        var parser = host.Get<ICfdiParserService>();
-        int imported = 0, duplicates = 0, errors = 0;
-        foreach (var filePath in Directory.GetFiles(TestHost.DataPath("Cfdi"), "*.xml", SearchOption.AllDirectories).Order())
-        {
-            CfdiDescargado parsed;
-            try { parsed = parser.Parsear(await File.ReadAllTextAsync(filePath)); }
-            catch (Exception) { errors++; continue; }
-            var emisorMatch = string.Equals(parsed.RfcEmisor, company.Rfc, StringComparison.OrdinalIgnoreCase);
-            if (!emisorMatch && !string.Equals(parsed.RfcReceptor, company.Rfc, StringComparison.OrdinalIgnoreCase)) continue;
-            if (await cfdis.ExistsByUuidAsync(parsed.Uuid, company.Id)) { duplicates++; continue; }
-
-            parsed.ContribuyenteId = company.Id;
-            parsed.Bandeja = emisorMatch ? "E" : "R";
-            parsed.FechaDescarga = DateTime.UtcNow;
-            parsed.RutaXml = CfdiPathHelper.BuildXmlPath(host.Get<IDbConfigService>(), company.Rfc, parsed.Fecha, parsed.Uuid);
-            Directory.CreateDirectory(Path.GetDirectoryName(parsed.RutaXml)!);
-            File.Copy(filePath, parsed.RutaXml, overwrite: true);
-            await cfdis.AddAsync(parsed);
-            imported++;
-        }
-        return new { imported, duplicates, errors };
     }
 
     /// <summary>A download request as DescargaMasivaService keeps it, and the queries over it.</summary>
