@@ -105,7 +105,7 @@ public static class PortalService
                     .Select(c => new XElement("Cfdi",
                         new XAttribute("Uuid", c.Uuid),
                         new XAttribute("Tipo", c.TipoDeComprobante),
-                        new XAttribute("Descarga", $"/portal/xml?uuid={c.Uuid}"),
+                        new XAttribute("Descarga", $"xml?uuid={c.Uuid}"),
                         c.FechaCancelacion is { } fc ? new XAttribute("FechaCancelacion", fc.ToString("yyyy-MM-ddTHH:mm:ss", CultureInfo.InvariantCulture)) : null)));
             return Xml(resultados.ToString());
         });
@@ -133,7 +133,7 @@ public static class PortalService
     {
         var id = Convert.ToHexString(RandomNumberGenerator.GetBytes(16));
         sesiones[id] = rfc;
-        ctx.Response.Cookies.Append(SessionCookie, id, new CookieOptions { Path = "/portal", HttpOnly = true });
+        ctx.Response.Cookies.Append(SessionCookie, id, new CookieOptions { HttpOnly = true });
         return Xml(new XElement("Sesion", new XAttribute("Rfc", rfc)).ToString());
     }
 
