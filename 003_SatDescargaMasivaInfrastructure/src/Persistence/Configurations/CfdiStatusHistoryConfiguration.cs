@@ -23,12 +23,9 @@ public class CfdiStatusHistoryConfiguration : IEntityTypeConfiguration<CfdiStatu
         builder.Property(e => e.FechaCambio);
         builder.Property(e => e.MetodoDeteccion).HasMaxLength(50);
 
-        // Restrict keeps a taxpayer with history rows from being deleted; the history must be
-        // removed first.
-        builder.HasOne(e => e.Contribuyente)
-            .WithMany()
-            .HasForeignKey(e => e.ContribuyenteId)
-            .OnDelete(DeleteBehavior.Restrict);
+        // The taxpayers live in the master database, not in the taxpayer's own database where
+        // this table is, so ContribuyenteId carries no foreign key here.
+        builder.Ignore(e => e.Contribuyente);
 
         // Not unique, because one invoice can change status several times.
         builder.HasIndex(e => new { e.ContribuyenteId, e.Uuid }).HasDatabaseName("IX_CfdiStatusHistory_ContribuyenteId_Uuid");
