@@ -103,6 +103,7 @@ public static class DependencyInjection
         services.AddScoped<ILibroIvaService, LibroIvaService>();
         services.AddSingleton<IExcelExportService, ExcelExportService>();
         services.AddSingleton<ICsvExportService, CsvExportService>();
+        services.AddSingleton<IPdfRepresentacionService, PdfRepresentacionService>();
         services.AddSingleton<IDescargaMasivaService, DescargaMasivaService>();
 
         return services;
