@@ -108,7 +108,7 @@ public partial class DbConfigWizardViewModel : ObservableObject
         else
         {
             // This flag, not SelectedProvider, chooses the connection-string format and the
-            // initializer in the test and save paths, so any other provider clears it.
+            // initializer in the test and save paths.
             _isPostgreSql = false;
             User = "sa";
         }
