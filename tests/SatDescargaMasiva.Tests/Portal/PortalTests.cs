@@ -1,52 +1,39 @@
-using Microsoft.AspNetCore.Builder;
 using Microsoft.Extensions.DependencyInjection;
 using SatDescargaMasiva.Application.Services;
 using SatDescargaMasiva.Domain.Entities;
 using SatDescargaMasiva.Domain.Exceptions;
 using SatDescargaMasiva.Domain.Interfaces;
 using SatDescargaMasiva.Domain.Models;
-using SatDescargaMasiva.Infrastructure;
 using SatDescargaMasiva.Tests.TestSupport;
-using SatServer;
 
 namespace SatDescargaMasiva.Tests.Portal;
 
 /// <summary>
-/// The portal jobs against the stand-in SAT server (Data/Cfdi; Data/Portal holds its taxpayers'
-/// CIEC passwords and its cancelled UUIDs), following the view models' calls.
+/// The portal jobs against the test run's stand-in SAT server (SatServerFixture; its taxpayers'
+/// CIEC passwords are in Data/SatServer/contribuyentes.txt), following the view models' calls.
 /// </summary>
-[Collection("SatServer")]
 public sealed class PortalTests : IAsyncLifetime
 {
     private const string Ciec = "Ciec-2026";
-    private const string Cancelado = "A1B2C3D4-0001-4A5B-8C9D-0E1F2A3B4C5D";  // received, cancelled
+    private const string Cancelado = "A1B2C3D4-0004-4A5B-8C9D-0E1F2A3B4C5D";  // issued, cancelled
     private const string Pago = "A1B2C3D4-0002-4A5B-8C9D-0E1F2A3B4C5D";       // received
     private const string Nomina = "A1B2C3D4-0003-4A5B-8C9D-0E1F2A3B4C5D";     // issued
 
-    private WebApplication _server = null!;
     private string _baseUrl = null!;
     private TestHost _host = null!;
     private Contribuyente _company = null!;
 
     public async Task InitializeAsync()
     {
-        _server = SatServerHost.Create(new SatServerOptions
-        {
-            CfdiFolder = TestHost.DataPath("Cfdi"),
-            CanceladosFile = TestHost.DataPath("Portal", "cancelados.txt"),
-            ContribuyentesFile = TestHost.DataPath("Portal", "contribuyentes.txt")
-        });
-        await _server.StartAsync();
-        _baseUrl = SatServerHost.BaseAddress(_server);
-        Environment.SetEnvironmentVariable(DependencyInjection.SatUrlVariable, _baseUrl);
+        _baseUrl = await SatServerFixture.EnsureStartedAsync();
         _host = await TestHost.CreateSqliteAsync();
         _company = await _host.AddCompanyAsync();
     }
 
-    public async Task DisposeAsync()
+    public Task DisposeAsync()
     {
         _host.Dispose();
-        await _server.DisposeAsync();
+        return Task.CompletedTask;
     }
 
     private ISatPortalScraper Scraper => _host.Get<ISatPortalScraper>();
@@ -118,7 +105,7 @@ public sealed class PortalTests : IAsyncLifetime
         using var scope = _host.Services.CreateScope();
         var repo = scope.ServiceProvider.GetRequiredService<ICfdiRepository>();
         var xmlStore = _host.Get<IXmlFileStore>();
-        foreach (var (uuid, bandeja, cancelado) in new[] { (Cancelado, "R", true), (Pago, "R", false), (Nomina, "E", false) })
+        foreach (var (uuid, bandeja, cancelado) in new[] { (Cancelado, "E", true), (Pago, "R", false), (Nomina, "E", false) })
         {
             var row = await repo.GetByUuidAsync(uuid, _company.Id);
             Assert.NotNull(row);
@@ -188,10 +175,10 @@ public sealed class PortalTests : IAsyncLifetime
         Assert.True(Sessions.IsAuthenticated);
         Assert.Equal(TestHost.Rfc, Sessions.CurrentRfc);
         var found = await Scraper.BuscarUuidsPorPeriodoAsync(await Sessions.GetSessionAsync(),
-            new DateTime(2026, 1, 1), new DateTime(2026, 1, 31), "recibidas", "I");
+            new DateTime(2026, 1, 1), new DateTime(2026, 1, 31), "emitidas", "I");
         Assert.Equal(Cancelado, Assert.Single(found).Uuid);
         Assert.Equal($"{_baseUrl}/portal/xml?uuid={Cancelado}", found[0].DownloadUrl);
-        Assert.Equal(new DateTime(2026, 1, 20), found[0].FechaCancelacion);
+        Assert.Equal(new DateTime(2026, 2, 3, 9, 15, 0), found[0].FechaCancelacion);
 
         // CfdiListViewModel.ObtenerAcuse for a FIEL company asks for a session without a login.
         Sessions.InvalidateSession();
