@@ -283,8 +283,7 @@ public partial class CfdiListViewModel : ObservableObject
                         });
                     }
 
-                    // The status query gives no cancellation date, so the row keeps the one it has.
-                    await _cfdiRepo.UpdateEstadoSatAsync(cfdi.Uuid, nuevoEstado, cfdi.FechaCancelacion);
+                    await _cfdiRepo.UpdateEstadoSatAsync(cfdi.Uuid, nuevoEstado);
                     ok++;
                 }
                 catch (Exception ex)
