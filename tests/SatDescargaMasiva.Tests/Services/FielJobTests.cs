@@ -39,6 +39,15 @@ public class FielJobTests
         Assert.Equal(TestHost.FielPassword, Plain(host.Get<FielStore>().Unprotect(loaded.KeyPasswordEncrypted)));
 
         Assert.False(await loader.PrepararFielCentralAsync(new Contribuyente { Id = company.Id + 1 }));
+
+        // SatAuthClient.CargarFiel's path: a company whose FIEL lives only centrally signs in.
+        await SatServerFixture.EnsureStartedAsync();
+        var central = new Contribuyente
+        {
+            Id = company.Id, Rfc = company.Rfc, MetodoAutenticacion = Domain.Models.MetodoAutenticacion.Fiel,
+            CertificadoPath = $"FIEL_CENTRAL:{company.Id}", KeyPath = $"FIEL_CENTRAL:{company.Id}"
+        };
+        Assert.False(string.IsNullOrWhiteSpace(await host.Get<ISatAuthService>().ObtenerTokenAsync(central)));
     }
 
     [Fact]
