@@ -283,7 +283,7 @@ public partial class CfdiListViewModel : ObservableObject
                         });
                     }
 
-                    await _cfdiRepo.UpdateEstadoSatAsync(cfdi.Uuid, nuevoEstado);
+                    await _cfdiRepo.UpdateEstadoSatAsync(cfdi.Uuid, nuevoEstado, cfdi.FechaCancelacion);
                     ok++;
                 }
                 catch (Exception ex)

@@ -23,7 +23,7 @@ public interface ICfdiRepository
     /// <summary>
     /// These UUID-only updates take no taxpayer id, unlike the UUID lookups above.
     /// </summary>
-    Task UpdateEstadoSatAsync(string uuid, string estadoSat, DateTime? fechaCancelacion = null);
+    Task UpdateEstadoSatAsync(string uuid, string estadoSat, DateTime? fechaCancelacion);
     Task UpdateRutaAcuseAsync(string uuid, string rutaAcuse);
     
     Task UpdateAsync(CfdiDescargado cfdi);

@@ -75,7 +75,7 @@ public class VerificarVigenciaTests
                     MetodoDeteccion = "Verificar vigencia"
                 });
             }
-            await repo.UpdateEstadoSatAsync(cfdi.Uuid, nuevoEstado);
+            await repo.UpdateEstadoSatAsync(cfdi.Uuid, nuevoEstado, cfdi.FechaCancelacion);
         }
     }
 }
