@@ -13,10 +13,10 @@ namespace SatDescargaMasiva.Tests.Download;
 /// </summary>
 public class DescargaMasivaTests
 {
-    private const string Ingreso = "A1B2C3D4-0001-4A5B-8C9D-0E1F2A3B4C5D";   // GOMJ750315AB2 -> EPR800101AB1, 2026-01-15
+    internal const string Ingreso = "A1B2C3D4-0001-4A5B-8C9D-0E1F2A3B4C5D";   // GOMJ750315AB2 -> EPR800101AB1, 2026-01-15
     private const string Emitida = "A1B2C3D4-0004-4A5B-8C9D-0E1F2A3B4C5D";   // EPR800101AB1 -> CLI010203XY4, 2026-01-20, cancelled
 
-    private static DateFilter Periodo(int primerDia, string tipo, string tipoSat = "CFDI") => new()
+    internal static DateFilter Periodo(int primerDia, string tipo, string tipoSat = "CFDI") => new()
     {
         FechaInicio = new DateTime(2026, 1, primerDia),
         FechaFin = new DateTime(2026, 1, 31),
@@ -130,20 +130,20 @@ public class DescargaMasivaTests
         return (host, await host.AddCompanyAsync());
     }
 
-    private static async Task<SolicitudDescarga> Solicitud(TestHost host, Guid id)
+    internal static async Task<SolicitudDescarga> Solicitud(TestHost host, Guid id)
     {
         using var scope = host.Services.CreateScope();
         return (await scope.ServiceProvider.GetRequiredService<ISolicitudRepository>().GetByIdAsync(id))!;
     }
 
-    private static async Task<CfdiDescargado?> Cfdi(TestHost host, Contribuyente company, string uuid)
+    internal static async Task<CfdiDescargado?> Cfdi(TestHost host, Contribuyente company, string uuid)
     {
         using var scope = host.Services.CreateScope();
         return await scope.ServiceProvider.GetRequiredService<ICfdiRepository>().GetByUuidAsync(uuid, company.Id);
     }
 
     /// <summary>The row is in the company database and its XML is saved encrypted where CfdiPathHelper says.</summary>
-    private static async Task<CfdiDescargado> AssertXmlSavedAsync(TestHost host, Contribuyente company, string uuid, string bandeja)
+    internal static async Task<CfdiDescargado> AssertXmlSavedAsync(TestHost host, Contribuyente company, string uuid, string bandeja)
     {
         var cfdi = await Cfdi(host, company, uuid);
         Assert.NotNull(cfdi);
@@ -155,7 +155,7 @@ public class DescargaMasivaTests
         return cfdi;
     }
 
-    private static async Task<SolicitudDescarga> WaitForAsync(TestHost host, Contribuyente company, Func<SolicitudDescarga, bool> match)
+    internal static async Task<SolicitudDescarga> WaitForAsync(TestHost host, Contribuyente company, Func<SolicitudDescarga, bool> match)
     {
         for (var i = 0; i < 100; i++)
         {

@@ -9,6 +9,7 @@ using SatDescargaMasiva.Domain.Interfaces;
 using SatDescargaMasiva.Domain.Models;
 using SatDescargaMasiva.Infrastructure.Persistence;
 using SatDescargaMasiva.Infrastructure.Security;
+using SatDescargaMasiva.Tests.Download;
 using SatDescargaMasiva.Tests.TestSupport;
 
 namespace SatDescargaMasiva.Tests.PostgreSql;
@@ -16,43 +17,82 @@ namespace SatDescargaMasiva.Tests.PostgreSql;
 /// <summary>
 /// The data jobs through the one registration method with the PostgreSQL provider, compared with
 /// the same jobs on SQLite: add a company, import the sample CFDIs, search and update them, keep
-/// download requests, and the reports and libro de IVA over them.
+/// download requests, and the reports and libro de IVA over them; and a bulk download.
 /// </summary>
 public class PostgreSqlDataJobsTests
 {
+    private const string CompanyDatabase = "SatCFDI_" + TestHost.Rfc; // as PostgreSqlConnectionFactory names it
+
     [Fact]
-    public async Task DataJobs_OnPostgreSql_GiveTheSameResultsAsOnSqlite()
+    public Task DataJobs_OnPostgreSql_GiveTheSameResultsAsOnSqlite() => OnPostgreSqlAsync("satdm_data", async store =>
     {
-        var master = PgServer.UniqueName("satdm_data");
-        const string companyDatabase = "SatCFDI_" + TestHost.Rfc; // as PostgreSqlConnectionFactory names it
+        string onPostgreSql;
+        using (var pg = TestHost.FromConfig(store))
+            onPostgreSql = await RunJobsAsync(pg);
+        Assert.Equal((true, null), await new PostgreSqlInitializer().CheckDatabaseExistsAsync(PgServer.ConnectionString(store, CompanyDatabase)));
+
+        using var sqlite = await TestHost.CreateSqliteAsync();
+        Assert.Equal(await RunJobsAsync(sqlite), onPostgreSql);
+
+        var results = JsonNode.Parse(onPostgreSql)!;
+        Assert.Equal(3, (int)results["importados"]!);
+        Assert.Equal(0, (int)results["reimportados"]!);
+        Assert.Equal(2880m, (decimal)results["trimestral"]!["Periodos"]![0]!["Iva"]!);
+        Assert.Equal(2, results["sinCancelados"]!.AsArray().Count);
+    });
+
+    /// <summary>A bulk download against the stand-in SAT server, as DescargaMasivaTests runs it on SQLite.</summary>
+    [Fact]
+    public async Task BulkDownload_OnPostgreSql_CompletesStoresRowAndXml()
+    {
+        await SatServerFixture.EnsureStartedAsync();
+        await OnPostgreSqlAsync("satdm_dl", async store =>
+        {
+            using var host = TestHost.FromConfig(store);
+            var company = await host.AddCompanyAsync();
+            var service = host.Get<IDescargaMasivaService>();
+            var periodo = DescargaMasivaTests.Periodo(10, "recibidas"); // a period no other test asks for
+
+            var solicitud = await service.SolicitarDescargaAsync(company.Id, periodo);
+            await service.ProcesarSolicitudAsync(solicitud.Id);
+
+            var stored = await DescargaMasivaTests.Solicitud(host, solicitud.Id);
+            Assert.Equal(("completada", "Completada. 1 nuevos, 0 duplicados."), (stored.Estado, stored.MensajeError));
+            var cfdi = await DescargaMasivaTests.AssertXmlSavedAsync(host, company, DescargaMasivaTests.Ingreso, "R");
+            Assert.Equal(solicitud.Id, cfdi.SolicitudId);
+            // The automatic Metadata request of the period ends before the databases are dropped.
+            await DescargaMasivaTests.WaitForAsync(host, company, s => s.TipoSolicitudSat == "Metadata" && s.Estado == "completada");
+            Assert.Equal("Vigente", (await DescargaMasivaTests.Cfdi(host, company, DescargaMasivaTests.Ingreso))!.EstadoSat);
+
+            using var scope = host.Services.CreateScope();
+            var repo = scope.ServiceProvider.GetRequiredService<ISolicitudRepository>();
+            Assert.Equal(1, await repo.CountByCriterioExactoAsync(company.Id, periodo.FechaInicio, periodo.FechaFin, "recibidas"));
+            Assert.Equal([(company.Id, periodo.FechaInicio, periodo.FechaFin)], await repo.GetCompletedPeriodsAsync(company.Id));
+        });
+    }
+
+    /// <summary>
+    /// A master database of its own, saved as the PostgreSQL configuration; it and the company
+    /// database are dropped at the end.
+    /// </summary>
+    private static async Task OnPostgreSqlAsync(string prefix, Func<DbConfigStore, Task> run)
+    {
+        var master = PgServer.UniqueName(prefix);
         var folder = Directory.CreateTempSubdirectory("satdm-pg-").FullName;
         var store = new DbConfigStore(Path.Combine(folder, "dbconfig.json"));
         var initializer = new PostgreSqlInitializer();
-        await PgServer.DropDatabasesAsync(companyDatabase); // left by an interrupted run
+        await PgServer.DropDatabasesAsync(CompanyDatabase); // left by an interrupted run
         try
         {
             var connectionString = PgServer.ConnectionString(store, master);
             await initializer.EnsureMasterDatabaseAsync(connectionString);
             await initializer.EnsureMasterSchemaAsync(connectionString);
             store.SaveConfig(connectionString, DbProviderType.PostgreSql, Path.Combine(folder, "data"));
-
-            string onPostgreSql;
-            using (var pg = TestHost.FromConfig(store))
-                onPostgreSql = await RunJobsAsync(pg);
-            Assert.Equal((true, null), await initializer.CheckDatabaseExistsAsync(PgServer.ConnectionString(store, companyDatabase)));
-
-            using var sqlite = await TestHost.CreateSqliteAsync();
-            Assert.Equal(await RunJobsAsync(sqlite), onPostgreSql);
-
-            var results = JsonNode.Parse(onPostgreSql)!;
-            Assert.Equal(3, (int)results["importados"]!);
-            Assert.Equal(0, (int)results["reimportados"]!);
-            Assert.Equal(2880m, (decimal)results["trimestral"]!["Periodos"]![0]!["Iva"]!);
-            Assert.Equal(2, results["sinCancelados"]!.AsArray().Count);
+            await run(store);
         }
         finally
         {
-            await PgServer.DropDatabasesAsync(master, companyDatabase);
+            await PgServer.DropDatabasesAsync(master, CompanyDatabase);
             Directory.Delete(folder, true);
         }
     }
