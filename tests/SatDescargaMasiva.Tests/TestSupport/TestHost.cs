@@ -28,15 +28,14 @@ public sealed class TestHost : IDisposable
     public static string DataPath(params string[] parts) =>
         Path.Combine([AppContext.BaseDirectory, "Data", .. parts]);
 
-    private TestHost(DbConfigStore configStore)
+    private TestHost(DbConfigStore? configStore)
     {
-        ConfigStore = configStore;
+        ConfigStore = configStore ?? new DbConfigStore(Path.Combine(Folder, "dbconfig.json"));
     }
 
     public static async Task<TestHost> CreateSqliteAsync()
     {
-        var host = new TestHost(null!);
-        host = new TestHost(new DbConfigStore(Path.Combine(host.Folder, "dbconfig.json")));
+        var host = new TestHost(null);
         var connectionString = SqliteInitializer.GetMasterConnectionString(host.DataFolder);
         host.ConfigStore.SaveConfig(connectionString, DbProviderType.Sqlite, host.DataFolder);
         await new SqliteInitializer().EnsureMasterSchemaAsync(connectionString);
