@@ -73,7 +73,6 @@ public partial class App : System.Windows.Application
         services.AddTransient<SelectorEmpresaWindow>();
         services.AddTransient<ConfiguracionViewModel>();
         services.AddTransient<LicenseDialogViewModel>();
-        services.AddTransient<DbConfigWizardViewModel>();
         services.AddTransient<VisorXmlViewModel>();
         _services = services.BuildServiceProvider();
 

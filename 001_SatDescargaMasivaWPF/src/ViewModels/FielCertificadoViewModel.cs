@@ -212,7 +212,7 @@ public partial class FielCertificadoViewModel : ObservableObject
             }
             else
             {
-                contribuyente = new Contribuyente();
+                contribuyente = new Contribuyente { Rfc = _rfc, Nombre = _nombre };
             }
 
             contribuyente.CertificadoPath = CertificadoPath;

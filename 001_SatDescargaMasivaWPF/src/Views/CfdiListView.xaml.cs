@@ -6,9 +6,13 @@ namespace SatDescargaMasiva.WPF.Views
 {
     public partial class CfdiListView : UserControl
     {
-        public CfdiListView()
+        private readonly VisorXmlViewModel _visorXml;
+
+        public CfdiListView(VisorXmlViewModel visorXml)
         {
             InitializeComponent();
+            _visorXml = visorXml;
+            VisorXml.DataContext = visorXml;
         }
 
         /// <summary>
@@ -21,6 +25,8 @@ namespace SatDescargaMasiva.WPF.Views
                 vm.SelectedCfdi = dg.SelectedItem as CfdiDescargado;
                 // Pasar TODOS los items seleccionados al ViewModel
                 vm.SetSelectedItems(dg.SelectedItems);
+                // The XML viewer under the grid follows the current row.
+                _visorXml.SetRutaXml(vm.SelectedCfdi?.RutaXml ?? string.Empty, vm.SelectedCfdi?.Uuid ?? string.Empty);
             }
         }
     }

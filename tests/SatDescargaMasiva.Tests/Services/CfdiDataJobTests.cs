@@ -1,4 +1,3 @@
-using System.Security.Cryptography;
 using ClosedXML.Excel;
 using Microsoft.Extensions.DependencyInjection;
 using SatDescargaMasiva.Application.Services;
@@ -147,26 +146,33 @@ public class CfdiDataJobTests
     }
 
     [Fact]
-    public async Task VisorXml_ReadsEncryptedAndPlainFiles_AndReportsAForeignKey()
+    public async Task VisorXml_ShowsTheSelectedRowsXml_OrItsError()
     {
-        var store = new Infrastructure.Security.XmlFileStore();
-        var folder = Directory.CreateTempSubdirectory("satdm-xml-").FullName;
-        var xml = await File.ReadAllTextAsync(TestHost.DataPath("Cfdi", "nomina.xml"));
+        using var host = await CompanyWithSamplesAsync();
+        var id = host.Get<WPF.Services.IRfcSessionService>().ContribuyenteId;
+        var row = (await SearchAsync(host, new CfdiSearchFilter { ContribuyenteId = id, Uuid = Nomina })).Items.Single();
+        var visor = new WPF.ViewModels.VisorXmlViewModel(host.Get<IXmlFileStore>());
 
-        var encrypted = Path.Combine(folder, "2026", "01", "cifrado.xml");
-        store.SaveEncrypted(encrypted, xml);
-        Assert.DoesNotContain("Comprobante", await File.ReadAllTextAsync(encrypted));
-        Assert.True(store.TryLoadDecrypted(encrypted, out var read, out _));
-        Assert.Equal(xml, read);
-        Assert.Equal(xml.TrimStart('\uFEFF'), store.LoadDecrypted(TestHost.DataPath("Cfdi", "nomina.xml")));
+        string Cargar(string ruta)
+        {
+            visor.SetRutaXml(ruta, row.Uuid);
+            visor.CargarCommand.Execute(null);
+            Assert.Equal(visor.HasError, visor.ContenidoXml.Length == 0);
+            return visor.HasError ? visor.MensajeError : visor.ContenidoXml;
+        }
 
-        // Same header, another key's ciphertext: VisorXmlViewModel's CryptographicException path.
-        var bytes = await File.ReadAllBytesAsync(encrypted);
+        Assert.Contains(Nomina, Cargar(row.RutaXml!)); // imported: plain, as DescargarFaltantes writes too
+        host.Get<IXmlFileStore>().SaveEncrypted(row.RutaXml!, await File.ReadAllTextAsync(TestHost.DataPath("Cfdi", "nomina.xml")));
+        Assert.DoesNotContain("Comprobante", await File.ReadAllTextAsync(row.RutaXml!)); // stored as a download stores it
+        Assert.Contains(Nomina, Cargar(row.RutaXml!));
+        Assert.StartsWith("No hay un CFDI seleccionado", Cargar(string.Empty));
+        Assert.StartsWith("XML file not found", Cargar(Path.Combine(host.Folder, "no-existe.xml")));
+
+        // Same header, another key's ciphertext: the view model's CryptographicException message.
+        var bytes = await File.ReadAllBytesAsync(row.RutaXml!);
         bytes[^1] ^= 0xFF;
-        var foreign = Path.Combine(folder, "ajeno.xml");
+        var foreign = Path.Combine(host.Folder, "ajeno.xml");
         await File.WriteAllBytesAsync(foreign, bytes);
-        Assert.Throws<AuthenticationTagMismatchException>(() => store.LoadDecrypted(foreign));
-        Assert.False(store.TryLoadDecrypted(foreign, out _, out var error));
-        Assert.Contains("descifrar", error);
+        Assert.Contains("no se puede descifrar", Cargar(foreign));
     }
 }
