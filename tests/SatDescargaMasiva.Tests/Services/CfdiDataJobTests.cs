@@ -151,7 +151,8 @@ public class CfdiDataJobTests
         using var host = await CompanyWithSamplesAsync();
         var id = host.Get<WPF.Services.IRfcSessionService>().ContribuyenteId;
         var row = (await SearchAsync(host, new CfdiSearchFilter { ContribuyenteId = id, Uuid = Nomina })).Items.Single();
-        var visor = new WPF.ViewModels.VisorXmlViewModel(host.Get<IXmlFileStore>());
+        var store = host.Get<IXmlFileStore>();
+        var visor = new WPF.ViewModels.VisorXmlViewModel(store);
 
         string Cargar(string ruta)
         {
@@ -161,9 +162,12 @@ public class CfdiDataJobTests
             return visor.HasError ? visor.MensajeError : visor.ContenidoXml;
         }
 
+        var xml = await File.ReadAllTextAsync(TestHost.DataPath("Cfdi", "nomina.xml"));
+        Assert.Equal(xml.TrimStart('\uFEFF'), store.LoadDecrypted(row.RutaXml!));
         Assert.Contains(Nomina, Cargar(row.RutaXml!)); // imported: plain, as DescargarFaltantes writes too
-        host.Get<IXmlFileStore>().SaveEncrypted(row.RutaXml!, await File.ReadAllTextAsync(TestHost.DataPath("Cfdi", "nomina.xml")));
+        store.SaveEncrypted(row.RutaXml!, xml);
         Assert.DoesNotContain("Comprobante", await File.ReadAllTextAsync(row.RutaXml!)); // stored as a download stores it
+        Assert.Equal(xml, store.LoadDecrypted(row.RutaXml!));
         Assert.Contains(Nomina, Cargar(row.RutaXml!));
         Assert.StartsWith("No hay un CFDI seleccionado", Cargar(string.Empty));
         Assert.StartsWith("XML file not found", Cargar(Path.Combine(host.Folder, "no-existe.xml")));
@@ -174,5 +178,7 @@ public class CfdiDataJobTests
         var foreign = Path.Combine(host.Folder, "ajeno.xml");
         await File.WriteAllBytesAsync(foreign, bytes);
         Assert.Contains("no se puede descifrar", Cargar(foreign));
+        Assert.False(store.TryLoadDecrypted(foreign, out _, out var error)); // Ver XML and Recalcular's path
+        Assert.Contains("descifrar", error);
     }
 }
