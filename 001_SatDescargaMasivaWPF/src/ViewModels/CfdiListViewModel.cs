@@ -210,7 +210,7 @@ public partial class CfdiListViewModel : ObservableObject
             // already have a state. Both paths skip rows that lack either RFC.
             if (dialog.Result == Views.PdfSelectionDialog.PdfSelection.Todos)
             {
-                VerificarStatus = $"Buscando CFDIs sin estado ({FiltroUuid ?? "filtro activo"})...";
+                VerificarStatus = $"Buscando CFDIs sin estado ({(string.IsNullOrWhiteSpace(FiltroUuid) ? "filtro activo" : FiltroUuid)})...";
                 var filtro = new CfdiSearchFilter
                 {
                     ContribuyenteId = contribuyente.Id,
@@ -319,7 +319,10 @@ public partial class CfdiListViewModel : ObservableObject
     [RelayCommand]
     private async Task ObtenerAcuseAsync()
     {
-        if (SelectedCfdi == null)
+        // The row is taken once, so a selection change during the download can't file the
+        // receipt under another CFDI.
+        var cfdi = SelectedCfdi;
+        if (cfdi == null)
         {
             AcuseStatus = "Seleccione un CFDI.";
             System.Windows.MessageBox.Show("Seleccione un CFDI de la lista para obtener el acuse.", "CFDI no seleccionado", System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Warning);
@@ -349,34 +352,34 @@ public partial class CfdiListViewModel : ObservableObject
         {
             IsObtainingAcuse = true;
             var session = await _sessionManager.GetSessionAsync();
-            AcuseStatus = $"Buscando acuse para UUID {SelectedCfdi.Uuid}...";
-            var acuseBytes = await _portalScraper.DownloadAcuseAsync(session, SelectedCfdi.Uuid);
+            AcuseStatus = $"Buscando acuse para UUID {cfdi.Uuid}...";
+            var acuseBytes = await _portalScraper.DownloadAcuseAsync(session, cfdi.Uuid);
 
             if (acuseBytes == null || acuseBytes.Length == 0)
             {
-                AcuseStatus = $"No se encontró acuse de cancelación para UUID {SelectedCfdi.Uuid}.";
+                AcuseStatus = $"No se encontró acuse de cancelación para UUID {cfdi.Uuid}.";
                 return;
             }
 
             // Receipts go into an "Acuses" folder beside the XML. With no XML path, the folder is
             // created relative to the current working directory.
-            var acuseDir = Path.Combine(Path.GetDirectoryName(SelectedCfdi.RutaXml ?? ".") ?? ".", "Acuses");
+            var acuseDir = Path.Combine(Path.GetDirectoryName(cfdi.RutaXml ?? ".") ?? ".", "Acuses");
             Directory.CreateDirectory(acuseDir);
-            var acusePath = Path.Combine(acuseDir, $"Acuse_{SelectedCfdi.Uuid}.pdf");
+            var acusePath = Path.Combine(acuseDir, $"Acuse_{cfdi.Uuid}.pdf");
             await File.WriteAllBytesAsync(acusePath, acuseBytes);
 
             // Persist in BD
-            await _cfdiRepo.UpdateRutaAcuseAsync(SelectedCfdi.Uuid, acusePath);
+            await _cfdiRepo.UpdateRutaAcuseAsync(cfdi.Uuid, acusePath);
             // The row is updated as well as the database, so VerAcusePdfAsync finds the new path
             // without a new search.
-            SelectedCfdi.RutaAcuse = acusePath;
+            cfdi.RutaAcuse = acusePath;
 
             AcuseStatus = $"Acuse guardado en {acusePath}";
         }
         catch (Exception ex)
         {
             AcuseStatus = $"Error: {ex.Message}";
-            Application.Logging.AppLogger.Error($"Error al obtener acuse para UUID {SelectedCfdi.Uuid}: {ex.Message}");
+            Application.Logging.AppLogger.Error($"Error al obtener acuse para UUID {cfdi.Uuid}: {ex.Message}");
         }
         finally
         {
@@ -417,12 +420,13 @@ public partial class CfdiListViewModel : ObservableObject
 
     /// <summary>
     /// Export reads at most 5,000 rows on one page, starting from page 1, so rows beyond that are
-    /// not exported. No ContribuyenteId is set in this filter.
+    /// not exported. Like the search, it is limited to the active company.
     /// </summary>
     private async Task<IReadOnlyList<CfdiDescargado>> ObtenerDatosCompletosAsync()
     {
         var filtro = new CfdiSearchFilter
         {
+            ContribuyenteId = _session.ContribuyenteId,
             RfcEmisor = string.IsNullOrWhiteSpace(FiltroRfcEmisor) ? null : FiltroRfcEmisor,
             RfcReceptor = string.IsNullOrWhiteSpace(FiltroRfcReceptor) ? null : FiltroRfcReceptor,
             NombreReceptor = string.IsNullOrWhiteSpace(FiltroNombreReceptor) ? null : FiltroNombreReceptor,
@@ -441,14 +445,15 @@ public partial class CfdiListViewModel : ObservableObject
     [RelayCommand]
     private async Task VerXmlAsync()
     {
-        if (SelectedCfdi?.RutaXml == null || !File.Exists(SelectedCfdi.RutaXml))
+        var cfdi = SelectedCfdi;
+        if (cfdi?.RutaXml == null || !File.Exists(cfdi.RutaXml))
         {
             AcuseStatus = "El CFDI seleccionado no tiene archivo XML.";
             return;
         }
         try
         {
-            var path = SelectedCfdi.RutaXml;
+            var path = cfdi.RutaXml;
             // Loading and decrypting run on a worker thread. The tuple carries both out values
             // back, since out parameters cannot cross the lambda.
             var (ok, xmlString, error) = await Task.Run(() =>
@@ -462,7 +467,7 @@ public partial class CfdiListViewModel : ObservableObject
             if (!ok || xmlString == null)
             {
                 AcuseStatus = $"Error al abrir XML: {error}";
-                Application.Logging.AppLogger.Error($"Error al abrir XML para UUID {SelectedCfdi.Uuid}: {error}");
+                Application.Logging.AppLogger.Error($"Error al abrir XML para UUID {cfdi.Uuid}: {error}");
                 return;
             }
 
@@ -471,16 +476,16 @@ public partial class CfdiListViewModel : ObservableObject
             // overwrites that file.
             var tempDir = Path.Combine(Path.GetTempPath(), "SatDescargaMasiva");
             Directory.CreateDirectory(tempDir);
-            var tempFile = Path.Combine(tempDir, SelectedCfdi.Uuid + ".xml");
+            var tempFile = Path.Combine(tempDir, cfdi.Uuid + ".xml");
             await File.WriteAllTextAsync(tempFile, xmlString);
             var psi = new System.Diagnostics.ProcessStartInfo(tempFile) { UseShellExecute = true, Verb = "open" };
             await Task.Run(() => System.Diagnostics.Process.Start(psi));
-            AcuseStatus = $"Abriendo XML: {SelectedCfdi.Uuid}";
+            AcuseStatus = $"Abriendo XML: {cfdi.Uuid}";
         }
         catch (Exception ex)
         {
             AcuseStatus = $"Error al abrir XML: {ex.Message}";
-            Application.Logging.AppLogger.Error($"Error al abrir XML para UUID {SelectedCfdi.Uuid}: {ex.Message}");
+            Application.Logging.AppLogger.Error($"Error al abrir XML para UUID {cfdi.Uuid}: {ex.Message}");
         }
     }
 
@@ -489,30 +494,34 @@ public partial class CfdiListViewModel : ObservableObject
     {
         // If no local receipt exists, it is downloaded first, and the second check then opens it
         // only if that download produced a file. A failed download leaves just the status message.
-        if (string.IsNullOrEmpty(SelectedCfdi?.RutaAcuse) || !File.Exists(SelectedCfdi.RutaAcuse))
+        var cfdi = SelectedCfdi;
+        if (string.IsNullOrEmpty(cfdi?.RutaAcuse) || !File.Exists(cfdi.RutaAcuse))
         {
             AcuseStatus = "Acuse no disponible localmente. Descargando...";
             await ObtenerAcuseAsync();
         }
 
-        if (SelectedCfdi?.RutaAcuse != null && File.Exists(SelectedCfdi.RutaAcuse))
+        if (cfdi?.RutaAcuse != null && File.Exists(cfdi.RutaAcuse))
         {
-            System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(SelectedCfdi.RutaAcuse) { UseShellExecute = true });
-            AcuseStatus = $"Abriendo acuse: {SelectedCfdi.RutaAcuse}";
+            System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(cfdi.RutaAcuse) { UseShellExecute = true });
+            AcuseStatus = $"Abriendo acuse: {cfdi.RutaAcuse}";
         }
     }
 
     [RelayCommand]
     private async Task GenerarPdfAsync()
     {
-        if (SelectedCfdi == null)
+        // The row is taken once, so a selection change while the XML is decrypted can't give the
+        // PDF another CFDI's name and folder.
+        var cfdi = SelectedCfdi;
+        if (cfdi == null)
         {
             PdfStatus = "Seleccione un CFDI.";
             System.Windows.MessageBox.Show("Seleccione un CFDI de la lista.", "CFDI no seleccionado", System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Warning);
             return;
         }
 
-        if (!File.Exists(SelectedCfdi.RutaXml ?? ""))
+        if (!File.Exists(cfdi.RutaXml ?? ""))
         {
             PdfStatus = "El CFDI seleccionado no tiene archivo XML.";
             System.Windows.MessageBox.Show("El CFDI seleccionado no tiene archivo XML.", "Sin XML", System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Warning);
@@ -522,9 +531,9 @@ public partial class CfdiListViewModel : ObservableObject
         try
         {
             IsGeneratingPdf = true;
-            PdfStatus = $"Generando PDF para UUID {SelectedCfdi.Uuid}...";
+            PdfStatus = $"Generando PDF para UUID {cfdi.Uuid}...";
 
-            var path = SelectedCfdi.RutaXml!;
+            var path = cfdi.RutaXml!;
             var (ok, xmlString, error) = await Task.Run(() =>
             {
                 string? xmlString;
@@ -537,20 +546,20 @@ public partial class CfdiListViewModel : ObservableObject
             {
                 var err2 = $"Error al descifrar XML: {error}";
                 PdfStatus = err2;
-                Application.Logging.AppLogger.Error($"Error al generar PDF para UUID {SelectedCfdi.Uuid}: {error}");
+                Application.Logging.AppLogger.Error($"Error al generar PDF para UUID {cfdi.Uuid}: {error}");
                 System.Windows.MessageBox.Show(err2, "Error al generar PDF", System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Error);
                 return;
             }
 
-            var pdfBytes = _pdfService.GenerarPdf(xmlString!, SelectedCfdi.Uuid);
+            var pdfBytes = _pdfService.GenerarPdf(xmlString!, cfdi.Uuid);
 
             // The PDF is saved beside its XML, which is guaranteed to exist by the check above, so
             // the directory is not null here.
-            var rutaDir = Path.GetDirectoryName(SelectedCfdi.RutaXml!);
-            var pdfPath = Path.Combine(rutaDir!, $"CFDI_{SelectedCfdi.Uuid}.pdf");
+            var rutaDir = Path.GetDirectoryName(cfdi.RutaXml!);
+            var pdfPath = Path.Combine(rutaDir!, $"CFDI_{cfdi.Uuid}.pdf");
             await File.WriteAllBytesAsync(pdfPath, pdfBytes);
 
-            SelectedCfdi.RutaPdf = pdfPath;
+            cfdi.RutaPdf = pdfPath;
             PdfStatus = $"PDF guardado en {pdfPath}";
 
             System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(pdfPath) { UseShellExecute = true });
@@ -559,7 +568,7 @@ public partial class CfdiListViewModel : ObservableObject
         {
             var err = $"Error al generar PDF: {ex.Message}";
             PdfStatus = err;
-            Application.Logging.AppLogger.Error($"Error al generar PDF para UUID {SelectedCfdi.Uuid}: {ex.Message}");
+            Application.Logging.AppLogger.Error($"Error al generar PDF para UUID {cfdi.Uuid}: {ex.Message}");
             System.Windows.MessageBox.Show(err, "Error al generar PDF", System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Error);
         }
         finally
@@ -696,14 +705,17 @@ public partial class CfdiListViewModel : ObservableObject
     [RelayCommand]
     private async Task RecalcularAsync()
     {
-        if (SelectedCfdi == null)
+        // The row is taken once, so a selection change while the XML loads can't make the parsed
+        // values of one CFDI overwrite another.
+        var cfdiActual = SelectedCfdi;
+        if (cfdiActual == null)
         {
             RecalcularStatus = "Seleccione un CFDI.";
             System.Windows.MessageBox.Show("Seleccione un CFDI de la lista.", "CFDI no seleccionado", System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Warning);
             return;
         }
 
-        if (!File.Exists(SelectedCfdi.RutaXml ?? ""))
+        if (!File.Exists(cfdiActual.RutaXml ?? ""))
         {
             RecalcularStatus = "El CFDI seleccionado no tiene archivo XML.";
             System.Windows.MessageBox.Show("El CFDI seleccionado no tiene archivo XML.", "Recalcular", System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Warning);
@@ -713,22 +725,20 @@ public partial class CfdiListViewModel : ObservableObject
         try
         {
             IsRecalculando = true;
-            RecalcularStatus = $"Recalculando UUID {SelectedCfdi.Uuid}...";
+            RecalcularStatus = $"Recalculando UUID {cfdiActual.Uuid}...";
 
-            // SelectedCfdi is read inside the worker lambda. If the selection changes while the
-            // file is loading, a different file can be read.
             var (ok, xmlString, error) = await Task.Run(() =>
             {
                 string? xmlString;
                 string? err;
-                bool ok = _xmlFileStore.TryLoadDecrypted(SelectedCfdi.RutaXml!, out xmlString, out err);
+                bool ok = _xmlFileStore.TryLoadDecrypted(cfdiActual.RutaXml!, out xmlString, out err);
                 return (ok, xmlString, err);
             });
 
             if (!ok || xmlString == null)
             {
                 RecalcularStatus = $"Error al leer XML: {error}";
-                Application.Logging.AppLogger.Error($"Recalcular: error al leer XML para UUID {SelectedCfdi.Uuid}: {error}");
+                Application.Logging.AppLogger.Error($"Recalcular: error al leer XML para UUID {cfdiActual.Uuid}: {error}");
                 return;
             }
 
@@ -736,11 +746,11 @@ public partial class CfdiListViewModel : ObservableObject
             try
             {
                 parsedCfdi = _cfdiParserService.Parsear(xmlString!);
-                Application.Logging.AppLogger.Debug($"Recalcular: UUID={SelectedCfdi.Uuid}, Subtotal parseado={parsedCfdi?.Subtotal}, Total={parsedCfdi?.Total}, IVA={parsedCfdi?.Iva}");
+                Application.Logging.AppLogger.Debug($"Recalcular: UUID={cfdiActual.Uuid}, Subtotal parseado={parsedCfdi?.Subtotal}, Total={parsedCfdi?.Total}, IVA={parsedCfdi?.Iva}");
             }
             catch (Exception parseEx)
             {
-                var msg = $"Error al parsear XML para UUID {SelectedCfdi.Uuid}: {parseEx.GetType().Name}: {parseEx.Message}";
+                var msg = $"Error al parsear XML para UUID {cfdiActual.Uuid}: {parseEx.GetType().Name}: {parseEx.Message}";
                 RecalcularStatus = msg;
                 Application.Logging.AppLogger.Error(msg);
                 System.Windows.MessageBox.Show(msg, "Error al parsear XML", System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Error);
@@ -755,7 +765,6 @@ public partial class CfdiListViewModel : ObservableObject
 
             // The values for the status message are taken from the parsed result, not from the
             // row, so they still show what the XML holds.
-            var cfdiActual = SelectedCfdi;
             var uuidActual = cfdiActual?.Uuid ?? "desconocido";
             var subtotalActual = parsedCfdi?.Subtotal;
             var totalActual = parsedCfdi?.Total;
@@ -815,7 +824,7 @@ public partial class CfdiListViewModel : ObservableObject
             var msg = $"{ex.GetType().Name}: {ex.Message}\n{ex.StackTrace}";
             var statusMsg = $"Error al recalcular: {ex.Message}";
             RecalcularStatus = statusMsg;
-            Application.Logging.AppLogger.Error($"Error al recalcular UUID {SelectedCfdi?.Uuid}: {msg}");
+            Application.Logging.AppLogger.Error($"Error al recalcular UUID {cfdiActual?.Uuid}: {msg}");
             System.Windows.MessageBox.Show(msg, "Error al recalcular", System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Error);
         }
         finally
