@@ -149,9 +149,8 @@ public partial class LibroIvaViewModel : ObservableObject
             var reporte = await _libroIvaService.GenerarAsync(
                 AnioSeleccionado, MesSeleccionado, tipoInterno, contribuyenteId, IncluirCancelados);
 
-            // Export uses this cached report, not the current selectors. If year or month change
-            // after generating, the file name and period label follow the new selection while the
-            // data stays from the earlier one.
+            // Export uses this cached report, not the current selectors; its file name and period
+            // label come from the report's own year and month.
             _ultimoReporte = reporte;
 
             // New collections are assigned instead of cleared and refilled. This raises
@@ -213,13 +212,13 @@ public partial class LibroIvaViewModel : ObservableObject
 
         try
         {
-            var mesNombre = CultureInfo.CurrentUICulture.DateTimeFormat.GetMonthName(MesSeleccionado);
-            var periodo = $"{mesNombre} {AnioSeleccionado}";
+            var mesNombre = CultureInfo.CurrentUICulture.DateTimeFormat.GetMonthName(_ultimoReporte.Mes);
+            var periodo = $"{mesNombre} {_ultimoReporte.Anio}";
             var dialog = new SaveFileDialog
             {
                 Filter = "Archivo de Excel|*.xlsx",
                 DefaultExt = ".xlsx",
-                FileName = $"LibroIVA_{AnioSeleccionado}_{MesSeleccionado:D2}.xlsx"
+                FileName = $"LibroIVA_{_ultimoReporte.Anio}_{_ultimoReporte.Mes:D2}.xlsx"
             };
 
             // ShowDialog returns bool?, so both false and null count as cancel.
