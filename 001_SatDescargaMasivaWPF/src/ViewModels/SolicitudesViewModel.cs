@@ -296,11 +296,13 @@ public partial class SolicitudesViewModel : ObservableObject
                         return;
                     }
 
-                    var (_, satRfc, ciecPassword) = credentials.Value;
+                    // The dialog gives (RFC, password, captcha); as on the configuration screen, the
+                    // login goes against the session's taxpayer, so the RFC is not used.
+                    var (_, ciecPassword, captchaText) = credentials.Value;
 
                     EstadoMensaje = "Autenticando CIEC contra el SAT...";
                     var session = await _satPortalScraper.CompleteCiecLoginAsync(
-                        contribuyente, satRfc, ciecPassword);
+                        contribuyente, ciecPassword, captchaText);
 
                     _satSessionManager.SetSession(session);
                     EstadoMensaje = "Autenticación CIEC exitosa.";
