@@ -40,6 +40,9 @@ public partial class ConfiguracionViewModel : ObservableObject
     [ObservableProperty] private MetodoAutenticacion _metodoAutenticacion = MetodoAutenticacion.Fiel;
     [ObservableProperty] private bool _almacenarCentral;
     private string? _keyPassword;
+    // Set while GuardarAsync points the selection at the record it saves, so the selection
+    // handler keeps the typed password, the central-storage choice and the save's message.
+    private bool _guardando;
     [ObservableProperty] private string _mensaje = string.Empty;
     [ObservableProperty] private string _mensajeColor = "Black";
     public static Array MetodosAutenticacion => Enum.GetValues<MetodoAutenticacion>();
@@ -234,6 +237,7 @@ public partial class ConfiguracionViewModel : ObservableObject
                     existing.KeyPasswordEncrypted = _fielStore.Protect(_keyPassword);
 
                 await _contribuyenteRepo.UpdateAsync(existing);
+                _guardando = true;
                 SelectedContribuyente = existing;
 
                 // Central-storage errors are ignored on this path, unlike the normal save path,
@@ -251,6 +255,7 @@ public partial class ConfiguracionViewModel : ObservableObject
                 await CargarContribuyentesAsync();
                 var found = Contribuyentes.FirstOrDefault(c => c.Id == existing.Id);
                 if (found != null) SelectedContribuyente = found;
+                _guardando = false;
                 return;
             }
 
@@ -263,6 +268,7 @@ public partial class ConfiguracionViewModel : ObservableObject
         int contribuyenteId;
         try
         {
+            _guardando = true;
             if (SelectedContribuyente != null)
             {
                 SelectedContribuyente.Rfc = Rfc;
@@ -324,9 +330,11 @@ public partial class ConfiguracionViewModel : ObservableObject
                 if (found != null)
                     SelectedContribuyente = found;
             }
+            _guardando = false;
         }
         catch (Exception ex)
         {
+            _guardando = false;
             AppLogger.Error($"Guardar exception: {ex}");
             Mensaje = "Ocurrió un error inesperado. Revise el log: " + AppLogger.GetLogFilePath();
             MensajeColor = "Red";
@@ -564,12 +572,12 @@ public partial class ConfiguracionViewModel : ObservableObject
         try
         {
             await _contribuyenteRepo.DeleteAsync(SelectedContribuyente.Id);
-            Mensaje = "Contribuyente eliminado (desactivado).";
-            MensajeColor = "Green";
             await CargarContribuyentesAsync();
             // Clears the form after the reload; the list shown may no longer include the
-            // deactivated record.
+            // deactivated record. The message is set after it, since Nuevo empties it.
             Nuevo();
+            Mensaje = "Contribuyente eliminado (desactivado).";
+            MensajeColor = "Green";
         }
         catch (Exception ex)
         {
@@ -804,14 +812,18 @@ public partial class ConfiguracionViewModel : ObservableObject
             AppLogger.Info($"Contribuyente seleccionado: Id={value.Id}, RFC={value.Rfc}");
             // Selecting another record drops any typed key password so it can't be saved against
             // the wrong taxpayer; the view is told to clear its password box too.
-            _keyPassword = null;
-            ClearPasswordRequested?.Invoke();
+            if (!_guardando)
+            {
+                _keyPassword = null;
+                ClearPasswordRequested?.Invoke();
+            }
             Rfc = value.Rfc;
             Nombre = value.Nombre;
             MetodoAutenticacion = value.MetodoAutenticacion;
             CertificadoPath = value.CertificadoPath;
             KeyPath = value.KeyPath;
             Activo = value.Activo;
+            if (_guardando) return;
             Mensaje = string.Empty;
             // Fire-and-forget: the central flag arrives after the other fields are set, and a
             // quick change of selection can let an older lookup overwrite AlmacenarCentral. Lookup
