@@ -240,16 +240,19 @@ public partial class ConfiguracionViewModel : ObservableObject
                 _guardando = true;
                 SelectedContribuyente = existing;
 
-                // Central-storage errors are ignored on this path, unlike the normal save path,
-                // which reports them in orange.
+                Mensaje = "Registro inactivo reactivado y actualizado correctamente.";
+                MensajeColor = "Green";
+                // Central-storage errors are reported in orange, as on the normal save path.
                 try
                 {
                     await GuardarFielCentralAsync(existing.Id);
                 }
-                catch (Exception) { }
+                catch (Exception fielEx)
+                {
+                    Mensaje += $" (FIEL central: {fielEx.InnerException?.Message ?? fielEx.Message})";
+                    MensajeColor = "Orange";
+                }
 
-                Mensaje = "Registro inactivo reactivado y actualizado correctamente.";
-                MensajeColor = "Green";
                 // Reloading builds new instances, so the selection is re-pointed to the matching
                 // object in the fresh list.
                 await CargarContribuyentesAsync();
