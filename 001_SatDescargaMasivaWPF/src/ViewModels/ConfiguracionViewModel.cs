@@ -617,13 +617,10 @@ public partial class ConfiguracionViewModel : ObservableObject
 
             await _contribuyenteRepo.UpdateAsync(SelectedContribuyente);
 
+            // A failure removing the central record is reported by the catch below; the local
+            // paths and password are already cleared and saved, so the user can retry.
             if (_fielRepository != null)
-            {
-                // Failures removing the central record are ignored; the local paths and password
-                // are already cleared and saved.
-                try { await _fielRepository.DeleteAsync(SelectedContribuyente.Id); }
-                catch (Exception) { }
-            }
+                await _fielRepository.DeleteAsync(SelectedContribuyente.Id);
 
             CertificadoPath = null;
             KeyPath = null;
