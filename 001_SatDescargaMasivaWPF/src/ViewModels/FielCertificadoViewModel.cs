@@ -13,7 +13,7 @@ namespace SatDescargaMasiva.WPF.ViewModels;
 
 public partial class FielCertificadoViewModel : ObservableObject
 {
-    private readonly int _contribuyenteId;
+    private int _contribuyenteId;
     private readonly string _rfc;
     private readonly string _nombre;
     private readonly FielStore _fielStore;
@@ -228,8 +228,9 @@ public partial class FielCertificadoViewModel : ObservableObject
             {
                 // Central storage runs after this write and gets contribuyente.Id. If it throws,
                 // the catch reports the error, but the paths and password saved here stay in
-                // place.
+                // place, and the new id is kept so a retry updates this row.
                 await _contribuyenteRepo.AddAsync(contribuyente);
+                _contribuyenteId = contribuyente.Id;
             }
 
             // Central FIEL storage
