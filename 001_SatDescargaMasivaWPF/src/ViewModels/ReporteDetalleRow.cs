@@ -6,8 +6,9 @@ public class ReporteDetalleRow
     public string Cantidad { get; set; } = "";
     public decimal? Total { get; set; }
     /// <summary>
-    /// N2 follows the current culture without a symbol, e.g. 1234.5 gives "1,234.50" in en-US.
+    /// N2 follows the current culture without a symbol, e.g. 1234.5 gives "1,234.50" in en-US; a
+    /// row without data shows 0 in the same form.
     /// </summary>
-    public string TotalDisplay => Total.HasValue ? Total.Value.ToString("N2") : "$0.00";
+    public string TotalDisplay => (Total ?? 0m).ToString("N2");
     public bool IsBold { get; set; }
 }

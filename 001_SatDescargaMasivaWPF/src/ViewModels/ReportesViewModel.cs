@@ -106,6 +106,7 @@ public partial class ReportesViewModel : ObservableObject
 
         try
         {
+            ExportStatus = string.Empty;
             var contribuyenteId = _session.ContribuyenteId;
 
             ReportePeriodo emitidos, recibidos;
@@ -202,9 +203,8 @@ public partial class ReportesViewModel : ObservableObject
             // chart series has periods even though the detail query failed or returned nothing.
             HayDatos = HayDatos || emitidos.Periodos.Count > 0 || recibidos.Periodos.Count > 0;
 
-            // ExportStatus is not cleared at the start of a run, so a detail-table failure message
-            // from this run, or any earlier non-error message, survives here; only an empty status
-            // or a previous "Error al generar" message is replaced by the success text.
+            // ExportStatus is cleared at the start of a run, so only a detail-table failure message
+            // from this run survives here; otherwise the success text is shown.
             if (string.IsNullOrEmpty(ExportStatus) || ExportStatus.StartsWith("Error al generar"))
                 ExportStatus = $"Reporte {AgrupacionSeleccionada} generado para {anio}.";
         }
