@@ -94,12 +94,13 @@ public partial class DbConfigWizardViewModel : ObservableObject
 
     /// <summary>
     /// Every provider change resets User to the provider's default login, discarding whatever the
-    /// user typed.
+    /// user typed, and clears the test status, so Save asks for a test of the new provider.
     /// </summary>
     partial void OnSelectedProviderChanged(DbProviderType value)
     {
         OnPropertyChanged(nameof(IsNetworkMode));
         OnPropertyChanged(nameof(IsSqliteMode));
+        DbStatusMessage = string.Empty;
         if (value == DbProviderType.PostgreSql)
         {
             _isPostgreSql = true;
