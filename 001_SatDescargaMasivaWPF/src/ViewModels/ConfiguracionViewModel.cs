@@ -617,10 +617,13 @@ public partial class ConfiguracionViewModel : ObservableObject
 
             await _contribuyenteRepo.UpdateAsync(SelectedContribuyente);
 
-            // A failure removing the central record is reported by the catch below; the local
-            // paths and password are already cleared and saved, so the user can retry.
             if (_fielRepository != null)
-                await _fielRepository.DeleteAsync(SelectedContribuyente.Id);
+            {
+                // Failures removing the central record are ignored; the local paths and password
+                // are already cleared and saved.
+                try { await _fielRepository.DeleteAsync(SelectedContribuyente.Id); }
+                catch (Exception) { }
+            }
 
             CertificadoPath = null;
             KeyPath = null;
