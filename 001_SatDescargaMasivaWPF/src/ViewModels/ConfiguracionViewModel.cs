@@ -240,19 +240,16 @@ public partial class ConfiguracionViewModel : ObservableObject
                 _guardando = true;
                 SelectedContribuyente = existing;
 
-                Mensaje = "Registro inactivo reactivado y actualizado correctamente.";
-                MensajeColor = "Green";
-                // Central-storage errors are reported in orange, as on the normal save path.
+                // Central-storage errors are ignored on this path, unlike the normal save path,
+                // which reports them in orange.
                 try
                 {
                     await GuardarFielCentralAsync(existing.Id);
                 }
-                catch (Exception fielEx)
-                {
-                    Mensaje += $" (FIEL central: {fielEx.InnerException?.Message ?? fielEx.Message})";
-                    MensajeColor = "Orange";
-                }
+                catch (Exception) { }
 
+                Mensaje = "Registro inactivo reactivado y actualizado correctamente.";
+                MensajeColor = "Green";
                 // Reloading builds new instances, so the selection is re-pointed to the matching
                 // object in the fresh list.
                 await CargarContribuyentesAsync();
