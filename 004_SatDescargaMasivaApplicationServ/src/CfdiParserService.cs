@@ -86,7 +86,7 @@ public class CfdiParserService : ICfdiParserService
         var meta = new CfdiMetadata
         {
             Tipo = tipo,
-            Version = GetAttributeValue(comprobante, "Version", cfdiNs) ?? "4.0",
+            Version = GetAttributeValue(comprobante, "Version", cfdiNs) is { Length: > 0 } version ? version : "4.0",
             EfectoComprobante = TipoEfecto.GetValueOrDefault(tipo, "Desconocido"),
             Serie = GetAttributeValue(comprobante, "Serie", cfdiNs),
             Folio = GetAttributeValue(comprobante, "Folio", cfdiNs),
@@ -302,19 +302,20 @@ public class CfdiParserService : ICfdiParserService
             if (attr.Value.StartsWith("http://www.sat.gob.mx/Pagos"))
                 return XNamespace.Get(attr.Value);
         }
-        return PagosNs20;
+        // Declared on the complement itself: take the Pagos element's own namespace.
+        return doc.Descendants().FirstOrDefault(e => e.Name.LocalName == "Pagos")?.Name.Namespace ?? PagosNs20;
     }
 
     private static XNamespace ResolveNominaNamespace(XDocument doc)
     {
         foreach (var attr in doc.Root?.Attributes() ?? Enumerable.Empty<XAttribute>())
         {
-            // Same prefix rule as for Pagos: the first root declaration starting with this text is
-            // used.
-            if (attr.Value.StartsWith("http://www.sat.gob.mx/Nomina"))
+            // Same prefix rule as for Pagos, ignoring case (the standard URIs are lowercase): the
+            // first root declaration starting with this text is used.
+            if (attr.Value.StartsWith("http://www.sat.gob.mx/nomina", StringComparison.OrdinalIgnoreCase))
                 return XNamespace.Get(attr.Value);
         }
-        return NominaNs12;
+        return doc.Descendants().FirstOrDefault(e => e.Name.LocalName == "Nomina")?.Name.Namespace ?? NominaNs12;
     }
 
     private static void ParseEmisor(XElement comprobante, XNamespace ns, CfdiMetadata meta)
@@ -572,7 +573,9 @@ public class CfdiParserService : ICfdiParserService
         
         var pagoInfo = new CfdiPagoInfo
         {
-            MontoTotalPagos = ParseDecimal(pagoList.Attribute("MontoTotalPagos")?.Value
+            // Pagos 2.0 keeps the total on its Totales child.
+            MontoTotalPagos = ParseDecimal(pagoList.Element(pagosNs + "Totales")?.Attribute("MontoTotalPagos")?.Value
+                            ?? pagoList.Attribute("MontoTotalPagos")?.Value
                             ?? pagoList.Attribute("Total")?.Value)
         };
 
@@ -637,10 +640,10 @@ public class CfdiParserService : ICfdiParserService
                                     meta.Ieps = (meta.Ieps ?? 0) + importeDr.Value;
                                 }
                             }
-                            // BaseDR is added for every transfer regardless of tax. A document
-                            // with both IVA and IEPS transfers on the same base gets that base
-                            // counted twice in Subtotal.
-                            doc.Subtotal += ParseDecimal(td.Attribute("BaseDR")?.Value) ?? 0;
+                            // BaseDR is added for every transfer but IEPS, so a base carrying
+                            // both IVA and IEPS is counted once in Subtotal.
+                            if (!(impuestoDr == "003" || impuestoDr == "3" || impuestoDr == "IEPS"))
+                                doc.Subtotal += ParseDecimal(td.Attribute("BaseDR")?.Value) ?? 0;
                             if (impuestoDr == "002" || impuestoDr == "2" || impuestoDr == "IVA")
                                 doc.IvaTrasladado += importeDr ?? 0;
                         }

@@ -72,7 +72,8 @@ public class CfdiParserServiceTests
         Assert.Equal(("P", "Pago", "XXX", 0m), (meta.Tipo, meta.EfectoComprobante, meta.Moneda, meta.Total));
         // A payment's IVA is the sum of its TrasladoDR IVA.
         Assert.Equal(1440m, meta.Iva);
-        var pago = Assert.Single(meta.PagoInfo!.Pagos);
+        Assert.Equal(8580m, meta.PagoInfo!.MontoTotalPagos);
+        var pago = Assert.Single(meta.PagoInfo.Pagos);
         Assert.Equal((new DateTime(2026, 2, 10, 12, 0, 0), "03", 8580m, "SPEI0210"),
             (pago.FechaPago, pago.FormaDePagoP, pago.Monto, pago.NumOperacion));
         var dr = Assert.Single(pago.DoctosRelacionados);
@@ -94,6 +95,22 @@ public class CfdiParserServiceTests
         var p = Assert.Single(n.Percepciones);
         Assert.Equal(("001", 12000m, 0m), (p.Tipo, p.ImporteGravado, p.ImporteExento));
         Assert.Equal([("002", 1750m), ("001", 300m)], n.Deducciones.Select(d => (d.Tipo, d.ImporteGravado)));
+    }
+
+    [Fact]
+    public void Complement_namespace_is_found_on_the_root_in_lowercase_or_on_the_node()
+    {
+        var nomina = _parser.ParsearMetadata(Sample("nomina.xml").Replace("mx/nomina12\"", "mx/nomina\""));
+        Assert.Single(nomina.NominaInfo!.Percepciones);
+
+        // Pagos 1.0 declared on the complement node rather than the root.
+        XNamespace pagos10 = "http://www.sat.gob.mx/Pagos";
+        var doc = XDocument.Parse(Sample("pago.xml"));
+        foreach (var e in doc.Descendants().Where(e => e.Name.NamespaceName.EndsWith("Pagos20")))
+            e.Name = pagos10 + e.Name.LocalName;
+        doc.Descendants(pagos10 + "Pagos").Single().Attributes().First(a => a.IsNamespaceDeclaration).Remove();
+        var pago = Assert.Single(_parser.ParsearMetadata(doc.ToString()).PagoInfo!.Pagos);
+        Assert.Single(pago.DoctosRelacionados);
     }
 
     [Fact]
