@@ -467,7 +467,8 @@ public class DescargaMasivaService : IDescargaMasivaService
         catch (SatDownloadException ex)
         {
             AppLogger.Debug($"ReanudarSolicitud: Error SatDownloadException: {ex.Message}");
-            solicitud.Estado = "error";
+            // A polling timeout leaves the request pending at the SAT: it stays resumable.
+            solicitud.Estado = ex.InnerException is TimeoutException ? "en_progreso" : "error";
             solicitud.MensajeError = ex.Message;
             await solicitudRepo.UpdateAsync(solicitud).ConfigureAwait(false);
             throw;
@@ -784,10 +785,10 @@ public class DescargaMasivaService : IDescargaMasivaService
         var solicitud = await solicitudRepo.GetByIdAsync(solicitudId).ConfigureAwait(false)
             ?? throw new InvalidOperationException($"Solicitud con ID {solicitudId} no encontrada.");
 
-        // "procesando" counts as already running, so a second call while a download is active
-        // returns without doing anything. A request left stuck in "procesando" after a crash has
-        // to go through ReanudarSolicitudAsync, which accepts that state.
-        if (solicitud.Estado is "completada" or "procesando")
+        // Only a "pendiente" request is sent to the SAT. Any other state was already sent, ended
+        // or is running, and sending it again would spend one of the period's two requests. A
+        // request left stuck in "procesando" or "en_progreso" goes through ReanudarSolicitudAsync.
+        if (solicitud.Estado != "pendiente")
         {
             AppLogger.Warning($"La solicitud {solicitudId} ya está {solicitud.Estado}.");
             return;
@@ -888,7 +889,8 @@ public class DescargaMasivaService : IDescargaMasivaService
         catch (SatDownloadException ex)
         {
             AppLogger.Debug($"ProcesarSolicitud: Error SatDownloadException: {ex.Message}");
-            solicitud.Estado = "error";
+            // A polling timeout leaves the request pending at the SAT: it stays resumable.
+            solicitud.Estado = ex.InnerException is TimeoutException ? "en_progreso" : "error";
             solicitud.MensajeError = ex.Message;
             await solicitudRepo.UpdateAsync(solicitud).ConfigureAwait(false);
             throw;
@@ -1100,9 +1102,8 @@ public class DescargaMasivaService : IDescargaMasivaService
                 AppLogger.Info($"Paquete Metadata {paqueteId}: {paqueteParsed} registros parseados, {paqueteUpdated} actualizados, {paqueteInserted} insertados, {paqueteErrors} errores.");
                 metadataBytes = null!;
             }
-            // Metadata runs set this message, but the shared summary below overwrites it. Their
-            // totalParsed and totalDuplicados values end up in that summary instead.
-            solicitud.MensajeError = $"Verificación completada: {totalUpdated} registros actualizados, {totalInserted} nuevos encontrados.";
+            // The shared summary below takes this text for Metadata runs and adds the error count.
+            solicitud.MensajeError = $"Verificación completada: {totalUpdated} registros actualizados, {totalInserted} nuevos encontrados";
         }
         else
         {
@@ -1267,7 +1268,9 @@ public class DescargaMasivaService : IDescargaMasivaService
 
         // The summary is stored in MensajeError even when it reports success. Consumers read that
         // field for the outcome text as well as for errors.
-        var resumen = $"Completada. {totalParsed} nuevos, {totalDuplicados} duplicados";
+        var resumen = string.Equals(solicitud.TipoSolicitudSat, "Metadata", StringComparison.OrdinalIgnoreCase)
+            ? solicitud.MensajeError
+            : $"Completada. {totalParsed} nuevos, {totalDuplicados} duplicados";
         if (totalErrors > 0) resumen += $", {totalErrors} errores";
         resumen += ".";
 
@@ -1420,14 +1423,14 @@ public class DescargaMasivaService : IDescargaMasivaService
                 return (result, token);
         }
 
-        // Running out of attempts throws with the SAT request ID in the message. The request was
-        // stored as "en_progreso" before polling started, and ReanudarSolicitudAsync only accepts
-        // that state or "procesando" with an IdSolicitudSat, so it can be resumed later.
+        // Running out of attempts throws with the SAT request ID in the message and a
+        // TimeoutException inside, on which the callers keep the request "en_progreso": with its
+        // IdSolicitudSat it can be verified or resumed later.
         var timeoutMsg = $"La descarga no se completó después de {maxAttempts} intentos " +
             $"(~{maxAttempts * PollingInterval.TotalSeconds} segundos). " +
             $"IdSolicitud: {idSolicitud}. Puede reintentar manualmente con este ID.";
         AppLogger.Warning($"Timeout en solicitud {idSolicitud} después de {maxAttempts} intentos.");
-        throw new SatDownloadException(timeoutMsg, idSolicitud);
+        throw new SatDownloadException(timeoutMsg, idSolicitud, new TimeoutException(timeoutMsg));
     }
 
     /// <summary>

@@ -115,6 +115,9 @@ public class DescargaMasivaTests
         await service.CancelarSolicitudAsync(otra.Id);
         var cancelada = await Solicitud(host, otra.Id);
         Assert.Equal(("cancelada", "Cancelada por el usuario."), (cancelada.Estado, cancelada.MensajeError));
+        // Processing it again sends no new request to the SAT.
+        await service.ProcesarSolicitudAsync(otra.Id);
+        Assert.Equal("cancelada", (await Solicitud(host, otra.Id)).Estado);
 
         using var scope = host.Services.CreateScope();
         var repo = scope.ServiceProvider.GetRequiredService<ISolicitudRepository>();
