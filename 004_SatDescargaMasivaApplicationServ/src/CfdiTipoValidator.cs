@@ -33,7 +33,7 @@ public class CfdiTipoValidator : ICfdiTipoValidator
     {
         // Returns the Spanish effect name for a known code, e.g. "P" gives "Pago", and
         // "Desconocido" for anything else.
-        return Efectos.GetValueOrDefault(tipoDeComprobante, "Desconocido");
+        return Efectos.GetValueOrDefault(tipoDeComprobante ?? string.Empty, "Desconocido");
     }
 
     public bool EsTipoValido(string tipoDeComprobante)

@@ -184,8 +184,7 @@ public class DataMigrationService
                     if (targetXmlCount > 0)
                     {
                         var recordsCreated = await RebuildDatabaseFromXmlsAsync(targetRfcDir, targetDb, targetPath, rfcDir.Rfc);
-                        // This adds the number of inserted records, not a count of databases.
-                        result.DatabasesCreated += recordsCreated;
+                        result.DatabasesCreated += recordsCreated > 0 ? 1 : 0;
                         AppLogger.Info($"[Migration] Created database with {recordsCreated} CFDI records for RFC '{rfcDir.Rfc}' from {targetXmlCount} XML files");
                     }
                 }
@@ -820,7 +819,8 @@ public class DataMigrationService
         catch (Exception ex)
         {
             AppLogger.Error($"[Migration] Error rebuilding DB from XMLs: {ex.Message}");
-            return 0;
+            // Rethrown so that the RFC's error is counted and the run does not report success.
+            throw;
         }
     }
 

@@ -201,7 +201,7 @@ public class LibroIvaService : ILibroIvaService
             TotalIvaRetenidoTrasladado = totalRetenidoTrasladado,
             TotalIvaRetenidoAcreditable = totalRetenidoAcreditable,
             TotalPpdPendientes = ppdPendientes.Count,
-            TotalIvaPpdPendiente = ppdPendientes.Sum(c => c.Iva ?? 0)
+            TotalIvaPpdPendiente = ppdRows.Sum(r => r.Iva)
         };
 
         // Resumen por tipo de CFDI

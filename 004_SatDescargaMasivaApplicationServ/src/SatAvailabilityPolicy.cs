@@ -153,12 +153,13 @@ public sealed class SatAvailabilityPolicy : ISatAvailabilityPolicy
                 catch (Exception exception)
                 {
                     // Only the final failure counts toward the circuit, so retried attempts do not
-                    // open it early. A non-transient failure ends the trial without counting.
+                    // open it early. A non-transient failure of the trial call ends the trial
+                    // without counting; other calls leave a running trial alone.
                     if (IsTransient(exception, cancellationToken))
                     {
                         RecordTransientFailure(circuit);
                     }
-                    else
+                    else if (trial)
                     {
                         ResetTrial(circuit);
                     }

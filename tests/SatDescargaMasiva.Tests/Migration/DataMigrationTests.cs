@@ -75,7 +75,7 @@ public class DataMigrationTests
         var result = await migration.MigrateAsync(status.OldPath, status.CurrentDataFolder);
         Assert.Empty(result.Errors);
         Assert.True(result.Success);
-        Assert.Equal((5, 1, 1, 3), (result.XmlsMigrated, result.AcusesMigrated, result.DatabasesMigrated, result.DatabasesCreated));
+        Assert.Equal((5, 1, 1, 1), (result.XmlsMigrated, result.AcusesMigrated, result.DatabasesMigrated, result.DatabasesCreated));
         Assert.True(File.Exists(Path.Combine(host.DataFolder, TestHost.Rfc, "2026", "02", "pago.xml")));
 
         // The copied data.db: paths point into the data folder, and its rows carry Master.db's id.
