@@ -7,6 +7,8 @@ public sealed class SatServerOptions
     public string CfdiFolder { get; set; } = ".";
     public string? CanceladosFile { get; set; }
     public string? ContribuyentesFile { get; set; }
+    /// <summary>CFDIs (or metadata lines) per package; a larger request is split into packages _01, _02...</summary>
+    public int CfdisPorPaquete { get; set; } = 200000;
 
     public static SatServerOptions Parse(string[] args)
     {
@@ -19,6 +21,7 @@ public sealed class SatServerOptions
                 case "--cfdis": options.CfdiFolder = args[i + 1]; break;
                 case "--cancelados": options.CanceladosFile = args[i + 1]; break;
                 case "--contribuyentes": options.ContribuyentesFile = args[i + 1]; break;
+                case "--por-paquete": options.CfdisPorPaquete = int.Parse(args[i + 1]); break;
             }
         }
         return options;

@@ -44,6 +44,7 @@ public static partial class SoapServices
         var tokens = new ConcurrentDictionary<string, Token>();
         var solicitudes = new ConcurrentDictionary<string, Solicitud>(StringComparer.OrdinalIgnoreCase);
         var repeticiones = new ConcurrentDictionary<string, int>();
+        var porPaquete = Math.Max(1, state.Options.CfdisPorPaquete);
 
         app.MapPost("/Autenticacion/Autenticacion.svc", async (HttpContext ctx) =>
         {
@@ -127,10 +128,13 @@ public static partial class SoapServices
                     return Xml(Response(operation, $"<{operation}Result CodEstatus=\"5004\" EstadoSolicitud=\"0\" " +
                         "CodigoEstadoSolicitud=\"5004\" NumeroCFDIs=\"0\" Mensaje=\"No se encontró la solicitud\"/>"));
 
-                // Finished at once (3) with its one package, or refused (5) when nothing matched.
+                // Finished at once (3) with its packages, each in its own IdsPaquetes element, or
+                // refused (5) when nothing matched.
+                var paquetes = string.Concat(Enumerable.Range(1, (found.Cfdis.Count + porPaquete - 1) / porPaquete)
+                    .Select(n => $"<IdsPaquetes>{found.Id}_{n:00}</IdsPaquetes>"));
                 return Xml(Response(operation, found.Cfdis.Count > 0
                     ? $"<{operation}Result CodEstatus=\"5000\" EstadoSolicitud=\"3\" CodigoEstadoSolicitud=\"5000\" " +
-                      $"NumeroCFDIs=\"{found.Cfdis.Count}\" Mensaje=\"Solicitud Aceptada\"><IdsPaquetes>{found.Id}_01</IdsPaquetes></{operation}Result>"
+                      $"NumeroCFDIs=\"{found.Cfdis.Count}\" Mensaje=\"Solicitud Aceptada\">{paquetes}</{operation}Result>"
                     : $"<{operation}Result CodEstatus=\"5000\" EstadoSolicitud=\"5\" CodigoEstadoSolicitud=\"5004\" " +
                       "NumeroCFDIs=\"0\" Mensaje=\"No se encontró la información\"/>"));
             }
@@ -148,10 +152,12 @@ public static partial class SoapServices
             {
                 var (rfc, peticion) = CheckSigned(ctx, doc, tokens);
                 var idPaquete = peticion.GetAttribute("IdPaquete");
-                var idSolicitud = idPaquete.EndsWith("_01", StringComparison.Ordinal) ? idPaquete[..^3] : string.Empty;
-                if (!solicitudes.TryGetValue(idSolicitud, out var found) || found.Rfc != rfc || found.Cfdis.Count == 0)
+                var idSolicitud = idPaquete.Length > 3 && idPaquete[^3] == '_' ? idPaquete[..^3] : string.Empty;
+                var cfdis = solicitudes.TryGetValue(idSolicitud, out var found) && int.TryParse(idPaquete[^2..], out var n) && n > 0
+                    ? found.Cfdis.Skip((n - 1) * porPaquete).Take(porPaquete).ToList() : [];
+                if (found == null || found.Rfc != rfc || cfdis.Count == 0)
                     throw new Rechazo("5004", "No se encontró la información");
-                paquete = Convert.ToBase64String(Zip(found, idPaquete));
+                paquete = Convert.ToBase64String(Zip(found with { Cfdis = cfdis }, idPaquete));
             }
             catch (Rechazo r)
             {

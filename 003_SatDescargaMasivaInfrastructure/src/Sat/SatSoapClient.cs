@@ -491,11 +491,12 @@ public class SatSoapClient : ISatDownloadService
             var mensaje = resultElement!.Attribute("Mensaje")?.Value ?? string.Empty;
             var codigoEstado = resultElement!.Attribute("CodigoEstadoSolicitud")?.Value ?? string.Empty;
 
-            var packageIds = resultElement.Elements()
-                .FirstOrDefault(e => e.Name.LocalName == "IdsPaquetes")?.Value ?? string.Empty;
+            // Each package usually comes in its own IdsPaquetes element; all of them are read.
+            var packageIds = string.Join(",", resultElement.Elements()
+                .Where(e => e.Name.LocalName == "IdsPaquetes").Select(e => e.Value));
 
-            // Package IDs may be separated by commas, semicolons or spaces. For example, "A,B; C"
-            // becomes [A, B, C].
+            // Package IDs may also be separated by commas, semicolons or spaces. For example,
+            // "A,B; C" becomes [A, B, C].
             var paquetes = packageIds.Split([',', ';', ' '], StringSplitOptions.RemoveEmptyEntries)
                 .Select(p => p.Trim())
                 .Where(p => !string.IsNullOrWhiteSpace(p))

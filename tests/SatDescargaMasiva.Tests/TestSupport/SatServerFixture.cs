@@ -8,7 +8,8 @@ namespace SatDescargaMasiva.Tests.TestSupport;
 /// The one stand-in SAT server of the test run (SATDM_SAT_URL is process-wide, so every test that
 /// talks to the SAT uses this same server): started on first use on a free loopback port, serving
 /// the sample CFDIs of Data/Cfdi and Data/SatServer with the cancelled list Data/SatServer/cancelados.txt
-/// (and Data/SatServer/contribuyentes.txt for the portal, when present). Call before building a TestHost.
+/// (and Data/SatServer/contribuyentes.txt for the portal, when present), one CFDI per package.
+/// Call before building a TestHost.
 /// </summary>
 public static class SatServerFixture
 {
@@ -30,7 +31,8 @@ public static class SatServerFixture
             Port = 0,
             CfdiFolder = folder,
             CanceladosFile = TestHost.DataPath("SatServer", "cancelados.txt"),
-            ContribuyentesFile = TestHost.DataPath("SatServer", "contribuyentes.txt")
+            ContribuyentesFile = TestHost.DataPath("SatServer", "contribuyentes.txt"),
+            CfdisPorPaquete = 1
         });
         await app.StartAsync();
         var baseAddress = SatServerHost.BaseAddress(app);
