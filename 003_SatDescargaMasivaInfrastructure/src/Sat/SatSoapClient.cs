@@ -469,10 +469,9 @@ public class SatSoapClient : ISatDownloadService
         var resultElement = doc.Descendants()
             .FirstOrDefault(e => e.Name.LocalName.EndsWith("Result"));
 
-        // When no element ends in "Result", an element named exactly "VerificaResult" could not be
-        // present either. That means the legacy branch only runs for a document that has none, and
-        // the method falls through to the "NoData" error.
-        if (resultElement == null)
+        // A result without EstadoSolicitud may be the legacy reply, whose VerificaResult element
+        // holds the encoded XML; with neither, the method falls through to the "NoData" error.
+        if (string.IsNullOrWhiteSpace(resultElement?.Attribute("EstadoSolicitud")?.Value))
         {
             var legacyResult = doc.Descendants()
                 .FirstOrDefault(e => e.Name.LocalName == "VerificaResult")?.Value;

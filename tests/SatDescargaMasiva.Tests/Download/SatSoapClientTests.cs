@@ -1,5 +1,7 @@
+using System.Net;
 using System.Security.Cryptography;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Logging.Abstractions;
 using Org.BouncyCastle.Security;
 using Org.BouncyCastle.X509;
 using SatDescargaMasiva.Application.Services;
@@ -44,5 +46,28 @@ public class SatSoapClientTests
         var firmaAjena = await client.SolicitarDescargaAsync(token, company.Rfc, string.Empty,
             "2026-01-06T00:00:00", "2026-01-31T00:00:00", "Recibidas", "CFDI");
         Assert.Equal(("302", false), (firmaAjena.CodEstatus, firmaAjena.IsSuccess));
+    }
+
+    /// <summary>A verification reply in the legacy form: the result's XML encoded inside VerificaResult.</summary>
+    [Fact]
+    public async Task Verificar_LegacyEncodedReply_IsParsed()
+    {
+        var legacy = WebUtility.HtmlEncode("<Verificacion><Estado>Terminado</Estado><Codigo>5000</Codigo>" +
+            "<Paquete>ID_01</Paquete><Paquete>ID_02</Paquete></Verificacion>");
+        var client = new SatSoapClient(new HttpClient(new Respuesta(
+            "<s:Envelope xmlns:s=\"http://schemas.xmlsoap.org/soap/envelope/\"><s:Body><VerificaSolicitudDescargaResponse " +
+            $"xmlns=\"http://DescargaMasivaTerceros.sat.gob.mx\"><VerificaResult>{legacy}</VerificaResult></VerificaSolicitudDescargaResponse></s:Body></s:Envelope>")),
+            NullLogger<SatSoapClient>.Instance);
+        using var rsa = RSA.Create(2048);
+        client.SetFiel("EPR800101AB1", string.Empty, string.Empty, DotNetUtilities.GetRsaKeyPair(rsa).Private, "CN=AC", "1");
+
+        var result = await client.VerificarSolicitudAsync("token", "EPR800101AB1", string.Empty, "ID");
+        Assert.Equal((5, "5000", "ID_01;ID_02"), (result.StatusCode, result.Codigo, string.Join(";", result.PaquetesIds)));
+    }
+
+    private sealed class Respuesta(string xml) : HttpMessageHandler
+    {
+        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken) =>
+            Task.FromResult(new HttpResponseMessage(HttpStatusCode.OK) { Content = new StringContent(xml) });
     }
 }
