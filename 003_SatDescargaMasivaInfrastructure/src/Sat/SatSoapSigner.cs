@@ -29,7 +29,9 @@ public static class SatSoapSigner
             .OrderBy(kvp => kvp.Key, StringComparer.Ordinal)
             .ToList();
 
-        var attrStr = string.Join(" ", sortedAttrs.Select(kvp => $"{kvp.Key}=\"{kvp.Value}\""));
+        // Values are escaped as canonical XML writes attribute values, so the body stays well formed
+        // and its canonical form is exactly the digested text (an RFC may hold '&', for example).
+        var attrStr = string.Join(" ", sortedAttrs.Select(kvp => $"{kvp.Key}=\"{EscapeAttribute(kvp.Value)}\""));
 
         // Digest input: the same two elements as in the body with the Signature removed, per the
         // enveloped-signature transform, written with an explicit des namespace and an explicit
@@ -84,4 +86,7 @@ public static class SatSoapSigner
     /// prints as an empty string.
     /// </summary>
     private static string EncodeXml(string text) => SecurityElement.Escape(text) ?? text;
+
+    private static string EscapeAttribute(string value) => value.Replace("&", "&amp;").Replace("<", "&lt;")
+        .Replace("\"", "&quot;").Replace("\t", "&#x9;").Replace("\n", "&#xA;").Replace("\r", "&#xD;");
 }

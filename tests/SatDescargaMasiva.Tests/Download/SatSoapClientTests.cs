@@ -15,7 +15,7 @@ public class SatSoapClientTests
 {
     /// <summary>
     /// What the SAT answers to an unknown token, an unknown request id and a signature that is not
-    /// the certificate's, as the registered ISatDownloadService reports it to DescargaMasivaService.
+    /// the certificate's (or an RFC that is not), as the registered ISatDownloadService reports it to DescargaMasivaService.
     /// </summary>
     [Fact]
     public async Task UnknownToken_UnknownRequest_AndForeignSignature_AreReportedAsTheServiceExpects()
@@ -46,6 +46,13 @@ public class SatSoapClientTests
         var firmaAjena = await client.SolicitarDescargaAsync(token, company.Rfc, string.Empty,
             "2026-01-06T00:00:00", "2026-01-31T00:00:00", "Recibidas", "CFDI");
         Assert.Equal(("302", false), (firmaAjena.CodEstatus, firmaAjena.IsSuccess));
+
+        // An RFC holding '&' is sent escaped: the signature holds, and the RFC is refused as not the certificate's.
+        client.SetFiel(new FielData("M&M800101AB1", string.Empty, Convert.ToBase64String(cer),
+            await File.ReadAllBytesAsync(company.KeyPath!), company.KeyPasswordEncrypted!));
+        var conAmpersand = await client.SolicitarDescargaAsync(token, company.Rfc, string.Empty,
+            "2026-01-06T00:00:00", "2026-01-31T00:00:00", "Recibidas", "CFDI");
+        Assert.Equal("303", conAmpersand.CodEstatus);
     }
 
     /// <summary>A verification reply in the legacy form: the result's XML encoded inside VerificaResult.</summary>
