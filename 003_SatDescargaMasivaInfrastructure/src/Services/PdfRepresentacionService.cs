@@ -75,9 +75,13 @@ public class PdfRepresentacionService : IPdfRepresentacionService
         string fechaTimbrado = complemento?.Attribute("FechaTimbrado")?.Value ?? "";
         string rfcProvCertif = complemento?.Attribute("RfcProvCertif")?.Value ?? "";
         string selloSat = complemento?.Attribute("SelloSAT")?.Value ?? "";
-        string cadenaOriginal = complemento?.Attribute("CadenaOriginal")?.Value ?? "";
+        // Cadena original del TFD: ||Version|UUID|FechaTimbrado|RfcProvCertif|Leyenda|SelloCFD|NoCertificadoSAT||,
+        // leaving out the attributes that are absent.
+        string cadenaOriginal = complemento == null ? "" : "||" + string.Join("|",
+            new[] { "Version", "UUID", "FechaTimbrado", "RfcProvCertif", "Leyenda", "SelloCFD", "NoCertificadoSAT" }
+                .Select(a => complemento.Attribute(a)?.Value).Where(v => !string.IsNullOrEmpty(v))) + "||";
 
-        string qrUrl = BuildQrUrl(cfdiUuid, emisorRfc, receptorRfc, total, selloSat);
+        string qrUrl = BuildQrUrl(cfdiUuid, emisorRfc, receptorRfc, total, selloCfd);
         byte[] qrBytes = GenerateQrCode(qrUrl);
 
         var conceptosItems = ParseConceptos(conceptos, ns);
@@ -561,7 +565,7 @@ public class PdfRepresentacionService : IPdfRepresentacionService
         "04" => "Tarjeta de crédito",
         "05" => "Monedero electrónico",
         "06" => "Dinero electrónico",
-        "08" => "Tarjeta de débito",
+        "08" => "Vales de despensa",
         "12" => "Dación en pago",
         "13" => "Pago por subrogación",
         "14" => "Pago por consignación",
@@ -733,9 +737,9 @@ public class PdfRepresentacionService : IPdfRepresentacionService
         return TimbreNs;
     }
 
-    private static string BuildQrUrl(string uuid, string emisorRfc, string receptorRfc, string total, string selloSat)
+    private static string BuildQrUrl(string uuid, string emisorRfc, string receptorRfc, string total, string selloCfd)
     {
-        string trimmed = selloSat.Length >= 8 ? selloSat.Substring(selloSat.Length - 8) : selloSat;
+        string trimmed = selloCfd.Length >= 8 ? selloCfd.Substring(selloCfd.Length - 8) : selloCfd;
         var totalDec = ParseDecimal(total);
         return $"https://verificacfdi.facturaelectronica.sat.gob.mx/default.aspx?id={uuid}&re={emisorRfc}&rr={receptorRfc}&tt={totalDec:F6}&fe={trimmed}";
     }
@@ -791,8 +795,8 @@ public class PdfRepresentacionService : IPdfRepresentacionService
                 Importe = Attr(c, "Importe"),
                 Descuento = Attr(c, "Descuento"),
                 ObjetoImp = Attr(c, "ObjetoImp"),
-                CuentaPredial = c.Elements().FirstOrDefault(e => e.Name.LocalName == "CuentaPredial")?.Value ?? "",
-                Pedimento = c.Elements().FirstOrDefault(e => e.Name.LocalName == "InformacionAduanera")?.Value ?? "",
+                CuentaPredial = c.Elements().FirstOrDefault(e => e.Name.LocalName == "CuentaPredial")?.Attribute("Numero")?.Value ?? "",
+                Pedimento = c.Elements().FirstOrDefault(e => e.Name.LocalName == "InformacionAduanera")?.Attribute("NumeroPedimento")?.Value ?? "",
                 Traslados = ParseImpuestosGroup(impuestos, "Traslados", "Traslado"),
                 Retenciones = ParseImpuestosGroup(impuestos, "Retenciones", "Retencion")
             });

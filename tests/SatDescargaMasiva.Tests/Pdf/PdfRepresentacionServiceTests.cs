@@ -21,5 +21,9 @@ public class PdfRepresentacionServiceTests
         Assert.Contains("EPR800101AB1", text);
         Assert.Contains("CACX7605101P8", text);
         Assert.Contains("$ 580.00", text);
+        // The concept's customs document and property account, and the TFD's original chain built from its attributes.
+        Assert.Contains("5001234", text);
+        Assert.Contains("9876543210", text);
+        Assert.Contains("||1.1|6F1C2A3B-4D5E-4F60-8A9B-0C1D2E3F4A5B|2025-03-14T10:21:00|SPR190613I52|U2VsbG9EZVBydWViYQ==|30001000000500003456||", text);
     }
 }
