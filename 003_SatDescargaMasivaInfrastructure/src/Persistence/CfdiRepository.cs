@@ -127,9 +127,9 @@ public class CfdiRepository : ICfdiRepository
             .Select(c => c.Uuid)
             .ToListAsync();
 
-        // Only UUIDs already stored are dropped. An empty batch returns above before any query
-        // runs.
-        var nuevos = cfdIsList.Where(c => !existingUuids.Contains(c.Uuid)).ToList();
+        // UUIDs already stored are dropped, and a UUID repeated in the batch is added once. An
+        // empty batch returns above before any query runs.
+        var nuevos = cfdIsList.Where(c => !existingUuids.Contains(c.Uuid)).DistinctBy(c => c.Uuid).ToList();
 
         if (nuevos.Count > 0)
         {

@@ -172,8 +172,9 @@ public class SqlServerInitializer : IDbInitializer
             var rfcDbName = $"SatCFDI_{sanitizedRfc}";
             builder2.InitialCatalog = rfcDbName;
 
-            // Ensure RFC database exists
+            // Ensure RFC database and its tables exist
             await EnsureDatabaseInternalAsync(builder2.ConnectionString);
+            await EnsureSchemaAsync(builder2.ConnectionString);
 
             // Reconnect to master to read from legacy DB
             builder.InitialCatalog = databaseName;
