@@ -469,10 +469,9 @@ public class SatSoapClient : ISatDownloadService
         var resultElement = doc.Descendants()
             .FirstOrDefault(e => e.Name.LocalName.EndsWith("Result"));
 
-        // When no element ends in "Result", an element named exactly "VerificaResult" could not be
-        // present either. That means the legacy branch only runs for a document that has none, and
-        // the method falls through to the "NoData" error.
-        if (resultElement == null)
+        // A result without EstadoSolicitud may be the legacy reply, whose VerificaResult element
+        // holds the encoded XML; with neither, the method falls through to the "NoData" error.
+        if (string.IsNullOrWhiteSpace(resultElement?.Attribute("EstadoSolicitud")?.Value))
         {
             var legacyResult = doc.Descendants()
                 .FirstOrDefault(e => e.Name.LocalName == "VerificaResult")?.Value;
@@ -491,11 +490,12 @@ public class SatSoapClient : ISatDownloadService
             var mensaje = resultElement!.Attribute("Mensaje")?.Value ?? string.Empty;
             var codigoEstado = resultElement!.Attribute("CodigoEstadoSolicitud")?.Value ?? string.Empty;
 
-            var packageIds = resultElement.Elements()
-                .FirstOrDefault(e => e.Name.LocalName == "IdsPaquetes")?.Value ?? string.Empty;
+            // Each package usually comes in its own IdsPaquetes element; all of them are read.
+            var packageIds = string.Join(",", resultElement.Elements()
+                .Where(e => e.Name.LocalName == "IdsPaquetes").Select(e => e.Value));
 
-            // Package IDs may be separated by commas, semicolons or spaces. For example, "A,B; C"
-            // becomes [A, B, C].
+            // Package IDs may also be separated by commas, semicolons or spaces. For example,
+            // "A,B; C" becomes [A, B, C].
             var paquetes = packageIds.Split([',', ';', ' '], StringSplitOptions.RemoveEmptyEntries)
                 .Select(p => p.Trim())
                 .Where(p => !string.IsNullOrWhiteSpace(p))
