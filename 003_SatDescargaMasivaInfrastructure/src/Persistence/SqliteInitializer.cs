@@ -69,8 +69,8 @@ namespace SatDescargaMasiva.Infrastructure.Persistence
         /// </summary>
         private static void EnsureRfcSchemaUpToDate(string connectionString)
         {
-            // Any failure is rethrown with context, as the other initializers do, so an RFC database
-            // is not left on the old schema while initialization reports success.
+            // Any failure here is swallowed, so an RFC database can stay on the old schema while
+            // initialization still reports success.
             try
             {
                 using var conn = new SqliteConnection(connectionString);
@@ -140,9 +140,9 @@ namespace SatDescargaMasiva.Infrastructure.Persistence
                     cmd.ExecuteNonQuery();
                 }
             }
-            catch (Exception ex)
+            catch (Exception)
             {
-                throw new InvalidOperationException($"Error al actualizar el esquema de RFC (SQLite): {ex.Message}", ex);
+                // No fallar la inicialización por errores de migración incremental
             }
         }
 

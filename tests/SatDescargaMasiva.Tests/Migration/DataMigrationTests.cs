@@ -92,6 +92,7 @@ public class DataMigrationTests
 
         // The rebuilt data.db: the company's CFDIs are found and can be updated by the program.
         session.SetContribuyente(company);
+        await session.EnsureRfcDatabaseAsync();
         using (var scope = host.Services.CreateScope())
         {
             var repo = scope.ServiceProvider.GetRequiredService<ICfdiRepository>();
