@@ -74,13 +74,14 @@ public class DescargaMasivaTests
         var row = await Cfdi(host, company, Ingreso);
         Assert.Equal(("Vigente", "R", null, 8580.00m), (row!.EstadoSat, row.Bandeja, row.RutaXml, row.Total));
 
-        // Two CFDIs come in two packages (one per package at the stand-in): both are stored.
+        // Two CFDIs come in two packages (one per package at the stand-in): both are read, the one
+        // already stored is updated and the other is new.
         var dosPaquetes = await service.SolicitarDescargaAsync(company.Id, new DateFilter
         {
             FechaInicio = new DateTime(2026, 1, 6), FechaFin = new DateTime(2026, 2, 28), Tipo = "metadata", TipoSolicitudSat = "Metadata"
         });
         await service.ProcesarSolicitudAsync(dosPaquetes.Id);
-        Assert.Equal("Completada. 2 nuevos, 0 duplicados.", (await Solicitud(host, dosPaquetes.Id)).MensajeError);
+        Assert.Equal("Verificación completada: 1 registros actualizados, 1 nuevos encontrados.", (await Solicitud(host, dosPaquetes.Id)).MensajeError);
         Assert.Equal("Vigente", (await Cfdi(host, company, "A1B2C3D4-0002-4A5B-8C9D-0E1F2A3B4C5D"))?.EstadoSat);
     }
 
