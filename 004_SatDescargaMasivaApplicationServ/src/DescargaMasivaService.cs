@@ -993,7 +993,8 @@ public class DescargaMasivaService : IDescargaMasivaService
         var idSolicitudSat = solicitud.IdSolicitudSat!;
         byte[] metadataBytes = null!;
 
-        if (string.Equals(solicitud.TipoSolicitudSat, "Metadata", StringComparison.OrdinalIgnoreCase))
+        var esMetadata = string.Equals(solicitud.TipoSolicitudSat, "Metadata", StringComparison.OrdinalIgnoreCase);
+        if (esMetadata)
         {
             int totalUpdated = 0;
             int totalInserted = 0;
@@ -1268,7 +1269,7 @@ public class DescargaMasivaService : IDescargaMasivaService
 
         // The summary is stored in MensajeError even when it reports success. Consumers read that
         // field for the outcome text as well as for errors.
-        var resumen = string.Equals(solicitud.TipoSolicitudSat, "Metadata", StringComparison.OrdinalIgnoreCase)
+        var resumen = esMetadata
             ? solicitud.MensajeError
             : $"Completada. {totalParsed} nuevos, {totalDuplicados} duplicados";
         if (totalErrors > 0) resumen += $", {totalErrors} errores";

@@ -330,17 +330,19 @@ public partial class ConfiguracionViewModel : ObservableObject
                 if (found != null)
                     SelectedContribuyente = found;
             }
-            _guardando = false;
         }
         catch (Exception ex)
         {
-            _guardando = false;
             AppLogger.Error($"Guardar exception: {ex}");
             Mensaje = "Ocurrió un error inesperado. Revise el log: " + AppLogger.GetLogFilePath();
             MensajeColor = "Red";
             // Central storage runs only after the row is saved successfully; an error here keeps
             // the save and turns the message orange with the cause appended.
             return;
+        }
+        finally
+        {
+            _guardando = false;
         }
 
         try
