@@ -144,9 +144,9 @@ namespace SatDescargaMasiva.WPF
             // null both mean cancelled.
             if (resultado == true)
             {
-                var nom = _session.Contribuyente?.Nombre ?? "Sin empresa";
-                var rf  = _session.Contribuyente?.Rfc    ?? "";
-                EmpresaHeaderText.Text = nom + "  |  " + rf;
+                var nombre = _session.Contribuyente?.Nombre ?? "Sin empresa";
+                var rfc    = _session.Contribuyente?.Rfc    ?? "";
+                EmpresaHeaderText.Text = nombre + "  |  " + rfc;
                 Title = $"Descarga Masiva de CFDIs - SAT | v{AppVersion}";
                 
                 // These reload calls are not awaited, so the three loads run concurrently and
