@@ -44,7 +44,7 @@ public class CfdiDescargado
     /// </summary>
     public DateTime FechaDescarga { get; set; } = DateTime.UtcNow;
 
-    // Desglose de impuestos, metadatos CFDI y clasificación Emitido/Recibido (F1 — Libro IVA)
+    // Desglose de impuestos, metadatos CFDI y clasificación Emitido/Recibido (Libro IVA)
     public ICollection<CfdIImpuesto> Impuestos { get; set; } = new List<CfdIImpuesto>();
     public string? TipoCfdi { get; set; }
     public string? VersionCfdi { get; set; }
