@@ -695,7 +695,7 @@ public class CfdiParserService : ICfdiParserService
             // Emisor.
             nomina.RegistroPatronal ??= emisor.Attribute("RegistroPatronal")?.Value;
             // CURP del emisor (alternativo)
-            nomina.Curp = emisor.Attribute("Curp")?.Value;
+            nomina.CurpEmisor = emisor.Attribute("Curp")?.Value;
         }
 
         // Receptor (datos del empleado)

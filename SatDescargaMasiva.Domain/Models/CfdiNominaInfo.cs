@@ -16,7 +16,7 @@ public class CfdiNominaInfo
     public decimal? TotalOtrosPagos { get; set; }
 
     // Datos del empleado (receptor)
-    public string? Curp { get; set; }
+    public string? CurpEmisor { get; set; }
     public string? NumSeguridadSocial { get; set; }
     public string? NumEmpleado { get; set; }
     public string? CurpReceptor { get; set; }
