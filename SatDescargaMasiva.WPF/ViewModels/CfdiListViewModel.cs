@@ -544,10 +544,10 @@ public partial class CfdiListViewModel : ObservableObject
 
             if (!ok || xmlString == null)
             {
-                var err2 = $"Error al descifrar XML: {error}";
-                PdfStatus = err2;
+                var errorMessage = $"Error al descifrar XML: {error}";
+                PdfStatus = errorMessage;
                 Application.Logging.AppLogger.Error($"Error al generar PDF para UUID {cfdi.Uuid}: {error}");
-                System.Windows.MessageBox.Show(err2, "Error al generar PDF", System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Error);
+                System.Windows.MessageBox.Show(errorMessage, "Error al generar PDF", System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Error);
                 return;
             }
 
@@ -659,9 +659,9 @@ public partial class CfdiListViewModel : ObservableObject
                     if (!pdfOk || xmlString == null)
                     {
                         fail++;
-                        var firstErr = $"Error descifrando XML para {cfdi.Uuid}: {pdfError}";
-                        if (string.IsNullOrEmpty(firstError)) firstError = firstErr;
-                        Application.Logging.AppLogger.Error(firstErr);
+                        var itemError = $"Error descifrando XML para {cfdi.Uuid}: {pdfError}";
+                        if (string.IsNullOrEmpty(firstError)) firstError = itemError;
+                        Application.Logging.AppLogger.Error(itemError);
                         continue;
                     }
 
@@ -681,9 +681,9 @@ public partial class CfdiListViewModel : ObservableObject
                 catch (Exception ex)
                 {
                     fail++;
-                    var firstErr = $"Error generando PDF para {cfdi.Uuid}: {ex.Message}";
-                    if (string.IsNullOrEmpty(firstError)) firstError = firstErr;
-                    Application.Logging.AppLogger.Error(firstErr);
+                    var itemError = $"Error generando PDF para {cfdi.Uuid}: {ex.Message}";
+                    if (string.IsNullOrEmpty(firstError)) firstError = itemError;
+                    Application.Logging.AppLogger.Error(itemError);
                 }
             }
 
@@ -1016,9 +1016,9 @@ public partial class CfdiListViewModel : ObservableObject
                     if (!success || xmlString == null)
                     {
                         fail++;
-                        var firstErr = $"Error al leer XML para {cfdi.Uuid}: {error}";
-                        if (string.IsNullOrEmpty(firstError)) firstError = firstErr;
-                        Application.Logging.AppLogger.Error(firstErr);
+                        var itemError = $"Error al leer XML para {cfdi.Uuid}: {error}";
+                        if (string.IsNullOrEmpty(firstError)) firstError = itemError;
+                        Application.Logging.AppLogger.Error(itemError);
                         continue;
                     }
 
@@ -1028,9 +1028,9 @@ public partial class CfdiListViewModel : ObservableObject
                     if (parsedCfdi == null)
                     {
                         fail++;
-                        var firstErr = $"Error: parser devolvió nulo para {cfdi.Uuid}";
-                        if (string.IsNullOrEmpty(firstError)) firstError = firstErr;
-                        Application.Logging.AppLogger.Error(firstErr);
+                        var itemError = $"Error: parser devolvió nulo para {cfdi.Uuid}";
+                        if (string.IsNullOrEmpty(firstError)) firstError = itemError;
+                        Application.Logging.AppLogger.Error(itemError);
                         continue;
                     }
 
@@ -1073,9 +1073,9 @@ public partial class CfdiListViewModel : ObservableObject
                 catch (Exception ex)
                 {
                     fail++;
-                    var firstErr = $"Error recalculando {cfdi.Uuid}: {ex.Message}";
-                    if (string.IsNullOrEmpty(firstError)) firstError = firstErr;
-                    Application.Logging.AppLogger.Error(firstErr);
+                    var itemError = $"Error recalculando {cfdi.Uuid}: {ex.Message}";
+                    if (string.IsNullOrEmpty(firstError)) firstError = itemError;
+                    Application.Logging.AppLogger.Error(itemError);
                 }
             }
 
