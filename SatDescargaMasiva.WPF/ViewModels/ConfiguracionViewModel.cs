@@ -694,14 +694,14 @@ public partial class ConfiguracionViewModel : ObservableObject
             // Once the files are stored centrally, both paths are replaced by this marker, e.g.
             // "FIEL_CENTRAL:42" for Id 42. Later saves see the marker instead of a file path and
             // skip re-reading, and AgregarFielAsync detects central storage by the same prefix.
-            var centralPrefix = $"FIEL_CENTRAL:{contribuyenteId}";
-            CertificadoPath = centralPrefix;
-            KeyPath = centralPrefix;
+            var centralMarker = $"FIEL_CENTRAL:{contribuyenteId}";
+            CertificadoPath = centralMarker;
+            KeyPath = centralMarker;
 
             if (SelectedContribuyente != null)
             {
-                SelectedContribuyente.CertificadoPath = centralPrefix;
-                SelectedContribuyente.KeyPath = centralPrefix;
+                SelectedContribuyente.CertificadoPath = centralMarker;
+                SelectedContribuyente.KeyPath = centralMarker;
                 await _contribuyenteRepo.UpdateAsync(SelectedContribuyente);
             }
             else
@@ -709,8 +709,8 @@ public partial class ConfiguracionViewModel : ObservableObject
                 var contribuyente = await _contribuyenteRepo.GetByIdAsync(contribuyenteId);
                 if (contribuyente != null)
                 {
-                    contribuyente.CertificadoPath = centralPrefix;
-                    contribuyente.KeyPath = centralPrefix;
+                    contribuyente.CertificadoPath = centralMarker;
+                    contribuyente.KeyPath = centralMarker;
                     await _contribuyenteRepo.UpdateAsync(contribuyente);
                 }
             }

@@ -298,16 +298,16 @@ public partial class FielCertificadoViewModel : ObservableObject
 
             // For example, id 42 gives "FIEL_CENTRAL:42" for both the certificate and the key.
             // Later saves recognise this prefix and skip the duplicate and storage steps.
-            var centralPrefix = $"FIEL_CENTRAL:{contribuyenteId}";
-            CertificadoPath = centralPrefix;
-            KeyPath = centralPrefix;
+            var centralMarker = $"FIEL_CENTRAL:{contribuyenteId}";
+            CertificadoPath = centralMarker;
+            KeyPath = centralMarker;
             // The taxpayer is reloaded and updated again so the stored paths match the central
             // form shown in the dialog.
             var c = await _contribuyenteRepo.GetByIdAsync(contribuyenteId);
             if (c != null)
             {
-                c.CertificadoPath = centralPrefix;
-                c.KeyPath = centralPrefix;
+                c.CertificadoPath = centralMarker;
+                c.KeyPath = centralMarker;
                 await _contribuyenteRepo.UpdateAsync(c);
             }
         }
