@@ -140,10 +140,10 @@ public partial class FielCertificadoViewModel : ObservableObject
 
         // The password is checked against the key before any identity or duplicate check, so a
         // wrong password stops the save first.
-        var keyPasswordValid = FielValidator.ValidateKeyPassword(KeyPath, _keyPassword);
-        if (!keyPasswordValid.isValid)
+        var keyPasswordCheck = FielValidator.ValidateKeyPassword(KeyPath, _keyPassword);
+        if (!keyPasswordCheck.isValid)
         {
-            Mensaje = keyPasswordValid.errorMessage;
+            Mensaje = keyPasswordCheck.errorMessage;
             MensajeColor = "Red";
             return;
         }
@@ -303,12 +303,12 @@ public partial class FielCertificadoViewModel : ObservableObject
             KeyPath = centralMarker;
             // The taxpayer is reloaded and updated again so the stored paths match the central
             // form shown in the dialog.
-            var c = await _contribuyenteRepo.GetByIdAsync(contribuyenteId);
-            if (c != null)
+            var contribuyente = await _contribuyenteRepo.GetByIdAsync(contribuyenteId);
+            if (contribuyente != null)
             {
-                c.CertificadoPath = centralMarker;
-                c.KeyPath = centralMarker;
-                await _contribuyenteRepo.UpdateAsync(c);
+                contribuyente.CertificadoPath = centralMarker;
+                contribuyente.KeyPath = centralMarker;
+                await _contribuyenteRepo.UpdateAsync(contribuyente);
             }
         }
         else
