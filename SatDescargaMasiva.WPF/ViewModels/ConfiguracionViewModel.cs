@@ -427,21 +427,21 @@ public partial class ConfiguracionViewModel : ObservableObject
 
             // A SOAP token alone means success; a portal failure afterwards only downgrades the
             // message to orange and keeps the token result.
-            var soepMsg = $"✅ Autenticación SOAP exitosa. Token obtenido ({token.Length} caracteres).";
+            var soapMsg = $"✅ Autenticación SOAP exitosa. Token obtenido ({token.Length} caracteres).";
 
             try
             {
-                Mensaje = soepMsg + "\nProbando portal SAT...";
+                Mensaje = soapMsg + "\nProbando portal SAT...";
                 MensajeColor = "Gray";
                 await _portalSessionManager.AuthenticateAsync(contribuyente);
-                Mensaje = soepMsg + " | Portal SAT: OK";
+                Mensaje = soapMsg + " | Portal SAT: OK";
                 MensajeColor = "Green";
             }
             catch (Exception portalEx)
             {
                 var portalMsg = portalEx.InnerException?.Message ?? portalEx.Message;
                 AppLogger.Error("Error de autenticación portal SAT: " + portalMsg);
-                Mensaje = soepMsg + " | Portal SAT: ❌ " + portalMsg;
+                Mensaje = soapMsg + " | Portal SAT: ❌ " + portalMsg;
                 MensajeColor = "Orange";
             }
         }
