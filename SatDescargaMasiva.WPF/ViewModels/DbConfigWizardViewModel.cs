@@ -181,8 +181,8 @@ public partial class DbConfigWizardViewModel : ObservableObject
             // the store's builder only when the service is the concrete DbConfigStore, and
             // otherwise falls back to an inline key=value format.
             var connectionString = _isPostgreSql
-                ? _configService is DbConfigStore ps 
-                    ? ps.BuildPostgreSqlConnectionString(Server, Port, User, _password, DatabaseName)
+                ? _configService is DbConfigStore configStore 
+                    ? configStore.BuildPostgreSqlConnectionString(Server, Port, User, _password, DatabaseName)
                     : $"Host={Server};Port={Port};Database={DatabaseName};Username={User};Password={_password};"
                 : _configService.BuildConnectionString(Server, User, _password, DatabaseName);
 
@@ -430,8 +430,8 @@ public partial class DbConfigWizardViewModel : ObservableObject
         try
         {
             var connectionString = _isPostgreSql
-                ? _configService is DbConfigStore ps 
-                    ? ps.BuildPostgreSqlConnectionString(Server, Port, User, _password, DatabaseName)
+                ? _configService is DbConfigStore configStore 
+                    ? configStore.BuildPostgreSqlConnectionString(Server, Port, User, _password, DatabaseName)
                     : $"Host={Server};Port={Port};Database={DatabaseName};Username={User};Password={_password};"
                 : _configService.BuildConnectionString(Server, User, _password, DatabaseName);
 
