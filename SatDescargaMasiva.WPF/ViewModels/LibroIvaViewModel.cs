@@ -140,7 +140,7 @@ public partial class LibroIvaViewModel : ObservableObject
                 "Ingresos" => "I",
                 "Egresos" => "E",
                 "Ingresos+Egresos" => "IE",
-                _ => (string?)null
+                _ => null
             };
 
             // Only this await runs while EstaCargando is true. Any exception from it leaves the
