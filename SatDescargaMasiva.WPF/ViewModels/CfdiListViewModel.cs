@@ -822,8 +822,7 @@ public partial class CfdiListViewModel : ObservableObject
         catch (Exception ex)
         {
             var msg = $"{ex.GetType().Name}: {ex.Message}\n{ex.StackTrace}";
-            var statusMsg = $"Error al recalcular: {ex.Message}";
-            RecalcularStatus = statusMsg;
+            RecalcularStatus = $"Error al recalcular: {ex.Message}";
             Application.Logging.AppLogger.Error($"Error al recalcular UUID {cfdiActual?.Uuid}: {msg}");
             System.Windows.MessageBox.Show(msg, "Error al recalcular", System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Error);
         }
