@@ -6,10 +6,7 @@ namespace SatDescargaMasiva.WPF.Services;
 public interface IRfcSessionService : IContribuyenteSession
 {
     Contribuyente? Contribuyente { get; }
-    /// <summary>
-    /// Redeclared with new to hide the member inherited from IContribuyenteSession.
-    /// </summary>
-    new int? ContribuyenteId { get; }
+    int? ContribuyenteId { get; }
 
     event Action? ContribuyenteChanged;
 
