@@ -28,7 +28,7 @@ public class LibroIvaService : ILibroIvaService
         // Obtener TODOS los CFDIs del período (con metodoPago y cfdiRelacionados del repositorio nuevo)
         var allCfdIs = await _cfdiRepo.GetCfdIsByDateRangeAsync(inicio, fin);
 
-        // Stage 2: retroactive backfill for CFDIs persisted before tax-level persistence existed
+        // Retroactive backfill for CFDIs persisted before tax-level persistence existed
         // (empty Impuestos). Reparses the XML once and persists the details so subsequent reports
         // already have per-tax-rate detail (needed for the IVA-by-rate desglose).
         await BackfillImpuestosAsync(allCfdIs);
@@ -42,7 +42,7 @@ public class LibroIvaService : ILibroIvaService
                 .ToList();
         }
 
-        // Stage 1.5: backfill Iva for complementos de pago (tipo P) whose parser could not recover
+        // Backfill Iva for complementos de pago (tipo P) whose parser could not recover
         // the tax because it lives in Pagos.Pago.DoctoRelacionado.ImpuestosDR.TrasladosDR. Re-parse
         // the CFDI's XML in that case and sum TrasladoDR.ImporteDR where ImpuestoDR == "002" (IVA).
         foreach (var cfdi in allCfdIs.Where(c => c.TipoCfdi == "P" && (c.Iva == null || c.Iva == 0) && !string.IsNullOrEmpty(c.RutaXml)))
@@ -291,7 +291,7 @@ public class LibroIvaService : ILibroIvaService
 
     /// <summary>
     /// Construye el desglose nativo de impuestos por tasa a partir de los CfdIImpuesto persistidos
-    /// por el parser tipado (Stage 2). Suma la base y el importe (el importe con el signo del Tipo de comprobante;
+    /// por el parser tipado. Suma la base y el importe (el importe con el signo del Tipo de comprobante;
     /// Egreso resta) y cuenta los CFDIs distintos que tocan cada combinación (Bandeja+Tipo+Impuesto+TipoFactor+Tasa).
     /// </summary>
     private static List<DesglosePorTasaRow> BuildDesglosePorTasa(IEnumerable<CfdiDescargado> cfdIs)
@@ -348,7 +348,7 @@ public class LibroIvaService : ILibroIvaService
     }
 
     /// <summary>
-    /// Stage 2 retroactive backfill: reparses the local XML of CFDIs whose Impuestos detail is empty
+    /// Retroactive backfill: reparses the local XML of CFDIs whose Impuestos detail is empty
     /// (persisted before the typed parser stored it) and persists it, so reports and the
     /// IVA-by-rate desglose are correct for historical documents. Best-effort: skips CFDIs without
     /// an XML on disk (no re-download). Safe to call when empty.
