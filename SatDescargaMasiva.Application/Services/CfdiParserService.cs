@@ -387,17 +387,17 @@ public class CfdiParserService : ICfdiParserService
             var impuestosEl = conceptoEl.Element(ns + "Impuestos");
             if (impuestosEl != null)
             {
-                var traslado = impuestosEl.Element(ns + "Traslados");
-                if (traslado != null)
+                var trasladosEl = impuestosEl.Element(ns + "Traslados");
+                if (trasladosEl != null)
                 {
-                    foreach (var t in traslado.Elements(ns + "Traslado"))
+                    foreach (var t in trasladosEl.Elements(ns + "Traslado"))
                         concepto.Traslados.Add(ParseImpuesto(t, ns));
                 }
 
-                var retencion = impuestosEl.Element(ns + "Retenciones");
-                if (retencion != null)
+                var retencionesEl = impuestosEl.Element(ns + "Retenciones");
+                if (retencionesEl != null)
                 {
-                    foreach (var r in retencion.Elements(ns + "Retencion"))
+                    foreach (var r in retencionesEl.Elements(ns + "Retencion"))
                         concepto.Retenciones.Add(ParseImpuesto(r, ns));
                 }
             }
@@ -421,15 +421,15 @@ public class CfdiParserService : ICfdiParserService
         decimal? totalRetenidos = ParseDecimal(impEl.Attribute("TotalImpuestosRetenidos")?.Value);
 
         decimal? iva = null, ieps = null, ivaRetenido = null, isrRetenido = null;
-        bool hasTrasladosPromoto = false;
-        bool hasRetencionesPromoto = false;
+        bool hasTraslados = false;
+        bool hasRetenciones = false;
 
         var trasladosEl = impEl.Element(ns + "Traslados");
         if (trasladosEl != null)
         {
             foreach (var t in trasladosEl.Elements(ns + "Traslado"))
             {
-                hasTrasladosPromoto = true;
+                hasTraslados = true;
                 var imp = ParseImpuesto(t, ns);
                 meta.Traslados.Add(imp);
 
@@ -450,7 +450,7 @@ public class CfdiParserService : ICfdiParserService
         {
             foreach (var r in retencionesEl.Elements(ns + "Retencion"))
             {
-                hasRetencionesPromoto = true;
+                hasRetenciones = true;
                 var imp = ParseImpuesto(r, ns);
                 meta.Retenciones.Add(imp);
 
@@ -465,12 +465,12 @@ public class CfdiParserService : ICfdiParserService
         }
 
         // Siempre favorecer los conceptos de taxes de promoción a nivel detalle en lugar de solo sumar los totales superiores
-        meta.Iva = iva ?? (hasTrasladosPromoto ? (decimal?)null : totalTraslados);
+        meta.Iva = iva ?? (hasTraslados ? (decimal?)null : totalTraslados);
         meta.Ieps = ieps;
         meta.IvaRetenido = ivaRetenido;
         // Same rule for ISR: TotalImpuestosRetenidos is taken as ISR only when no Retencion
         // elements were listed.
-        meta.IsrRetenido = isrRetenido ?? (hasRetencionesPromoto ? (decimal?)null : totalRetenidos);
+        meta.IsrRetenido = isrRetenido ?? (hasRetenciones ? (decimal?)null : totalRetenidos);
     }
 
     private static void ApplyConceptLevelTaxFallback(CfdiMetadata meta)
@@ -569,17 +569,17 @@ public class CfdiParserService : ICfdiParserService
     {
         // El nodo Pagos puede contener múltiples <pago:Pagos> con versiones distintas
         // Buscar el primer disponible
-        var pagoList = pagosNode.Element(pagosNs + "Pagos") ?? pagosNode;
+        var pagosEl = pagosNode.Element(pagosNs + "Pagos") ?? pagosNode;
         
         var pagoInfo = new CfdiPagoInfo
         {
             // Pagos 2.0 keeps the total on its Totales child.
-            MontoTotalPagos = ParseDecimal(pagoList.Element(pagosNs + "Totales")?.Attribute("MontoTotalPagos")?.Value
-                            ?? pagoList.Attribute("MontoTotalPagos")?.Value
-                            ?? pagoList.Attribute("Total")?.Value)
+            MontoTotalPagos = ParseDecimal(pagosEl.Element(pagosNs + "Totales")?.Attribute("MontoTotalPagos")?.Value
+                            ?? pagosEl.Attribute("MontoTotalPagos")?.Value
+                            ?? pagosEl.Attribute("Total")?.Value)
         };
 
-        foreach (var pago in pagoList.Elements(pagosNs + "Pago"))
+        foreach (var pago in pagosEl.Elements(pagosNs + "Pago"))
         {
             var pagoDoc = new CfdiPago
             {
@@ -597,7 +597,7 @@ public class CfdiParserService : ICfdiParserService
 
             foreach (var docRel in pago.Elements(pagosNs + "DoctoRelacionado"))
             {
-                var doc = new CfdiDoctoRelacionado
+                var docto = new CfdiDoctoRelacionado
                 {
                     IdDocumento = docRel.Attribute("IdDocumento")?.Value ?? string.Empty,
                     Serie = docRel.Attribute("Serie")?.Value,
@@ -643,9 +643,9 @@ public class CfdiParserService : ICfdiParserService
                             // BaseDR is added for every transfer but IEPS, so a base carrying
                             // both IVA and IEPS is counted once in Subtotal.
                             if (!(impuestoDr == "003" || impuestoDr == "3" || impuestoDr == "IEPS"))
-                                doc.Subtotal += ParseDecimal(td.Attribute("BaseDR")?.Value) ?? 0;
+                                docto.Subtotal += ParseDecimal(td.Attribute("BaseDR")?.Value) ?? 0;
                             if (impuestoDr == "002" || impuestoDr == "2" || impuestoDr == "IVA")
-                                doc.IvaTrasladado += importeDr ?? 0;
+                                docto.IvaTrasladado += importeDr ?? 0;
                         }
                     }
 
@@ -656,13 +656,13 @@ public class CfdiParserService : ICfdiParserService
                         var impuestoDr = rd.Attribute("ImpuestoDR")?.Value;
                         var importeDr = ParseDecimal(rd.Attribute("ImporteDR")?.Value) ?? 0;
                         if (impuestoDr == "002" || impuestoDr == "2" || impuestoDr == "IVA")
-                            doc.IvaRetenido += importeDr;
+                            docto.IvaRetenido += importeDr;
                         else if (impuestoDr == "001" || impuestoDr == "1" || impuestoDr == "ISR")
-                            doc.IsrRetenido += importeDr;
+                            docto.IsrRetenido += importeDr;
                     }
                 }
 
-                pagoDoc.DoctosRelacionados.Add(doc);
+                pagoDoc.DoctosRelacionados.Add(docto);
             }
 
             pagoInfo.Pagos.Add(pagoDoc);
