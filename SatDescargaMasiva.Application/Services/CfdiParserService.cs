@@ -465,12 +465,12 @@ public class CfdiParserService : ICfdiParserService
         }
 
         // Siempre favorecer los conceptos de taxes de promoción a nivel detalle en lugar de solo sumar los totales superiores
-        meta.Iva = iva ?? (hasTraslados ? (decimal?)null : totalTraslados);
+        meta.Iva = iva ?? (hasTraslados ? null : totalTraslados);
         meta.Ieps = ieps;
         meta.IvaRetenido = ivaRetenido;
         // Same rule for ISR: TotalImpuestosRetenidos is taken as ISR only when no Retencion
         // elements were listed.
-        meta.IsrRetenido = isrRetenido ?? (hasRetenciones ? (decimal?)null : totalRetenidos);
+        meta.IsrRetenido = isrRetenido ?? (hasRetenciones ? null : totalRetenidos);
     }
 
     private static void ApplyConceptLevelTaxFallback(CfdiMetadata meta)
