@@ -959,7 +959,7 @@ public class DescargaMasivaService : IDescargaMasivaService
 
     /// <summary>
     /// Downloads every package, stores the invoices and writes the summary. Package IDs are
-    /// processed one at a time in the order given. metadataBytes is reused across packages and
+    /// processed one at a time in the order given. paqueteBytes is reused across packages and
     /// cleared after each one so the previous ZIP is not kept in memory.
     /// </summary>
     private async Task ProcesarResultadosAsync(
@@ -991,7 +991,7 @@ public class DescargaMasivaService : IDescargaMasivaService
         var totalDuplicados = 0;
         var totalErrors = 0;
         var idSolicitudSat = solicitud.IdSolicitudSat!;
-        byte[] metadataBytes = null!;
+        byte[] paqueteBytes = null!;
 
         var esMetadata = string.Equals(solicitud.TipoSolicitudSat, "Metadata", StringComparison.OrdinalIgnoreCase);
         if (esMetadata)
@@ -1012,7 +1012,7 @@ public class DescargaMasivaService : IDescargaMasivaService
                         totalErrors++;
                         continue;
                     }
-                    metadataBytes = result.PaqueteBytes;
+                    paqueteBytes = result.PaqueteBytes;
                 }
                 catch (SatDownloadException ex) when (ex.Message.Contains("Token"))
                 {
@@ -1026,7 +1026,7 @@ public class DescargaMasivaService : IDescargaMasivaService
                         totalErrors++;
                         continue;
                     }
-                    metadataBytes = result.PaqueteBytes;
+                    paqueteBytes = result.PaqueteBytes;
                 }
                 catch (SatDownloadException ex)
                 {
@@ -1036,7 +1036,7 @@ public class DescargaMasivaService : IDescargaMasivaService
                 }
 
                 // Parsear los XML Metadata
-                var metadataXmls = ExtractAllFromZip(metadataBytes);
+                var metadataXmls = ExtractAllFromZip(paqueteBytes);
                 if (metadataXmls.Count == 0)
                 {
                     AppLogger.Warning($"Paquete Metadata {paqueteId}: no se encontraron archivos XML en el ZIP.");
@@ -1101,7 +1101,7 @@ public class DescargaMasivaService : IDescargaMasivaService
                 totalInserted += paqueteInserted;
                 totalErrors += paqueteErrors;
                 AppLogger.Info($"Paquete Metadata {paqueteId}: {paqueteParsed} registros parseados, {paqueteUpdated} actualizados, {paqueteInserted} insertados, {paqueteErrors} errores.");
-                metadataBytes = null!;
+                paqueteBytes = null!;
             }
             // The shared summary below takes this text for Metadata runs and adds the error count.
             solicitud.MensajeError = $"Verificación completada: {totalUpdated} registros actualizados, {totalInserted} nuevos encontrados";
@@ -1112,7 +1112,7 @@ public class DescargaMasivaService : IDescargaMasivaService
             {
                 AppLogger.Info($"Descargando paquete {paqueteId}...");
 
-                var paqueteErrors = 0;
+                var tokenExpirado = false;
                 try
                 {
                     var result = await downloadService.DescargarPaqueteAsync(
@@ -1123,14 +1123,14 @@ public class DescargaMasivaService : IDescargaMasivaService
                             $"Error al descargar paquete {paqueteId}: {result.Mensaje} " +
                             $"(Código: {result.Codigo})");
 
-                    metadataBytes = result.PaqueteBytes;
+                    paqueteBytes = result.PaqueteBytes;
                 }
                 catch (SatDownloadException ex) when (ex.Message.Contains("Token"))
                 {
                     // Only a flag is set here, and the retry happens outside the catch. A failure
                     // during the retry then propagates out of this method instead of being caught
                     // by the sibling handler.
-                    paqueteErrors = 1;
+                    tokenExpirado = true;
                 }
                 catch (SatDownloadException ex)
                 {
@@ -1139,7 +1139,7 @@ public class DescargaMasivaService : IDescargaMasivaService
                     continue;
                 }
 
-                if (paqueteErrors == 1)
+                if (tokenExpirado)
                 {
                     AppLogger.Warning($"Token expiró al descargar CFDI paquete {paqueteId}, renovando...");
                     token = await _authService.ObtenerTokenAsync(contribuyente).ConfigureAwait(false);
@@ -1151,10 +1151,10 @@ public class DescargaMasivaService : IDescargaMasivaService
                         throw new SatDownloadException(
                             $"Error al descargar paquete {paqueteId} después de retry: {result.Mensaje} " +
                             $"(Código: {result.Codigo})");
-                    metadataBytes = result.PaqueteBytes;
+                    paqueteBytes = result.PaqueteBytes;
                 }
 
-                var xmls = ExtractXmlsFromZip(metadataBytes);
+                var xmls = ExtractXmlsFromZip(paqueteBytes);
                 AppLogger.Info($"Paquete {paqueteId}: {xmls.Count} XMLs extraídos.");
 
                 var toInsert = new List<CfdiDescargado>();
@@ -1263,7 +1263,7 @@ public class DescargaMasivaService : IDescargaMasivaService
                 // existing CFDI also counts as new.
                 totalParsed += toInsert.Count + toUpdate.Count;
 
-                metadataBytes = null!;
+                paqueteBytes = null!;
             }
         }
 
@@ -1381,11 +1381,11 @@ public class DescargaMasivaService : IDescargaMasivaService
                 token, contribuyente.Rfc, string.Empty, idSolicitud).ConfigureAwait(false);
 
             // Guardar el progreso de la verificación en la solicitud
-            var mensajeNube = $"Verificando... intento {attempt}/{maxAttempts}";
+            var mensajeProgreso = $"Verificando... intento {attempt}/{maxAttempts}";
             
-            AppLogger.Debug($"PollForCompletion: Intento {attempt}/{maxAttempts}, actualizando MensajeError a '{mensajeNube}'");
+            AppLogger.Debug($"PollForCompletion: Intento {attempt}/{maxAttempts}, actualizando MensajeError a '{mensajeProgreso}'");
             
-            solicitud.MensajeError = mensajeNube;
+            solicitud.MensajeError = mensajeProgreso;
             // Every attempt writes the progress text to MensajeError. The stored request therefore
             // shows live polling progress, but that text is overwritten later by the final summary
             // or by the error message.
