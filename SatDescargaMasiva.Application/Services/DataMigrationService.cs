@@ -217,30 +217,30 @@ public class DataMigrationService
                 var oldPrefix = OldPath;
 
                 // Update RutaXml in Contribuyentes
-                await using var cmd = masterConn.CreateCommand();
-                cmd.CommandText = """
+                await using var cmdPrefix = masterConn.CreateCommand();
+                cmdPrefix.CommandText = """
                     UPDATE Contribuyentes
                     SET RutaXml = REPLACE(RutaXml, @oldPrefix, @newPath)
                     WHERE RutaXml LIKE @oldPattern
                     """;
-                cmd.Parameters.AddWithValue("@oldPrefix", oldPrefix);
-                cmd.Parameters.AddWithValue("@newPath", normalizedTarget);
-                cmd.Parameters.AddWithValue("@oldPattern", oldPrefix + "%");
+                cmdPrefix.Parameters.AddWithValue("@oldPrefix", oldPrefix);
+                cmdPrefix.Parameters.AddWithValue("@newPath", normalizedTarget);
+                cmdPrefix.Parameters.AddWithValue("@oldPattern", oldPrefix + "%");
 
-                var rowsUpdated = await cmd.ExecuteNonQueryAsync();
+                var rowsUpdated = await cmdPrefix.ExecuteNonQueryAsync();
                 AppLogger.Info($"[Migration] Updated {rowsUpdated} contribuyentes RutaXml in Master.db");
 
                 // Set RutaXml for contribuyentes that have NULL
-                await using var cmd2 = masterConn.CreateCommand();
+                await using var cmdNull = masterConn.CreateCommand();
                 // This runs after the prefix rewrite and only fills NULL paths. The result is
                 // joined with '/', for example D:\Datos/RFC.
-                cmd2.CommandText = """
+                cmdNull.CommandText = """
                     UPDATE Contribuyentes
                     SET RutaXml = @newPath || '/' || Rfc
                     WHERE RutaXml IS NULL
                     """;
-                cmd2.Parameters.AddWithValue("@newPath", normalizedTarget);
-                var rowsNull = await cmd2.ExecuteNonQueryAsync();
+                cmdNull.Parameters.AddWithValue("@newPath", normalizedTarget);
+                var rowsNull = await cmdNull.ExecuteNonQueryAsync();
                 AppLogger.Info($"[Migration] Set RutaXml for {rowsNull} contribuyentes with null path");
 
                 await masterConn.CloseAsync();
@@ -701,17 +701,17 @@ public class DataMigrationService
                 return 0;
 
             var parser = new CfdiParserService();
-            var records = new List<(CfdiDescargado cfdi, byte[] xmlContent)>();
+            var records = new List<(CfdiDescargado cfdi, byte[] xmlBytes)>();
             int errors = 0;
 
             foreach (var xmlFile in xmlFiles)
             {
                 try
                 {
-                    var xmlContent = await File.ReadAllBytesAsync(xmlFile);
+                    var xmlBytes = await File.ReadAllBytesAsync(xmlFile);
                     // Bytes are read once and decoded as UTF-8 for parsing. The raw bytes are kept
                     // in the record list.
-                    var xmlString = System.Text.Encoding.UTF8.GetString(xmlContent);
+                    var xmlString = System.Text.Encoding.UTF8.GetString(xmlBytes);
                     var cfdi = parser.Parsear(xmlString);
 
                     if (cfdi is null)
@@ -724,7 +724,7 @@ public class DataMigrationService
                     // Stored paths point at the target copy, so they need no later prefix rewrite.
                     cfdi.RutaXml = xmlFile;
 
-                    records.Add((cfdi, xmlContent));
+                    records.Add((cfdi, xmlBytes));
                 }
                 catch (Exception ex)
                 {
@@ -750,7 +750,7 @@ public class DataMigrationService
             // transaction uncommitted, no rows are kept, and the method returns 0.
             await using var transaction = conn.BeginTransaction();
 
-            foreach (var (cfdi, xmlContent) in records)
+            foreach (var (cfdi, xmlBytes) in records)
             {
                 await using var cmd = conn.CreateCommand();
                 cmd.CommandText = """
