@@ -676,8 +676,7 @@ public class DescargaMasivaService : IDescargaMasivaService
         {
             // Package IDs are stored joined with ';'. DescargarPaquetesAsync splits them on the
             // same character, so an ID containing ';' would be split in two.
-            var paquetesStr = string.Join(";", result.PaquetesIds);
-            solicitud.PaquetesIds = paquetesStr;
+            solicitud.PaquetesIds = string.Join(";", result.PaquetesIds);
             AppLogger.Info($"Solicitud {solicitudId} TERMINADA. {result.PaquetesIds.Count} paquete(s) disponibles.");
         }
 
