@@ -208,7 +208,7 @@ namespace SatDescargaMasiva.Infrastructure.Persistence
                 // Each statement uses IF NOT EXISTS, so running this on every start is repeatable.
                 // Order matters: the new table references CfdIsDescargados, and its index needs
                 // the table.
-                var columnsToAdd = new[]
+                var schemaStatements = new[]
                 {
                     "ALTER TABLE \"SolicitudesDescarga\" ADD COLUMN IF NOT EXISTS \"UltimaVerificacion\" timestamp NULL",
                     "ALTER TABLE \"SolicitudesDescarga\" ADD COLUMN IF NOT EXISTS \"EstadoSat\" varchar(20) NULL",
@@ -234,7 +234,7 @@ namespace SatDescargaMasiva.Infrastructure.Persistence
 
                 // Statements run one by one without a transaction; a failure leaves the earlier
                 // ones applied.
-                foreach (var sql in columnsToAdd)
+                foreach (var sql in schemaStatements)
                 {
                     using var cmd = conn.CreateCommand();
                     cmd.CommandText = sql;

@@ -144,7 +144,7 @@ public class SqlServerInitializer : IDbInitializer
         builder.InitialCatalog = databaseName;
 
         // Get all active contribuyentes
-        var contribuyents = new List<(int Id, string Rfc)>();
+        var contribuyentes = new List<(int Id, string Rfc)>();
         await using (var connection = new SqlConnection(builder.ConnectionString))
         {
             await connection.OpenAsync();
@@ -156,25 +156,25 @@ public class SqlServerInitializer : IDbInitializer
             {
                 // Both columns are read as non-null; a NULL Rfc in an active row would make
                 // GetString throw and stop the whole migration before any copy starts.
-                contribuyents.Add((reader.GetInt32(0), reader.GetString(1)));
+                contribuyentes.Add((reader.GetInt32(0), reader.GetString(1)));
             }
         }
 
-        foreach (var (contribuyenteId, rfc) in contribuyents)
+        foreach (var (contribuyenteId, rfc) in contribuyentes)
         {
             // Create database name for this RFC
-            var builder2 = new SqlConnectionStringBuilder(masterConnectionString);
+            var rfcBuilder = new SqlConnectionStringBuilder(masterConnectionString);
             // Only letters and digits of the RFC are kept, so the database name is always
             // "SatCFDI_" plus alphanumerics, and two RFCs that differ only in other characters
             // share one database. This must stay identical to GetRfcConnectionString, or migrated
             // rows land in a database the rest of the code never opens.
             var sanitizedRfc = new string(rfc.Where(char.IsLetterOrDigit).ToArray());
             var rfcDbName = $"SatCFDI_{sanitizedRfc}";
-            builder2.InitialCatalog = rfcDbName;
+            rfcBuilder.InitialCatalog = rfcDbName;
 
             // Ensure RFC database and its tables exist
-            await EnsureDatabaseInternalAsync(builder2.ConnectionString);
-            await EnsureSchemaAsync(builder2.ConnectionString);
+            await EnsureDatabaseInternalAsync(rfcBuilder.ConnectionString);
+            await EnsureSchemaAsync(rfcBuilder.ConnectionString);
 
             // Reconnect to master to read from legacy DB
             builder.InitialCatalog = databaseName;
@@ -198,8 +198,8 @@ public class SqlServerInitializer : IDbInitializer
             if (legacyExists)
             {
                 // Open RFC database connection
-                builder2.InitialCatalog = rfcDbName;
-                await using var rfcConnection = new SqlConnection(builder2.ConnectionString);
+                rfcBuilder.InitialCatalog = rfcDbName;
+                await using var rfcConnection = new SqlConnection(rfcBuilder.ConnectionString);
                 await rfcConnection.OpenAsync();
 
                 // Migrate SolicitudesDescarga
