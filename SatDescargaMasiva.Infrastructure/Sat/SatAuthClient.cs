@@ -365,9 +365,9 @@ public class SatAuthClient : ISatAuthService, IDisposable
                 // PEM format
                 using var reader = new StringReader(Encoding.UTF8.GetString(keyBytes));
                 var pemReader = new PemReader(reader, new PasswordFinder(keyPasswordPlain));
-                var keyPair = pemReader.ReadObject();
+                var pemObject = pemReader.ReadObject();
                 
-                privateKeyParam = keyPair switch
+                privateKeyParam = pemObject switch
                 {
                     AsymmetricCipherKeyPair kp => kp.Private,
                     AsymmetricKeyParameter param => param,

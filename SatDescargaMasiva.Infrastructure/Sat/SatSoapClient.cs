@@ -161,11 +161,11 @@ public class SatSoapClient : ISatDownloadService
             var pemText = Encoding.UTF8.GetString(keyBytes);
             using var reader = new StringReader(pemText);
             var pemReader = new PemReader(reader, new PasswordFinder(password));
-            var obj = pemReader.ReadObject();
+            var pemObject = pemReader.ReadObject();
 
             // A PEM file may hold a full key pair or only a private key. Any other object, or null
             // when the file holds nothing readable, is rejected.
-            switch (obj)
+            switch (pemObject)
             {
                 case AsymmetricCipherKeyPair keyPair:
                     return keyPair.Private;
@@ -786,8 +786,8 @@ public class SatSoapClient : ISatDownloadService
     /// </summary>
     private static int MapEstadoToStatusCode(string estado)
     {
-        var estadoUpper = estado?.Trim().ToLowerInvariant() ?? "";
-        return estadoUpper switch
+        var estadoLower = estado?.Trim().ToLowerInvariant() ?? "";
+        return estadoLower switch
         {
             "terminado" => 5,
             "en proceso" => 4,
@@ -806,12 +806,12 @@ public class SatSoapClient : ISatDownloadService
         try
         {
             var doc = XDocument.Parse(responseXml);
-            var faultspace = doc.Descendants()
+            var faultText = doc.Descendants()
                 .FirstOrDefault(e => e.Name.LocalName == "faultstring" || e.Name.LocalName == "Reason")?.Value;
-            var detailspace = doc.Descendants()
+            var detailText = doc.Descendants()
                 .FirstOrDefault(e => e.Name.LocalName == "detail" || e.Name.LocalName == "Detail")?.Value;
             
-            return faultspace ?? detailspace ?? "Error SOAP desconocido";
+            return faultText ?? detailText ?? "Error SOAP desconocido";
         }
         catch
         {
