@@ -94,16 +94,16 @@ public class ExcelExportService : IExcelExportService, IExportService
         {
             for (int i = 0; i < items.Count; i++)
             {
-                var d = items[i];
-                worksheet.Cell(i + 2, 1).Value = d.Uuid;
-                worksheet.Cell(i + 2, 2).Value = d.RfcEmisor ?? string.Empty;
-                worksheet.Cell(i + 2, 3).Value = d.RfcReceptor ?? string.Empty;
-                worksheet.Cell(i + 2, 4).Value = d.Fecha?.ToString("yyyy-MM-dd HH:mm") ?? string.Empty;
-                worksheet.Cell(i + 2, 5).Value = (double)(d.Total ?? 0);
-                worksheet.Cell(i + 2, 6).Value = (double)(d.Subtotal ?? 0);
-                worksheet.Cell(i + 2, 7).Value = (double)(d.IvaRetenido ?? 0);
-                worksheet.Cell(i + 2, 8).Value = (double)(d.Ieps ?? 0);
-                worksheet.Cell(i + 2, 9).Value = (double)(d.IsrRetenido ?? 0);
+                var cfdi = items[i];
+                worksheet.Cell(i + 2, 1).Value = cfdi.Uuid;
+                worksheet.Cell(i + 2, 2).Value = cfdi.RfcEmisor ?? string.Empty;
+                worksheet.Cell(i + 2, 3).Value = cfdi.RfcReceptor ?? string.Empty;
+                worksheet.Cell(i + 2, 4).Value = cfdi.Fecha?.ToString("yyyy-MM-dd HH:mm") ?? string.Empty;
+                worksheet.Cell(i + 2, 5).Value = (double)(cfdi.Total ?? 0);
+                worksheet.Cell(i + 2, 6).Value = (double)(cfdi.Subtotal ?? 0);
+                worksheet.Cell(i + 2, 7).Value = (double)(cfdi.IvaRetenido ?? 0);
+                worksheet.Cell(i + 2, 8).Value = (double)(cfdi.Ieps ?? 0);
+                worksheet.Cell(i + 2, 9).Value = (double)(cfdi.IsrRetenido ?? 0);
             }
         }
 
