@@ -399,15 +399,15 @@ public class PdfRepresentacionService : IPdfRepresentacionService
             HCell("Tasa/Cuota");
             HCell("Importe");
 
-            foreach (var tr in traslados.Concat(retenciones))
+            foreach (var impuesto in traslados.Concat(retenciones))
             {
-                string tipo = tr == traslados.FirstOrDefault() || traslados.Contains(tr) ? "Traslado" : "Retención";
-                t.Cell().BorderVertical(0.3f).BorderColor(borderColor).PaddingHorizontal(2).PaddingVertical(0.5f).Text(ImpuestoLabel(tr["Impuesto"])).FontSize(6);
+                string tipo = impuesto == traslados.FirstOrDefault() || traslados.Contains(impuesto) ? "Traslado" : "Retención";
+                t.Cell().BorderVertical(0.3f).BorderColor(borderColor).PaddingHorizontal(2).PaddingVertical(0.5f).Text(ImpuestoLabel(impuesto["Impuesto"])).FontSize(6);
                 t.Cell().BorderVertical(0.3f).BorderColor(borderColor).PaddingHorizontal(2).PaddingVertical(0.5f).Text(tipo).FontSize(6);
-                t.Cell().BorderVertical(0.3f).BorderColor(borderColor).PaddingHorizontal(2).PaddingVertical(0.5f).AlignRight().Text(FormatBase(tr["Base"])).FontSize(6);
-                t.Cell().BorderVertical(0.3f).BorderColor(borderColor).PaddingHorizontal(2).PaddingVertical(0.5f).Text(tr["TipoFactor"]).FontSize(6);
-                t.Cell().BorderVertical(0.3f).BorderColor(borderColor).PaddingHorizontal(2).PaddingVertical(0.5f).AlignRight().Text(FormatTasa(tr["TasaOCuota"])).FontSize(6);
-                t.Cell().BorderVertical(0.3f).BorderColor(borderColor).PaddingHorizontal(2).PaddingVertical(0.5f).AlignRight().Text(FormatImporte(tr["ImporteImp"])).FontSize(6);
+                t.Cell().BorderVertical(0.3f).BorderColor(borderColor).PaddingHorizontal(2).PaddingVertical(0.5f).AlignRight().Text(FormatBase(impuesto["Base"])).FontSize(6);
+                t.Cell().BorderVertical(0.3f).BorderColor(borderColor).PaddingHorizontal(2).PaddingVertical(0.5f).Text(impuesto["TipoFactor"]).FontSize(6);
+                t.Cell().BorderVertical(0.3f).BorderColor(borderColor).PaddingHorizontal(2).PaddingVertical(0.5f).AlignRight().Text(FormatTasa(impuesto["TasaOCuota"])).FontSize(6);
+                t.Cell().BorderVertical(0.3f).BorderColor(borderColor).PaddingHorizontal(2).PaddingVertical(0.5f).AlignRight().Text(FormatImporte(impuesto["ImporteImp"])).FontSize(6);
             }
         });
     }
@@ -644,22 +644,22 @@ public class PdfRepresentacionService : IPdfRepresentacionService
 
     private static string FormatMoneyShort(string value, string moneda)
     {
-        var num = ParseDecimal(value);
-        if (num == null) return "$ 0.00";
-        return $"$ {num:N2}";
+        var amount = ParseDecimal(value);
+        if (amount == null) return "$ 0.00";
+        return $"$ {amount:N2}";
     }
 
     private static string FormatImporte(string value)
     {
-        var num = ParseDecimal(value);
-        string formatted = num != null ? $"{num:N2}" : "0.00";
+        var amount = ParseDecimal(value);
+        string formatted = amount != null ? $"{amount:N2}" : "0.00";
         // SAT elimina ".00" de los importes de conceptos (mostrando solo el entero si no hay decimales significativos)
         int dot = formatted.IndexOf('.');
         if (dot > 0)
         {
             var intPart = formatted.Substring(0, dot);
-            var dec = formatted.Substring(dot + 1);
-            if (dec == "00") return intPart;
+            var decimalPart = formatted.Substring(dot + 1);
+            if (decimalPart == "00") return intPart;
         }
         return formatted;
     }
@@ -667,27 +667,27 @@ public class PdfRepresentacionService : IPdfRepresentacionService
     private static string FormatValorUnit(string value)
     {
         // Valor unitario siempre 2 decimales en el SAT
-        var num = ParseDecimal(value);
-        if (num == null) return "0.00";
-        return $"{num:N2}";
+        var amount = ParseDecimal(value);
+        if (amount == null) return "0.00";
+        return $"{amount:N2}";
     }
 
     private static string FormatBase(string value)
     {
-        var num = ParseDecimal(value);
-        if (num == null) return "0.000000";
-        return $"{num:N6}";
+        var amount = ParseDecimal(value);
+        if (amount == null) return "0.000000";
+        return $"{amount:N6}";
     }
 
     private static string FormatTasa(string value)
     {
         if (string.IsNullOrEmpty(value)) return "";
         if (decimal.TryParse(value, System.Globalization.NumberStyles.Any,
-            System.Globalization.CultureInfo.InvariantCulture, out decimal dec))
+            System.Globalization.CultureInfo.InvariantCulture, out decimal tasa))
         {
             // SAT format: 0.16 -> "16.00%"; 0.080000 -> "8.00%"; 1.7 -> "1.70%"
-            if (dec < 1m) return $"{dec:P2}";  // "16.00%" si 0.16
-            return $"{dec:N2}%";               // "8.00%" si 8
+            if (tasa < 1m) return $"{tasa:P2}";  // "16.00%" si 0.16
+            return $"{tasa:N2}%";               // "8.00%" si 8
         }
         return value;
     }
