@@ -353,7 +353,7 @@ public class CfdiRepository : ICfdiRepository
         if (!incluirCancelados)
             query = query.Where(c => c.EstadoSat != "Cancelado");
 
-        var result = await query
+        return await query
             .GroupBy(c => new { c.Bandeja, c.TipoCfdi })
             .Select(g => new ReporteItem
             {
@@ -365,8 +365,6 @@ public class CfdiRepository : ICfdiRepository
             })
             .OrderBy(r => r.Bandeja).ThenBy(r => r.TipoCfdi)
             .ToListAsync();
-
-        return result;
     }
 
     /// <summary>

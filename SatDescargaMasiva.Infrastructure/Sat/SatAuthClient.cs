@@ -218,9 +218,7 @@ public class SatAuthClient : ISatAuthService, IDisposable
                 new SatHttpException(response.StatusCode));
         }
 
-        var token = ExtractTokenFromResponse(responseBody);
-
-        return token;
+        return ExtractTokenFromResponse(responseBody);
     }
 
     private static string ExtractTokenFromResponse(string responseBody)

@@ -61,8 +61,7 @@ public static class SatSoapSigner
         signer.BlockUpdate(signedInfoBytes, 0, signedInfoBytes.Length);
         string signatureValue = Convert.ToBase64String(signer.GenerateSignature());
 
-        string envelope =
-            XmlDeclaration +
+        return XmlDeclaration +
             $"<s:Envelope xmlns:s=\"{SoapNs}\" xmlns:des=\"{DesNs}\" xmlns:xd=\"{DsNs}\">" +
             "<s:Header/>" +
             "<s:Body>" +
@@ -77,8 +76,6 @@ public static class SatSoapSigner
             $"</des:{wrapperName}>" +
             "</s:Body>" +
             "</s:Envelope>";
-
-        return envelope;
     }
 
     /// <summary>
