@@ -59,13 +59,13 @@ public class SatAuthClient : ISatAuthService, IDisposable
                 $"Use la autenticación CIEC desde la pantalla de Configuración para descargas individuales.");
         }
 
-        // 1. Check cache FIRST — before touching FIEL or Credential Locker
+        // Check cache FIRST — before touching FIEL or Credential Locker
         if (_tokenCache.TryGetToken(contribuyente.Rfc, out var cached))
         {
             return cached;
         }
 
-        // 2. Only if no cached token: ensure central FIEL is prepared
+        // Only if no cached token: ensure central FIEL is prepared
         await PrepararFielCentralAsync(contribuyente);
 
         var (certificate, privateKey) = await Task.Run(() => CargarFiel(contribuyente));
@@ -120,10 +120,10 @@ public class SatAuthClient : ISatAuthService, IDisposable
             $"SOAP auth request prepared (operation=Autentica, host={endpointHost}, len={soapRequest.Length})",
             nameof(ObtenerTokenAsync));
 
-        // 3. Act: Perform the SAT request
+        // Perform the SAT request
         var token = await SendAuthRequestAsync(soapRequest);
         
-        // 4. Update cache
+        // Update cache
         _tokenCache.SetToken(contribuyente.Rfc, token);
 
         return token;
@@ -142,7 +142,7 @@ public class SatAuthClient : ISatAuthService, IDisposable
         var created = DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ss.fffZ");
         var expires = DateTime.UtcNow.AddMinutes(5).ToString("yyyy-MM-ddTHH:mm:ss.fffZ");
         
-        // 1. Exact Timestamp construction to compute the digest
+        // Exact Timestamp construction to compute the digest
         var timestampXml = $"<u:Timestamp xmlns:u=\"http://docs.oasis-open.org/wss/2004/01/oasis-200401-wss-wssecurity-utility-1.0.xsd\" u:Id=\"_0\"><u:Created>{created}</u:Created><u:Expires>{expires}</u:Expires></u:Timestamp>";
         
         byte[] timestampHash;
@@ -156,10 +156,10 @@ public class SatAuthClient : ISatAuthService, IDisposable
         }
         var digestValue = Convert.ToBase64String(timestampHash);
 
-        // 2. Signed Info exact construction
+        // Signed Info exact construction
         var signedInfoXml = $"<SignedInfo xmlns=\"http://www.w3.org/2000/09/xmldsig#\"><CanonicalizationMethod Algorithm=\"http://www.w3.org/2001/10/xml-exc-c14n#\"></CanonicalizationMethod><SignatureMethod Algorithm=\"http://www.w3.org/2000/09/xmldsig#rsa-sha1\"></SignatureMethod><Reference URI=\"#_0\"><Transforms><Transform Algorithm=\"http://www.w3.org/2001/10/xml-exc-c14n#\"></Transform></Transforms><DigestMethod Algorithm=\"http://www.w3.org/2000/09/xmldsig#sha1\"></DigestMethod><DigestValue>{digestValue}</DigestValue></Reference></SignedInfo>";
 
-        // 3. Cryptographic signature
+        // Cryptographic signature
         var signer = SignerUtilities.GetSigner("SHA1WithRSA");
         signer.Init(true, privateKey);
         
@@ -168,7 +168,7 @@ public class SatAuthClient : ISatAuthService, IDisposable
         
         var signatureValue = Convert.ToBase64String(signer.GenerateSignature());
 
-        // 4. Assemble physical packet with inline namespace definitions (Document C14N style)
+        // Assemble physical packet with inline namespace definitions (Document C14N style)
         return $@"<s:Envelope xmlns:s=""http://schemas.xmlsoap.org/soap/envelope/"" xmlns:u=""http://docs.oasis-open.org/wss/2004/01/oasis-200401-wss-wssecurity-utility-1.0.xsd""><s:Header><o:Security s:mustUnderstand=""1"" xmlns:o=""http://docs.oasis-open.org/wss/2004/01/oasis-200401-wss-wssecurity-secext-1.0.xsd""><u:Timestamp u:Id=""_0""><u:Created>{created}</u:Created><u:Expires>{expires}</u:Expires></u:Timestamp><o:BinarySecurityToken u:Id=""{securityTokenId}"" ValueType=""http://docs.oasis-open.org/wss/2004/01/oasis-200401-wss-x509-token-profile-1.0#X509v3"" EncodingType=""http://docs.oasis-open.org/wss/2004/01/oasis-200401-wss-soap-message-security-1.0#Base64Binary"">{certBase64}</o:BinarySecurityToken><Signature xmlns=""http://www.w3.org/2000/09/xmldsig#""><SignedInfo><CanonicalizationMethod Algorithm=""http://www.w3.org/2001/10/xml-exc-c14n#""/><SignatureMethod Algorithm=""http://www.w3.org/2000/09/xmldsig#rsa-sha1""/><Reference URI=""#_0""><Transforms><Transform Algorithm=""http://www.w3.org/2001/10/xml-exc-c14n#""/></Transforms><DigestMethod Algorithm=""http://www.w3.org/2000/09/xmldsig#sha1""/><DigestValue>{digestValue}</DigestValue></Reference></SignedInfo><SignatureValue>{signatureValue}</SignatureValue><KeyInfo><o:SecurityTokenReference><o:Reference ValueType=""http://docs.oasis-open.org/wss/2004/01/oasis-200401-wss-x509-token-profile-1.0#X509v3"" URI=""#{securityTokenId}""/></o:SecurityTokenReference></KeyInfo></Signature></o:Security></s:Header><s:Body><Autentica xmlns=""http://DescargaMasivaTerceros.gob.mx""/></s:Body></s:Envelope>";
     }
 
@@ -332,7 +332,7 @@ public class SatAuthClient : ISatAuthService, IDisposable
             }
         }
 
-        // 1. Decrypt key password from Secure Credential Locker
+        // Decrypt key password from Secure Credential Locker
         var fielStore = new FielStore();
         string keyPasswordPlain;
         using (var passwordSecure = fielStore.Unprotect(contribuyente.KeyPasswordEncrypted))
@@ -342,14 +342,14 @@ public class SatAuthClient : ISatAuthService, IDisposable
 
         try
         {
-            // 2. Load the .cer (public key certificate)
+            // Load the .cer (public key certificate)
             var cerBytes = hasInMemoryBytes
                 ? contribuyente.CertificadoData!
                 : File.ReadAllBytes(contribuyente.CertificadoPath);
             var certParser = new X509CertificateParser();
             var certificate = certParser.ReadCertificate(cerBytes);
 
-            // 3. Load the .key (private key in PKCS#8 DER or PEM format)
+            // Load the .key (private key in PKCS#8 DER or PEM format)
             var keyBytes = hasInMemoryBytes
                 ? contribuyente.KeyRawBytes!
                 : File.ReadAllBytes(contribuyente.KeyPath);

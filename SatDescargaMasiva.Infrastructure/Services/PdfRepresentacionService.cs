@@ -105,7 +105,7 @@ public class PdfRepresentacionService : IPdfRepresentacionService
                 {
                     col.Spacing(0);
 
-                    // SECCIÓN 1: Datos del Emisor (encabezado con QR a la derecha)
+                    // Datos del Emisor (encabezado con QR a la derecha)
                     HeaderSection(col, "Datos del Emisor", qrBytes);
 
                     // Cuerpo: Emisor y receptor a la izquierda, comprobante a la derecha
