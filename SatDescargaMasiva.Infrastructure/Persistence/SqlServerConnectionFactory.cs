@@ -25,9 +25,9 @@ public class SqlServerConnectionFactory : IDbConnectionFactory
         // instance; a failed load is retried on the next call.
         if (_masterConnectionString == null)
         {
-            if (!_configStore.TryLoadConfig(out var conn) || conn == null)
+            if (!_configStore.TryLoadConfig(out var connectionString) || connectionString == null)
                 throw new InvalidOperationException("No se pudo cargar la conexión maestra.");
-            _masterConnectionString = conn;
+            _masterConnectionString = connectionString;
         }
         return _masterConnectionString;
     }
