@@ -50,11 +50,11 @@ public sealed class SatAvailabilityPolicy : ISatAvailabilityPolicy
 {
     private static readonly string[] KnownKeys =
     [
-        "sat-auth-soap",
-        "sat-request-soap",
-        "sat-verification-soap",
-        "sat-package-download-soap",
-        "sat-portal-ciec"
+        SatEndpointKeys.AuthSoap,
+        SatEndpointKeys.RequestSoap,
+        SatEndpointKeys.VerificationSoap,
+        SatEndpointKeys.PackageDownloadSoap,
+        SatEndpointKeys.PortalCiec
     ];
 
     private readonly SatAvailabilityPolicyOptions _options;
